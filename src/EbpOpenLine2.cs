@@ -127,16 +127,6 @@ namespace GalleDor
             CommonFields.Add("sysModifiedUser", "ADM");
         }
 
-        private static string SqlEscape(string value)
-        {
-            if (value == null)
-            {
-                return "";
-            }
-            return value.Replace("'", "''");
-        }
-
-
         public string CheckArticles(DataSet oDs)
         {
             StringBuilder sbUnknown = new StringBuilder();
