@@ -220,6 +220,7 @@ namespace GalleDor
         {
             EbpOpenLine2 engine = new EbpOpenLine2(ConnectionString1, Base1);
             DataSet CurrentBdd = engine.oDataSet("SELECT CaptureId as id, ItemId as code, TrackingNumber as lot, Quantity as qte FROM Velrenia_PurchaseDocumentCapture WHERE Id='" + SqlText(PieceId) + "'");
+            DataSet CapturedBdd = CurrentBdd;
             if (AutoFusion == 1) { CurrentBdd = this.AutoFusion(CurrentBdd); }
             string Result="";
             if (CurrentBdd != null && CurrentBdd.Tables.Count > 0 && CurrentBdd.Tables[0].Rows.Count > 0)
@@ -253,7 +254,7 @@ namespace GalleDor
                 if (Result == "OK")
                 {
                     this.CabUpdate("Velrenia_PurchaseDocumentCapture", "Id='" + SqlText(PieceId) + "'");
-                    DataRow[] LinesToDelete = CurrentBdd.Tables[0].Select();
+                    DataRow[] LinesToDelete = CapturedBdd.Tables[0].Select();
                     foreach (DataRow Line in LinesToDelete)
                     {
                         engine.oNonQuery("DELETE FROM Velrenia_PurchaseDocumentCapture WHERE CaptureId='" + SqlText(Line["id"].ToString()) + "'");
@@ -309,6 +310,7 @@ namespace GalleDor
         {
             EbpOpenLine2 engine = new EbpOpenLine2(ConnectionString1, Base1);
             DataSet CurrentBdd = engine.oDataSet("SELECT CaptureId as id, ItemId as code, TrackingNumber as lot, Quantity as qte FROM Velrenia_SaleDocumentCapture WHERE Id='" + SqlText(PieceId) + "'");
+            DataSet CapturedBdd = CurrentBdd;
             if (AutoFusion == 1) { CurrentBdd = this.AutoFusion(CurrentBdd); }
             string Result="";
             if (CurrentBdd != null && CurrentBdd.Tables.Count > 0 && CurrentBdd.Tables[0].Rows.Count > 0)
@@ -342,7 +344,7 @@ namespace GalleDor
                 if (Result == "OK")
                 {
                     this.CabUpdate("Velrenia_SaleDocumentCapture", "Id='" + SqlText(PieceId) + "'");
-                    DataRow[] LinesToDelete = CurrentBdd.Tables[0].Select();
+                    DataRow[] LinesToDelete = CapturedBdd.Tables[0].Select();
                     foreach (DataRow Line in LinesToDelete)
                     {
                         engine.oNonQuery("DELETE FROM Velrenia_SaleDocumentCapture WHERE CaptureId='" + SqlText(Line["id"].ToString()) + "'");
@@ -390,6 +392,7 @@ namespace GalleDor
             }
         
             DataSet CurrentBdd = engine.oDataSet("SELECT Id as id, ItemId as code, TrackingNumber as lot, Quantity as qte, StorehouseId as dep, LocationId as loc FROM Velrenia_StockInCaptureLine WHERE CaptureId='" + SqlText(PieceId) + "'");
+            DataSet CapturedBdd = CurrentBdd;
             if (AutoFusion == 1) { CurrentBdd = AutoFusionDepLoc(CurrentBdd); }
             string Result = engine.CheckArticles(CurrentBdd);
             if (Result == "")
@@ -398,7 +401,7 @@ namespace GalleDor
             {
                 this.CabUpdate("Velrenia_StockInCaptureLine", "CaptureId='" + SqlText(PieceId) + "'");
                 engine.oNonQuery("DELETE FROM Velrenia_StockInCapture WHERE Id='" + SqlText(PieceId) + "'");
-                DataRow[] LinesToDelete = CurrentBdd.Tables[0].Select();
+                DataRow[] LinesToDelete = CapturedBdd.Tables[0].Select();
                 foreach (DataRow Line in LinesToDelete)
                 {
                     engine.oNonQuery("DELETE FROM Velrenia_StockInCaptureLine WHERE Id='" + SqlText(Line["id"].ToString()) + "'");
@@ -421,6 +424,7 @@ namespace GalleDor
                 StockId = scal.ToString();
             }
             DataSet CurrentBdd = engine.oDataSet("SELECT Id as id, ItemId as code, TrackingNumber as lot, Quantity as qte, StorehouseId as dep, LocationId as loc FROM Velrenia_StockOutCaptureLine WHERE CaptureId='" + SqlText(PieceId) + "'");
+            DataSet CapturedBdd = CurrentBdd;
             if (AutoFusion == 1) { CurrentBdd = AutoFusionDepLoc(CurrentBdd); }
             string Result = engine.CheckArticles(CurrentBdd);
             if (Result == "")
@@ -432,7 +436,7 @@ namespace GalleDor
             {
                 this.CabUpdate("Velrenia_StockOutCaptureLine", "CaptureId='" + SqlText(PieceId) + "'");
                 engine.oNonQuery("DELETE FROM Velrenia_StockOutCapture WHERE Id='" + SqlText(PieceId) + "'");
-                DataRow[] LinesToDelete = CurrentBdd.Tables[0].Select();
+                DataRow[] LinesToDelete = CapturedBdd.Tables[0].Select();
                 foreach (DataRow Line in LinesToDelete)
                 {
                     engine.oNonQuery("DELETE FROM Velrenia_StockOutCaptureLine WHERE Id='" + SqlText(Line["id"].ToString()) + "'");

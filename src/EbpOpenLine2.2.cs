@@ -181,17 +181,17 @@ namespace GalleDor
 				string strSQL = "";
 
 				seg1 = GetPrefixe("NumberingOptions.PickNumberingPrefix", "BS");
-				// Stays 0 because the return values of GetSuffixePadLength are discarded, so
-				// PadLeft below adds no zeros and both counters are advanced with 0.
+				// The stored counter's length pads the number, and both counters are advanced with
+				// it.
 				int suffixePadLength = 0; // Contient la longueur de la partie entière
 
 				if (VersionSevenB)
 				{
-					GetSuffixePadLength("PickStockDocument¤NextId¤0", 8);
+					suffixePadLength = GetSuffixePadLength("PickStockDocument¤NextId¤0", 8);
 				}
 				else
 				{
-					GetSuffixePadLength("PickStockDocument¤NextId", 8);
+					suffixePadLength = GetSuffixePadLength("PickStockDocument¤NextId", 8);
 				}
 				// Each AutoIncrement value is read before NextAutoIncrement advances the counter;
 				// keep that order so the value read is the one used.
@@ -208,8 +208,8 @@ namespace GalleDor
 					seg2 = AutoIncrement("PickStockDocument¤NextId");
 					NextAutoIncrement("PickStockDocument¤NextId", suffixePadLength);
 				}
-				// The prefix is followed by the counter value as is. Example: "BS" and "10" give
-				// "BS10".
+				// The prefix is followed by the counter value padded to the stored width. Example:
+				// "BS" and "10" stored as "00000010" give "BS00000010".
 				DocumentNumber = seg1 + seg2.PadLeft(suffixePadLength, '0');
 
 				NameValueCollection DocFields = new NameValueCollection(CommonFields);

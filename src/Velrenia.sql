@@ -1,7 +1,7 @@
 -- Capture tables of the hand-held terminal, read by EbpOpenLine (T-SQL).
 CREATE TABLE Velrenia_StockInCapture (
     Id uniqueidentifier NOT NULL PRIMARY KEY,
-    StorehouseId uniqueidentifier NULL
+    StorehouseId uniqueidentifier NOT NULL
 );
 CREATE TABLE Velrenia_StockInCaptureLine (
     Id uniqueidentifier NOT NULL PRIMARY KEY DEFAULT NEWID(),
@@ -15,7 +15,7 @@ CREATE TABLE Velrenia_StockInCaptureLine (
 );
 CREATE TABLE Velrenia_StockOutCapture (
     Id uniqueidentifier NOT NULL PRIMARY KEY,
-    StorehouseId uniqueidentifier NULL
+    StorehouseId uniqueidentifier NOT NULL
 );
 CREATE TABLE Velrenia_StockOutCaptureLine (
     Id uniqueidentifier NOT NULL PRIMARY KEY DEFAULT NEWID(),
