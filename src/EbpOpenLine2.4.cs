@@ -60,9 +60,9 @@ namespace GalleDor
             // On regarde si il faut inclure l'ECOTAX systématiquement 
             bool IncludeEcotax = false;
 
-            // Read here but interpreted only after the lines are written, where it sets
-            // IncludeEcotax.
+            // Read and interpreted here, before the note's header is inserted.
             object IncEcoTax = oScalar("SELECT OptionValue FROM EbpSysOptions WHERE OptionName = 'SaleDocumentOptions.IncludeEcoTaxToDueAmount'");
+            IncludeEcotax = IncEcoTax != null && IncEcoTax.ToString() == "True";
 
             // On récupère l'Id de la commande d'origine
             object oOriginIdV2 = oScalar("SELECT Id FROM SaleDocument WHERE DocumentNumber='" + SqlText(OriginDocumentNumber) + "' AND DocumentType='8'");
@@ -567,7 +567,7 @@ namespace GalleDor
             oBddIns.Add("PreviousDepositCurrencyAmount", "0");
             oBddIns.Add("TotalDueAmount", "4,19000000");
 
-            // IncludeEcotax is still false at this point, so the insert always writes False here.
+            // The header records the option read at the start.
             if (IncludeEcotax)
             {
                 oBddIns.Add("IsEcotaxAmountIncludedToDueAmount", "True");
@@ -1574,8 +1574,7 @@ namespace GalleDor
                 }
             }
 
-            // This is the only place IncludeEcotax can become true. Only the final update below
-            // depends on it.
+            // The option is interpreted again, with the same result, for the final update below.
             if (IncEcoTax == null)
             {
                 IncludeEcotax = false;

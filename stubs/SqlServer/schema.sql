@@ -50,7 +50,13 @@ CREATE TABLE Customer (
     Name text,
     SecondDiscountRate numeric DEFAULT 0,
     ShippingId text,
-    TerritorialityId text
+    TerritorialityId text,
+    MainDeliveryAddress_ZipCode text,
+    MainDeliveryAddress_City text,
+    MainDeliveryAddress_CountryIsoCode text,
+    MainInvoicingAddress_ZipCode text,
+    MainInvoicingAddress_City text,
+    MainInvoicingAddress_CountryIsoCode text
 );
 CREATE TABLE DocumentLineAssociation (
     Id uuid,
@@ -91,7 +97,7 @@ CREATE TABLE EbpSysGenericImportSettings (
 );
 CREATE TABLE EbpSysOptions (
     OptionName text,
-    OptionValue numeric DEFAULT 0
+    OptionValue text
 );
 CREATE TABLE Ecotax (
     Id text,
@@ -341,15 +347,15 @@ CREATE TABLE PurchaseDocumentLine (
     DeliveryState int DEFAULT 0,
     Description text,
     DescriptionClear text,
-    Discounts0_DiscountType numeric DEFAULT 0,
+    Discounts0_DiscountType text,
     Discounts0_UnitDiscountAmountVatExcluded numeric DEFAULT 0,
     Discounts0_UnitDiscountAmountVatIncluded numeric DEFAULT 0,
     Discounts0_UnitDiscountRate numeric DEFAULT 0,
-    Discounts1_DiscountType numeric DEFAULT 0,
+    Discounts1_DiscountType text,
     Discounts1_UnitDiscountAmountVatExcluded numeric DEFAULT 0,
     Discounts1_UnitDiscountAmountVatIncluded numeric DEFAULT 0,
     Discounts1_UnitDiscountRate numeric DEFAULT 0,
-    Discounts2_DiscountType numeric DEFAULT 0,
+    Discounts2_DiscountType text,
     Discounts2_UnitDiscountAmountVatExcluded numeric DEFAULT 0,
     Discounts2_UnitDiscountAmountVatIncluded numeric DEFAULT 0,
     Discounts2_UnitDiscountRate numeric DEFAULT 0,
@@ -567,7 +573,8 @@ CREATE TABLE SaleDocument (
     sysEditCounter int DEFAULT 0,
     sysCreatedUser text,
     sysModifiedDate timestamp,
-    sysModifiedUser text
+    sysModifiedUser text,
+    InvoicingChargesVatId text
 );
 CREATE TABLE SaleDocumentComplementaryDiscount (
     Id uuid,
@@ -685,15 +692,15 @@ CREATE TABLE SaleDocumentLine (
     DeliveryState int DEFAULT 0,
     Description text,
     DescriptionClear text,
-    Discounts0_DiscountType numeric DEFAULT 0,
+    Discounts0_DiscountType text,
     Discounts0_UnitDiscountAmountVatExcluded numeric DEFAULT 0,
     Discounts0_UnitDiscountAmountVatIncluded numeric DEFAULT 0,
     Discounts0_UnitDiscountRate numeric DEFAULT 0,
-    Discounts1_DiscountType numeric DEFAULT 0,
+    Discounts1_DiscountType text,
     Discounts1_UnitDiscountAmountVatExcluded numeric DEFAULT 0,
     Discounts1_UnitDiscountAmountVatIncluded numeric DEFAULT 0,
     Discounts1_UnitDiscountRate numeric DEFAULT 0,
-    Discounts2_DiscountType numeric DEFAULT 0,
+    Discounts2_DiscountType text,
     Discounts2_UnitDiscountAmountVatExcluded numeric DEFAULT 0,
     Discounts2_UnitDiscountAmountVatIncluded numeric DEFAULT 0,
     Discounts2_UnitDiscountRate numeric DEFAULT 0,
@@ -909,7 +916,13 @@ CREATE TABLE Supplier (
     Civility text,
     IntracommunityVATNumber text,
     Name text,
-    TerritorialityId text
+    TerritorialityId text,
+    MainDeliveryAddress_ZipCode text,
+    MainDeliveryAddress_City text,
+    MainDeliveryAddress_CountryIsoCode text,
+    MainInvoicingAddress_ZipCode text,
+    MainInvoicingAddress_City text,
+    MainInvoicingAddress_CountryIsoCode text
 );
 CREATE TABLE TrackingStockItem (
     ItemId text,
