@@ -111,6 +111,7 @@ class Session
     public Session(TcpClient client)
     {
         this.client = client;
+        client.NoDelay = true;
         stream = client.GetStream();
     }
 
@@ -186,16 +187,17 @@ class Session
         output.SetLength(0);
         int max = packetSize - 8, offset = 0;
         byte id = 1;
+        MemoryStream packets = new MemoryStream();
         do
         {
             int n = Math.Min(max, data.Length - offset);
             bool last = offset + n >= data.Length;
             byte[] header = { 0x04, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)((n + 8) & 0xFF), 0, 0, id++, 0 };
-            stream.Write(header, 0, 8);
-            stream.Write(data, offset, n);
+            packets.Write(header, 0, 8);
+            packets.Write(data, offset, n);
             offset += n;
         } while (offset < data.Length);
-        stream.Flush();
+        packets.WriteTo(stream);
     }
 
     void B(params byte[] bytes) { output.Write(bytes, 0, bytes.Length); }
