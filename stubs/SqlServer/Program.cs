@@ -310,7 +310,6 @@ class Session
         }
         try
         {
-            if (Environment.GetEnvironmentVariable("STANDIN_TRACE") != null) Console.Error.WriteLine("sql: " + sql);
             using (NpgsqlCommand cmd = new NpgsqlCommand(Program.Translate(sql), pg))
             {
                 cmd.Parameters.AddRange(parameters.ToArray());

@@ -32,7 +32,7 @@ for db in "${dbs[@]}"; do
     $psql -d "$db" -f "$here/schema.sql"
 done
 dotnet build "$here/SqlServerStandIn.csproj" -c Release -o $state/bin -v q -nologo >/dev/null
-nohup env ${STANDIN_TRACE:+STANDIN_TRACE=1} dotnet $state/bin/SqlServerStandIn.dll "$port" "Host=127.0.0.1;Port=$pgport;Username=postgres" "$here/schema.sql" "$here/../../src/Velrenia.sql" > $state/standin.log 2>&1 &
+nohup dotnet $state/bin/SqlServerStandIn.dll "$port" "Host=127.0.0.1;Port=$pgport;Username=postgres" "$here/schema.sql" "$here/../../src/Velrenia.sql" > $state/standin.log 2>&1 &
 echo $! > $state/standin.pid
 for i in $(seq 50); do
     (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null && { echo "SQL Server stand-in on 127.0.0.1,$port (databases: ${dbs[*]}; log: $state/standin.log)"; exit 0; }
