@@ -22,7 +22,7 @@ mkdir -p $state
 data="$(mktemp -d /tmp/sqlserver-standin-pg.XXXXXX)"
 chown postgres "$data"
 echo "$data" > $state/pgdir
-su postgres -c "$pgbin/initdb -D $data -A trust -U postgres -E UTF8" >/dev/null
+su postgres -c "$pgbin/initdb -D $data -A trust -U postgres -E UTF8 --no-locale" >/dev/null
 su postgres -c "$pgbin/pg_ctl -D $data -l $data/log -w -o '-p $pgport -k $data -c listen_addresses=127.0.0.1' start" >/dev/null
 psql="psql -h 127.0.0.1 -p $pgport -U postgres -q -v ON_ERROR_STOP=1"
 $psql -d postgres -c "CREATE DATABASE master"
