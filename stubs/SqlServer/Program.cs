@@ -54,18 +54,15 @@ static class Program
     }
 
     static readonly Regex Literal = new Regex(@"('(?:[^']|'')*')|([^']+)", RegexOptions.Singleline);
-    static readonly Regex Top = new Regex(@"^\s*SELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase);
-    static readonly Regex Insert = new Regex(@"\bINSERT\s+(?!INTO\b)(?=[A-Za-z_\[])", RegexOptions.IgnoreCase);
+    static readonly Regex Top = new Regex(@"^\s*SELECT\s+TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
+    static readonly Regex Insert = new Regex(@"\bINSERT\s+(?!INTO\b)(?=[A-Za-z_])", RegexOptions.IgnoreCase);
     static readonly Regex NewId = new Regex(@"\bNEWID\s*\(\s*\)", RegexOptions.IgnoreCase);
     static readonly Regex Ddl = new Regex(@"^\s*(CREATE|ALTER)\s+TABLE\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
     static readonly string[][] Types =
     {
-        new[] { @"\bN?VARCHAR\s*\(\s*MAX\s*\)", "text" }, new[] { @"\bNVARCHAR\b", "varchar" },
-        new[] { @"\bNCHAR\b", "char" }, new[] { @"\bNTEXT\b", "text" },
-        new[] { @"\bUNIQUEIDENTIFIER\b", "uuid" }, new[] { @"\bDATETIME2?\b", "timestamp" },
-        new[] { @"\bBIT\b", "boolean" }, new[] { @"\bFLOAT\b", "double precision" },
-        new[] { @"\bTINYINT\b", "smallint" }, new[] { @"\bMONEY\b", "numeric(19,4)" },
-        new[] { @"\[([^\]]+)\]", "$1" },
+        new[] { @"\bNVARCHAR\s*\(\s*MAX\s*\)", "text" }, new[] { @"\bNVARCHAR\b", "varchar" },
+        new[] { @"\bUNIQUEIDENTIFIER\b", "uuid" }, new[] { @"\bDATETIME\b", "timestamp" },
+        new[] { @"\bFLOAT\b", "double precision" },
     };
 
     // T-SQL to PostgreSQL, outside string literals only.
@@ -446,17 +443,16 @@ class Session
         byte type = m[p++];
         switch (type)
         {
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+            case 0xE7:
                 {
                     int max = BitConverter.ToUInt16(m, p);
                     p += 2 + 5;
-                    Encoding enc = type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.Latin1;
                     if (max != 0xFFFF)
                     {
                         int len = BitConverter.ToUInt16(m, p);
                         p += 2;
                         if (len == 0xFFFF) return null;
-                        string s = enc.GetString(m, p, len);
+                        string s = Encoding.Unicode.GetString(m, p, len);
                         p += len;
                         return s;
                     }
@@ -471,7 +467,7 @@ class Session
                         p += 4 + chunk;
                     }
                     p += 4;
-                    return enc.GetString(plp.ToArray());
+                    return Encoding.Unicode.GetString(plp.ToArray());
                 }
             case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24:
                 {
