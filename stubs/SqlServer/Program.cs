@@ -126,7 +126,10 @@ class Session
                 {
                     case 0x12: PreLogin(); break;
                     case 0x10: Login(msg); break;
-                    case 0x01: Execute(Encoding.Unicode.GetString(msg, AllHeaders(msg), msg.Length - AllHeaders(msg)), new List<NpgsqlParameter>(), false); break;
+                    case 0x01:
+                        int start = AllHeaders(msg);
+                        Execute(Encoding.Unicode.GetString(msg, start, msg.Length - start), new List<NpgsqlParameter>(), false);
+                        break;
                     case 0x03: Rpc(msg); break;
                     case 0x06: Done(DoneToken, 0x20, 0); Flush(); break;
                     default: Fail("TDS message type " + type + " is not supported", false); break;

@@ -7,16 +7,19 @@
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
 state=/tmp/sqlserver-standin
+pgbin="$(ls -d /usr/lib/postgresql/*/bin | tail -1)"
 if [ "$1" = stop ]; then
     [ -f $state/standin.pid ] && kill "$(cat $state/standin.pid)" 2>/dev/null || true
-    [ -f $state/pgdir ] && su postgres -c "$(ls -d /usr/lib/postgresql/*/bin | tail -1)/pg_ctl -D $(cat $state/pgdir) -m fast stop" >/dev/null || true
+    if [ -f $state/pgdir ]; then
+        su postgres -c "$pgbin/pg_ctl -D $(cat $state/pgdir) -m fast stop" >/dev/null || true
+        rm -rf "$(cat $state/pgdir)"
+    fi
     rm -rf $state
     exit 0
 fi
 port="${1:-14330}"; shift || true
 dbs=("${@:-Demo}")
 pgport="${PGPORT_STANDIN:-55432}"
-pgbin="$(ls -d /usr/lib/postgresql/*/bin | tail -1)"
 bash "$0" stop
 mkdir -p $state
 data="$(mktemp -d /tmp/sqlserver-standin-pg.XXXXXX)"
