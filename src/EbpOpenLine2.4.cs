@@ -1293,11 +1293,11 @@ namespace GalleDor
 
                 // Mise à jour de la quantité déjà livrée sur la commande
                 DataRow[] oResultatLigneOrigine = null;
-                // With a lot, only order lines carrying that same tracking number are updated and
-                // linked. Order lines with no tracking number are not matched.
+                // With a lot, the order lines carrying that same tracking number or none at all
+                // are updated and linked.
                 if (oReliquatPdaLot != "")
                 {
-                    oResultatLigneOrigine = oArtToOrigine.Tables[0].Select("ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "'");
+                    oResultatLigneOrigine = oArtToOrigine.Tables[0].Select("ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND (TrackingNumber='" + SqlText(oReliquatPdaLot) + "' OR ISNULL(TrackingNumber, '')='')");
                 }
                 else
                 {
@@ -1309,7 +1309,7 @@ namespace GalleDor
                     // The values written come from the distribution computed at the start, not
                     // from this picked row. Each picked row also inserts one association row
                     // carrying its own quantity, so several rows of the same item each add a link.
-                    oNonQuery("UPDATE SaleDocumentLine SET DeliveredQuantity=" + oLigElemnetOriginebis["DeliveredQuantity"].ToString() + ", RemainingQuantityToDeliver=" + oLigElemnetOriginebis["RemainingQuantityToDeliver"].ToString() + ", DeliveryState='" + oLigElemnetOriginebis["DeliveryState"].ToString() + "' WHERE Id='" + oLigElemnetOriginebis["Id"].ToString() + "'");
+                    oNonQuery("UPDATE SaleDocumentLine SET DeliveredQuantity=" + SqlNumber(oLigElemnetOriginebis["DeliveredQuantity"]) + ", RemainingQuantityToDeliver=" + SqlNumber(oLigElemnetOriginebis["RemainingQuantityToDeliver"]) + ", DeliveryState='" + oLigElemnetOriginebis["DeliveryState"].ToString() + "' WHERE Id='" + oLigElemnetOriginebis["Id"].ToString() + "'");
                     NameValueCollection oLstCommonField = new NameValueCollection(CommonFields);
                     oLstCommonField.Add("Id", "NEWID()");
                     oLstCommonField.Add("OriginDocumentId", oOriginId);

@@ -993,7 +993,7 @@ namespace GalleDor{
 							{
 								if (Fake==false) 
 								{
-									oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + "+CommandeQuantity+" WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
+									oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + "+CommandeQuantity.Replace(',','.')+" WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
 								}
 							}
 							// Sinon on crée le numéro de lot
@@ -1056,7 +1056,7 @@ namespace GalleDor{
 						// DeliveredQuantity is increased first, then the remainder is recomputed
 						// as Quantity − DeliveredQuantity. A negative remainder is clamped to 0.
 						// For example, ordering 5 and receiving 7 gives −2, which is stored as 0.
-						oNonQuery("UPDATE PurchaseDocumentLine SET DeliveredQuantity=DeliveredQuantity + "+CommandeQuantity+" WHERE Id='"+Current_CM_DocumentLine_ID+"'");
+						oNonQuery("UPDATE PurchaseDocumentLine SET DeliveredQuantity=DeliveredQuantity + "+CommandeQuantity.Replace(',','.')+" WHERE Id='"+Current_CM_DocumentLine_ID+"'");
 						oNonQuery("UPDATE PurchaseDocumentLine SET RemainingQuantityToDeliver=(Quantity - DeliveredQuantity) WHERE Id='"+Current_CM_DocumentLine_ID+"'");
 						double CurrentRemainingQuantityToDeliver=0;
 						object oCurrentRemainingQuantityToDeliver=oScalar("SELECT RemainingQuantityToDeliver FROM PurchaseDocumentLine WHERE Id='"+Current_CM_DocumentLine_ID+"'");

@@ -363,13 +363,13 @@ namespace GalleDor
                         oNonQuery("UPDATE Item SET RealStock='" + RealStockInt.ToString().Replace(',', '.') + "' WHERE Id='" + SqlEscape(itemRow["code"].ToString()) + "'");
                         if (Location != "")
                         {
-                            oNonQuery("UPDATE StockItem SET RealStock=RealStock + " + itemRow["qte"].ToString() + ", VirtualStock=VirtualStock + " + itemRow["qte"].ToString() + ", HasLocationDispatch='true' WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "'");
+                            oNonQuery("UPDATE StockItem SET RealStock=RealStock + " + SqlNumber(itemRow["qte"]) + ", VirtualStock=VirtualStock + " + SqlNumber(itemRow["qte"]) + ", HasLocationDispatch='true' WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "'");
                         }
                         else
                         {
-                            oNonQuery("UPDATE StockItem SET RealStock=RealStock + " + itemRow["qte"].ToString() + ", VirtualStock=VirtualStock + " + itemRow["qte"].ToString() + " WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "'");
+                            oNonQuery("UPDATE StockItem SET RealStock=RealStock + " + SqlNumber(itemRow["qte"]) + ", VirtualStock=VirtualStock + " + SqlNumber(itemRow["qte"]) + " WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "'");
                         }
-                        oNonQuery("UPDATE Item SET VirtualStock=VirtualStock + " + itemRow["qte"].ToString() + " WHERE Id='" + SqlEscape(itemRow["code"].ToString()) + "'");
+                        oNonQuery("UPDATE Item SET VirtualStock=VirtualStock + " + SqlNumber(itemRow["qte"]) + " WHERE Id='" + SqlEscape(itemRow["code"].ToString()) + "'");
 
                         object resultRealStockC = oScalar("SELECT RealStock FROM StockItem WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "'");
                         double RealStockC = double.Parse(resultRealStockC.ToString());
@@ -417,7 +417,7 @@ namespace GalleDor
                                 if (resultTestTrackingStockItem != null)
                                 {
                                     // Just Update
-                                    oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + " + itemRow["qte"].ToString() + " WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(CurrentLot) + "' AND StorehouseId='" + SqlEscape(Depot) + "'" + LocationFilter);
+                                    oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + " + SqlNumber(itemRow["qte"]) + " WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(CurrentLot) + "' AND StorehouseId='" + SqlEscape(Depot) + "'" + LocationFilter);
                                 }
                                 else
                                 {
@@ -457,7 +457,7 @@ namespace GalleDor
                             if (resultTestTrackingStockItem != null)
                             {
                                 // Just Update
-                                oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + " + itemRow["qte"].ToString() + " WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "' AND LocationId='" + SqlEscape(Location) + "'");
+                                oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + " + SqlNumber(itemRow["qte"]) + " WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "' AND LocationId='" + SqlEscape(Location) + "'");
                             }
                             else
                             {

@@ -20,20 +20,20 @@ public class PurchaseJobsTests
     public void InsBRFCFReceivesPartOfTheOrderAndRaisesTheStock()
     {
         Guid order = SupplierOrder("FOU1");
-        Seed.Captured("Velrenia_PurchaseDocumentCapture", "Id", order, "ART1", 3, null, "3760077", "ART1", 1, null, null, "ART2", 2, "L9", null);
+        Seed.Captured("Velrenia_PurchaseDocumentCapture", "Id", order, "ART1", 3, null, "3760077", "ART1", 1, null, null, "ART2", 1.5, "L9", null);
         Assert.Equal("OK", Db.Line().InsBRFCF(order.ToString(), 1));
         DataRow receipt = Db.Rows("SELECT Id, DocumentNumber, SupplierId, DetailVatAmount0_DetailVatId, VatAmount, AmountVatIncluded FROM PurchaseDocument WHERE DocumentType=6").Rows[0];
-        Assert.Equal(new object[] { "BRF00000003", "FOU1", "TVA20", 9.6, 57.6 }, new[] { receipt[1], receipt[2], receipt[3], receipt[4], receipt[5] });
+        Assert.Equal(new object[] { "BRF00000003", "FOU1", "TVA20", 9.2, 55.2 }, new[] { receipt[1], receipt[2], receipt[3], receipt[4], receipt[5] });
         DataTable lines = Db.Rows("SELECT LineType, ItemId, TrackingNumber, Quantity FROM PurchaseDocumentLine WHERE DocumentId=@p0 ORDER BY LineOrder", receipt["Id"]);
         Assert.Equal(3, lines.Rows.Count);
         Assert.Equal(new object[] { 2, "ART1", DBNull.Value, 4.0 }, lines.Rows[1].ItemArray);
-        Assert.Equal(new object[] { 2, "ART2", "L9", 2.0 }, lines.Rows[2].ItemArray);
+        Assert.Equal(new object[] { 2, "ART2", "L9", 1.5 }, lines.Rows[2].ItemArray);
         Assert.Equal(new object[] { 4.0, 0.0, 2 }, Db.Rows("SELECT DeliveredQuantity, RemainingQuantityToDeliver, DeliveryState FROM PurchaseDocumentLine WHERE DocumentId=@p0 AND ItemId=@p1", order, "ART1").Rows[0].ItemArray);
-        Assert.Equal(new object[] { 2.0, 1.0, 1 }, Db.Rows("SELECT DeliveredQuantity, RemainingQuantityToDeliver, DeliveryState FROM PurchaseDocumentLine WHERE DocumentId=@p0 AND ItemId=@p1", order, "ART2").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 1.5, 1.5, 1 }, Db.Rows("SELECT DeliveredQuantity, RemainingQuantityToDeliver, DeliveryState FROM PurchaseDocumentLine WHERE DocumentId=@p0 AND ItemId=@p1", order, "ART2").Rows[0].ItemArray);
         Assert.Equal(1, Db.Scalar("SELECT DeliveryState FROM PurchaseDocument WHERE Id=@p0", order));
         Assert.Equal(9, Db.Number("SELECT RealStock FROM Item WHERE Id=@p0", "ART1"));
         Assert.Equal(9, Db.Number("SELECT RealStock FROM StockItem WHERE ItemId=@p0", "ART1"));
-        Assert.Equal(2, Db.Number("SELECT RealStock FROM TrackingStockItem WHERE TrackingNumber=@p0", "L9"));
+        Assert.Equal(1.5, Db.Number("SELECT RealStock FROM TrackingStockItem WHERE TrackingNumber=@p0", "L9"));
         Assert.Equal(4, Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART1"));
         Assert.Equal("3760077", Db.Scalar("SELECT BarCode FROM Item WHERE Id=@p0", "ART1"));
         Assert.Equal(0, Db.Count("Velrenia_PurchaseDocumentCapture"));

@@ -72,7 +72,7 @@ public class SaleJobsTests
     static Guid CustomerOrder()
     {
         Db.Exec("UPDATE Item SET OrderedQuantity=3 WHERE Id=@p0", "ART1");
-        return Seed.Order("SaleDocument", "CM00000001", "CLI1", "ART1", 3, null, "ART2", 2, "L1");
+        return Seed.Order("SaleDocument", "CM00000001", "CLI1", "ART1", 3, null, "ART2", 2, null);
     }
 
     [Fact]
@@ -80,32 +80,38 @@ public class SaleJobsTests
     {
         Db.Insert("EbpSysOptions", "OptionName", "SaleDocumentOptions.IncludeEcoTaxToDueAmount", "OptionValue", "True");
         Guid order = CustomerOrder();
-        Seed.Captured("Velrenia_SaleDocumentCapture", "Id", order, "ART1", 2, null, "3760066", "ART1", 1, null, null, "ART2", 1, "L1", null);
+        Seed.Captured("Velrenia_SaleDocumentCapture", "Id", order, "ART1", 2, null, "3760066", "ART1", 1, null, null, "ART2", 0.5, "L1", null);
         Assert.Equal("OK", Db.Line().InsBLCM(order.ToString(), 1));
         DataRow note = Db.Rows("SELECT Id, DocumentNumber, CustomerId, IsEcotaxAmountIncludedToDueAmount, AmountVatIncluded FROM SaleDocument WHERE DocumentType=6").Rows[0];
         Assert.Equal(new object[] { "BL00000007", "CLI1", true }, new[] { note[1], note[2], note[3] });
         DataTable lines = Db.Rows("SELECT LineType, ItemId, TrackingNumber, Quantity, DescriptionClear FROM SaleDocumentLine WHERE DocumentId=@p0 ORDER BY LineOrder", note["Id"]);
         Assert.Equal(new object[] { 9, "Généré par VELRENIA : Commande N° CM00000001 du 01/12/2026" }, new[] { lines.Rows[0][0], lines.Rows[0][4] });
         Assert.Equal(new object[] { 2, "ART1", DBNull.Value, 3.0 }, new[] { lines.Rows[1][0], lines.Rows[1][1], lines.Rows[1][2], lines.Rows[1][3] });
-        Assert.Equal(new object[] { 2, "ART2", "L1", 1.0 }, new[] { lines.Rows[2][0], lines.Rows[2][1], lines.Rows[2][2], lines.Rows[2][3] });
+        Assert.Equal(new object[] { 2, "ART2", "L1", 0.5 }, new[] { lines.Rows[2][0], lines.Rows[2][1], lines.Rows[2][2], lines.Rows[2][3] });
         Assert.Equal(new object[] { 3.0, 0.0, 2 }, Db.Rows("SELECT DeliveredQuantity, RemainingQuantityToDeliver, DeliveryState FROM SaleDocumentLine WHERE DocumentId=@p0 AND ItemId=@p1", order, "ART1").Rows[0].ItemArray);
-        Assert.Equal(new object[] { 1.0, 1.0, 1 }, Db.Rows("SELECT DeliveredQuantity, RemainingQuantityToDeliver, DeliveryState FROM SaleDocumentLine WHERE DocumentId=@p0 AND ItemId=@p1", order, "ART2").Rows[0].ItemArray);
+        Assert.Equal(new object[] { 0.5, 1.5, 1 }, Db.Rows("SELECT DeliveredQuantity, RemainingQuantityToDeliver, DeliveryState FROM SaleDocumentLine WHERE DocumentId=@p0 AND ItemId=@p1", order, "ART2").Rows[0].ItemArray);
         Assert.Equal(1, Db.Scalar("SELECT DeliveryState FROM SaleDocument WHERE Id=@p0", order));
         Assert.Equal(new object[] { 2.0, 0.0 }, Db.Rows("SELECT RealStock, OrderedQuantity FROM Item WHERE Id=@p0", "ART1").Rows[0].ItemArray);
-        Assert.Equal(1, Db.Number("SELECT RealStock FROM TrackingStockItem WHERE TrackingNumber=@p0", "L1"));
+        Assert.Equal(1.5, Db.Number("SELECT RealStock FROM TrackingStockItem WHERE TrackingNumber=@p0", "L1"));
         Assert.Equal(-3, Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART1"));
         Assert.Equal("3760066", Db.Scalar("SELECT BarCode FROM Item WHERE Id=@p0", "ART1"));
         Assert.Equal(0, Db.Count("Velrenia_SaleDocumentCapture"));
     }
 
     [Fact]
-    public void InsBLCMDeliversTheWholeOrderThenRefusesAnotherNote()
+    public void InsBLCMDeliversTheWholeOrderAtTwoVatRatesThenRefusesAnotherNote()
     {
+        Db.Insert("Vat", "Id", "TVA55", "Rate", 5.5, "TerritorialityId", "FR", "TerritorialityDefaultRate", false);
+        Db.Exec("UPDATE Item SET VatId=@p0, VatAmount=@p1 WHERE Id=@p2", "TVA55", 0.44, "ART2");
+        Db.Exec("UPDATE TrackingStockItem SET LimitDate=NULL");
         Guid order = CustomerOrder();
         Seed.Captured("Velrenia_SaleDocumentCapture", "Id", order, "ART1", 3, null, null, "ART2", 2, "L1", null);
         Assert.Equal("OK", Db.Line().InsBLCM(order.ToString(), 0));
         Assert.Equal(2, Db.Scalar("SELECT DeliveryState FROM SaleDocument WHERE Id=@p0", order));
-        Assert.False((bool)Db.Scalar("SELECT IsEcotaxAmountIncludedToDueAmount FROM SaleDocument WHERE DocumentType=6"));
+        DataRow note = Db.Rows("SELECT IsEcotaxAmountIncludedToDueAmount, DetailVatAmount0_DetailVatId, DetailVatAmount0_DetailVatAmount, DetailVatAmount1_DetailVatId, DetailVatAmount1_DetailVatRate, DetailVatAmount1_DetailVatAmount FROM SaleDocument WHERE DocumentType=6").Rows[0];
+        Assert.Equal(new object[] { false, "TVA20", 12.0, "TVA55", 5.5, 0.88 }, note.ItemArray);
+        Assert.Equal(2.0, Db.Number("SELECT Quantity FROM SaleDocumentLine WHERE TrackingNumber=@p0", "L1"));
+        Assert.Equal(0, Db.Count("Velrenia_SaleDocumentCapture"));
         Seed.Captured("Velrenia_SaleDocumentCapture", "Id", order, "ART1", 1, null, null);
         Assert.Equal("La commande d'origine 'CM00000001' est déjà livrée totalement,\r\nvous ne pouvez pas dévider ce bon de livraison.", Db.Line().InsBLCM(order.ToString(), 0));
         Assert.Equal(2, Db.Count("SaleDocument"));

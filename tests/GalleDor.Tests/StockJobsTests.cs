@@ -22,15 +22,15 @@ public class StockJobsTests
     [Fact]
     public void InsBEWritesTheStockEntryAndRaisesTheStock()
     {
-        Capture("In", "ART1", 3, null, "3760001", "ART2", 2, "L1", null);
+        Capture("In", "ART1", 2.5, null, "3760001", "ART2", 2, "L1", null);
         Assert.Equal("OK", Db.Line().InsBE(Piece.ToString(), 0));
         DataTable doc = Db.Rows("SELECT Id, DocumentNumber, DocumentType FROM StockDocument");
         Assert.Equal("BE00000011", doc.Rows[0]["DocumentNumber"]);
         Assert.Equal(2, doc.Rows[0]["DocumentType"]);
         Assert.Equal(2, Db.Count("StockDocumentLine"));
-        Assert.Equal(new[] { 3.0, 2.0 }, new[] { Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART1"), Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART2") });
-        Assert.Equal(8, Db.Number("SELECT RealStock FROM Item WHERE Id=@p0", "ART1"));
-        Assert.Equal(8, Db.Number("SELECT RealStock FROM StockItem WHERE ItemId=@p0", "ART1"));
+        Assert.Equal(new[] { 2.5, 2.0 }, new[] { Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART1"), Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART2") });
+        Assert.Equal(new object[] { 7.5, 7.5 }, Db.Rows("SELECT RealStock, VirtualStock FROM Item WHERE Id=@p0", "ART1").Rows[0].ItemArray);
+        Assert.Equal(7.5, Db.Number("SELECT RealStock FROM StockItem WHERE ItemId=@p0", "ART1"));
         Assert.Equal(4, Db.Number("SELECT RealStock FROM TrackingStockItem WHERE ItemId=@p0 AND TrackingNumber=@p1", "ART2", "L1"));
         Assert.Equal("3760001", Db.Scalar("SELECT BarCode FROM Item WHERE Id=@p0", "ART1"));
         Assert.Equal("00000012", Db.Scalar("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@p0", "PutAwayStockDocument¤NextId¤0"));
