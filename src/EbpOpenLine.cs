@@ -119,6 +119,7 @@ namespace GalleDor
             {
                 return false;
             }
+            finally { oConnectionInt.Close(); }
         }
 
         public bool isVersionSix()
@@ -139,6 +140,7 @@ namespace GalleDor
             {
                 return false;
             }
+            finally { oConnectionInt.Close(); }
         }
 
         public bool isVersionSixB()
@@ -157,6 +159,7 @@ namespace GalleDor
             {
                 return false;
             }
+            finally { oConnectionInt.Close(); }
         }
 
         private bool isVersionSeven()
@@ -175,6 +178,7 @@ namespace GalleDor
             {
                 return false;
             }
+            finally { oConnectionInt.Close(); }
         }
 
         private bool isVersionSevenB()
@@ -200,6 +204,7 @@ namespace GalleDor
             {
                 return "Version antérieure";
             }
+            finally { oConnectionInt.Close(); }
         }
         
         public string CheckReport()
@@ -249,7 +254,9 @@ namespace GalleDor
                     VersionSixB = isVersionSixB();
                     bool IsVersionSeven = isVersionSeven();
                     bool isVersionSevenB = this.isVersionSevenB();
-                    Result= engine.InsBRFCF_STR(CurrentBdd, SupplierId, DocNum, VersionCinq, VersionSix, VersionSixB, IsVersionSeven, isVersionSevenB);
+                    engine.BeginTransaction();
+                    try { Result= engine.InsBRFCF_STR(CurrentBdd, SupplierId, DocNum, VersionCinq, VersionSix, VersionSixB, IsVersionSeven, isVersionSevenB); }
+                    finally { engine.EndTransaction(Result == "OK"); }
                 }
                 if (Result == "OK")
                 {
@@ -292,7 +299,9 @@ namespace GalleDor
                         VersionSixB = isVersionSixB();
                         bool IsVersionSeven = isVersionSeven();
                         bool isVersionSevenB = this.isVersionSevenB();
-                        Result = engine.InsCM_STR(CurrentBdd, CustomerId, "CmdName", null, null, VersionCinq, Txt, DelDate, VersionSix, VersionSixB, IsVersionSeven, isVersionSevenB);
+                        engine.BeginTransaction();
+                        try { Result = engine.InsCM_STR(CurrentBdd, CustomerId, "CmdName", null, null, VersionCinq, Txt, DelDate, VersionSix, VersionSixB, IsVersionSeven, isVersionSevenB); }
+                        finally { engine.EndTransaction(Result == "OK"); }
                     }
                     if (Result == "OK")
                     {
@@ -339,7 +348,9 @@ namespace GalleDor
                     VersionSixB = isVersionSixB();
                     bool IsVersionSeven = isVersionSeven();
                     bool isVersionSevenB = this.isVersionSevenB();
-                    Result = engine.InsBLCM_STR(CurrentBdd, CustomerId, DocNum, null, null, VersionCinq, VersionSix, VersionSixB, IsVersionSeven, isVersionSevenB);
+                    engine.BeginTransaction();
+                    try { Result = engine.InsBLCM_STR(CurrentBdd, CustomerId, DocNum, null, null, VersionCinq, VersionSix, VersionSixB, IsVersionSeven, isVersionSevenB); }
+                    finally { engine.EndTransaction(Result == "OK"); }
                 }
                 if (Result == "OK")
                 {
@@ -371,8 +382,10 @@ namespace GalleDor
             }
             if (Result == "")
             {
-                Result = engine.InsINV_STR(CurrentBdd, DocNum);
-                this.CabUpdate("Velrenia_StockDocumentCapture", "Id='" + SqlText(PieceId) + "'");
+                engine.BeginTransaction();
+                try { Result = engine.InsINV_STR(CurrentBdd, DocNum); }
+                finally { engine.EndTransaction(Result == "OK"); }
+                if (Result == "OK") { this.CabUpdate("Velrenia_StockDocumentCapture", "Id='" + SqlText(PieceId) + "'"); }
             }
             return Result;
         }
@@ -396,7 +409,11 @@ namespace GalleDor
             if (AutoFusion == 1) { CurrentBdd = AutoFusionDepLoc(CurrentBdd); }
             string Result = engine.CheckArticles(CurrentBdd);
             if (Result == "")
-            { Result = engine.InsBEPME_STR(CurrentBdd, StockId, IsVersionSix, IsVersionSevenB); }
+            {
+                engine.BeginTransaction();
+                try { Result = engine.InsBEPME_STR(CurrentBdd, StockId, IsVersionSix, IsVersionSevenB); }
+                finally { engine.EndTransaction(Result == "OK"); }
+            }
             if (Result == "OK")
             {
                 this.CabUpdate("Velrenia_StockInCaptureLine", "CaptureId='" + SqlText(PieceId) + "'");
@@ -430,7 +447,9 @@ namespace GalleDor
             if (Result == "")
             {
                 DataSet FusionBdd = AutoFusionDepLoc(CurrentBdd);
-                Result = engine.InsBSPME_STR(CurrentBdd, StockId, FusionBdd, IsVersionSix, IsVersionSevenB);
+                engine.BeginTransaction();
+                try { Result = engine.InsBSPME_STR(CurrentBdd, StockId, FusionBdd, IsVersionSix, IsVersionSevenB); }
+                finally { engine.EndTransaction(Result == "OK"); }
             }
             if (Result == "OK")
             {
@@ -584,7 +603,7 @@ namespace GalleDor
             DataRow[] srcRows = CurrentBdd.Tables[0].Select("", "code");
             foreach (DataRow srcRow in srcRows)
             {
-                DataRow[] dstRows = NewBdd.Tables[0].Select("code='" + SqlText(srcRow["code"].ToString()) + "'");
+                DataRow[] dstRows = NewBdd.Tables[0].Select("code='" + SqlText(srcRow["code"].ToString()) + "' AND prix='" + SqlText(srcRow["prix"].ToString()) + "'");
                 if (dstRows.Length == 1)
                 {
                     double Val2add = Convert.ToDouble(srcRow["qte"].ToString());
@@ -644,10 +663,12 @@ namespace GalleDor
                 }
                 if (Mode == "SQL")
                 {
-                    SqlConnection oConnection = new SqlConnection(ConnectionString);
-                    oConnection.Open();
-                    oConnection.ChangeDatabase(Base);
-                    oConnection.Close();
+                    using (SqlConnection oConnection = new SqlConnection(ConnectionString))
+                    {
+                        oConnection.Open();
+                        oConnection.ChangeDatabase(Base);
+                        oConnection.Close();
+                    }
                 }
 
                 return "OK";
@@ -665,12 +686,17 @@ namespace GalleDor
             {
                 Info = ""; NbLignes = 0;
                 
-                string ConnectionString = "User ID=sa;Password=YOUR_SA_PASSWORD;Server=" + Server + ";connection timeout=10";
-                SqlConnection cnn = new SqlConnection(ConnectionString); cnn.Open();
-                string Sql = "SELECT name FROM sysdatabases WHERE name NOT IN ('master', 'tempdb', 'model', 'msdb')";
-                SqlDataAdapter oAdapter = new SqlDataAdapter(Sql, cnn);
+                SqlConnectionStringBuilder Builder = new SqlConnectionStringBuilder("User ID=sa;Password=YOUR_SA_PASSWORD;connection timeout=10");
+                Builder.DataSource = Server;
+                string ConnectionString = Builder.ConnectionString;
                 DataSet rs = new DataSet();
-                oAdapter.Fill(rs); cnn.Close();
+                using (SqlConnection cnn = new SqlConnection(ConnectionString))
+                {
+                    cnn.Open();
+                    string Sql = "SELECT name FROM sysdatabases WHERE name NOT IN ('master', 'tempdb', 'model', 'msdb')";
+                    SqlDataAdapter oAdapter = new SqlDataAdapter(Sql, cnn);
+                    oAdapter.Fill(rs); cnn.Close();
+                }
                 
                 StringBuilder strbuild = new StringBuilder(); 
                 if (rs != null)
@@ -723,10 +749,12 @@ namespace GalleDor
                 }
                 if (Mode == "SQL")
                 {
-                    SqlConnection cnn = new SqlConnection(ConnectionString); 
-                    cnn.Open(); cnn.ChangeDatabase(Base);
-                    SqlDataAdapter oAdapter = new SqlDataAdapter(Sql, cnn);
-                    oAdapter.Fill(Bdd); cnn.Close();
+                    using (SqlConnection cnn = new SqlConnection(ConnectionString))
+                    {
+                        cnn.Open(); cnn.ChangeDatabase(Base);
+                        SqlDataAdapter oAdapter = new SqlDataAdapter(Sql, cnn);
+                        oAdapter.Fill(Bdd); cnn.Close();
+                    }
                 }
                 StringBuilder strbuild = new StringBuilder();
                 if (Bdd != null)
@@ -782,10 +810,12 @@ namespace GalleDor
                 }
                 if (Mode == "SQL")
                 {
-                    SqlConnection cnn = new SqlConnection(ConnectionString); 
-                    cnn.Open(); cnn.ChangeDatabase(Base);
-                    SqlCommand oCmd = new SqlCommand(Sql, cnn);
-                    oCmd.ExecuteNonQuery(); cnn.Close();
+                    using (SqlConnection cnn = new SqlConnection(ConnectionString))
+                    {
+                        cnn.Open(); cnn.ChangeDatabase(Base);
+                        SqlCommand oCmd = new SqlCommand(Sql, cnn);
+                        oCmd.ExecuteNonQuery(); cnn.Close();
+                    }
                 }
                 return "OK";
             }

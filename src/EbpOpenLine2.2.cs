@@ -40,8 +40,8 @@ namespace GalleDor
 		/// Checks every row of CheckBdd for stock, and writes nothing if any check fails, returning
 		/// the accumulated French messages instead. Otherwise it creates one pick document with one
 		/// line and one stock movement per row of oDs. Returns "OK", the error text, or "PB" after
-		/// any exception has been logged. Statements run one by one with no transaction here, so an
-		/// exception midway leaves the rows already written in place.
+		/// any exception has been logged. Its caller runs it in a transaction that is rolled back
+		/// unless it returns "OK", so an exception midway leaves no row behind.
 		/// </summary>
 		public string InsBSPME_STR(DataSet oDs, string StorehouseId, DataSet CheckBdd, bool VersionSix, bool VersionSevenB)
 		{
@@ -358,9 +358,9 @@ namespace GalleDor
 						string StockDocumentLineId = "";
 						if (!bSystem)
 						{
-							// Looks the line up by item and document only; if the same item
-							// appears in two rows, the first match may be returned.
-							object dbug = oScalar("SELECT Id FROM StockDocumentLine WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND DocumentId='" + Id + "'");
+							// Looks the line up by item, document and its own line order, so the
+							// same item on two rows gives each row its own line.
+							object dbug = oScalar("SELECT Id FROM StockDocumentLine WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND DocumentId='" + Id + "' AND LineOrder=" + index);
 							StockDocumentLineId = dbug.ToString();
 						}
 						else
@@ -388,9 +388,9 @@ namespace GalleDor
 						oNonQuery("UPDATE Item SET VirtualStock=VirtualStock - " + SqlNumber(xi["qte"]) + " WHERE Id='" + SqlEscape(xi["code"].ToString()) + "'");
 						object stk = oScalar("SELECT RealStock FROM StockItem WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(dep) + "'");
 						double RealStock = double.Parse(stk.ToString());
-						// Built from the item-wide stock newdblstock, while RealStock above is the
-						// per-warehouse figure.
-						double StockValue = newdblstock * double.Parse(curpm);
+						// Built from the per-warehouse RealStock above, the figure the movement
+						// records.
+						double StockValue = RealStock * double.Parse(curpm);
 						// Every movement takes a new global document order, separate from the one
 						// taken for the header.
 						DocumentOrder = AutoIncrement("DocumentCounter");
@@ -481,6 +481,10 @@ namespace GalleDor
 						index += 100;
 
 					}
+				}
+				else
+				{
+					return "PB";
 				}
 				return "OK";
 			}

@@ -108,6 +108,7 @@ namespace GalleDor
                 RichTextBox rtf = new RichTextBox();
                 rtf.Text = Comment;
                 myNVC.Add("Notes", rtf.Rtf);
+                rtf.Dispose();
                 myNVC.Add("NotesClear", Comment);
 
                 string TerritorialityId = "";
@@ -836,7 +837,7 @@ namespace GalleDor
                     // ajout reglement
                     for (int iii = 0; iii < 3; iii++)
                     {
-                        if (ReglementId[iii] != "" && ReglementMontant[iii] != "0")
+                        if (ReglementId[iii] != "" && ReglementMontant[iii] != "0" && ReglementMontant[iii] != "")
                         {
                             double Montant = double.Parse(ReglementMontant[iii].Replace('.', ','));
                             TotalDueAmount -= Montant;

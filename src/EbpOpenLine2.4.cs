@@ -99,7 +99,7 @@ namespace GalleDor
 
                 // All picked rows for this item are summed, whatever their lot. Two picked rows of
                 // 2 and 3 give oReliquatPda = 5.
-                DataRow[] oLignesReliquatPdaBySameArt = oDs.Tables[0].Select("code='" + oLigneOrigine["ItemId"].ToString() + "'");
+                DataRow[] oLignesReliquatPdaBySameArt = oDs.Tables[0].Select("code='" + SqlText(oLigneOrigine["ItemId"].ToString()) + "'");
                 foreach (DataRow oLigneReliquatPda in oLignesReliquatPdaBySameArt)
                 {
                     oReliquatPda += double.Parse(oLigneReliquatPda["qte"].ToString());
@@ -741,7 +741,7 @@ namespace GalleDor
             }
 
             // Récupère les infos du document d'origine
-            DataSet oBLIns = oDataSet("SELECT * FROM SaleDocumentLine WHERE DocumentId='" + oOriginId + "'");
+            DataSet oBLIns = oDataSet("SELECT * FROM SaleDocumentLine WHERE DocumentId='" + oOriginId + "' ORDER BY LineOrder");
             // These columns are never copied from the order lines, because each copied line sets
             // its own values for them.
             NameValueCollection oLstChampEquivalence = new NameValueCollection();
@@ -1119,13 +1119,13 @@ namespace GalleDor
                 if (oReliquatPdaLot != "")
                 {
                     // The new line's Id is found by item, and by lot when there is one, within
-                    // this note. It becomes the movement's DocumentLineId and the association's
-                    // TransferedLineId.
-                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "' AND DocumentId='" + oIdBL + "'");
+                    // this note and at its own line order. It becomes the movement's
+                    // DocumentLineId and the association's TransferedLineId.
+                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "' AND DocumentId='" + oIdBL + "' AND LineOrder=" + oOrder);
                 }
                 else
                 {
-                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oIdBL + "'");
+                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oIdBL + "' AND LineOrder=" + oOrder);
                 }
              
                 if (oTestBdd == false)

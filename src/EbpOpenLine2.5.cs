@@ -848,16 +848,16 @@ namespace GalleDor{
 
 					// Recup de l'id de la ligne du doc en cours pour les mouvements de gestion des lots/N° de série
 					string OriginCommandLineId="";
-					// The new receipt line is found by document, item and lot. Two file rows with
-					// the same item and no lot would both resolve to one of those lines.
+					// The new receipt line is found by document, item, lot and its own line order,
+					// so two file rows with the same item each resolve to their own line.
 					if (CommandeLoT!="")
 					{
-						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"'");
+						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"' AND LineOrder="+DocLineHeader["LineOrder"]);
 						OriginCommandLineId=oCommandLineId.ToString();
 					}
 					else
 					{
-						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"'");
+						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND LineOrder="+DocLineHeader["LineOrder"]);
 						OriginCommandLineId=oCommandLineId.ToString();
 					}
 					// Charge un n° de document pour le mouvement de stock associer au document
@@ -1382,8 +1382,8 @@ namespace GalleDor{
 			}
 			catch (Exception ex)
 			{
-				// Any exception is logged and turned into "PB". Writes already made are not
-				// undone, because no transaction is used here.
+				// Any exception is logged and turned into "PB". The caller then rolls back the
+				// transaction that holds the writes already made.
 				Log("InsCM",ex);
 				return "PB";
 			}

@@ -640,15 +640,13 @@ namespace GalleDor
         {
             try
             {
-                // Uses its own connection on EbpConnectionString, switched to EbpName, rather than
-                // the oScalar path.
-                System.Data.SqlClient.SqlConnection OpenLineConn = new System.Data.SqlClient.SqlConnection(EbpConnectionString);
-                OpenLineConn.Open();
-                OpenLineConn.ChangeDatabase(EbpName);
-                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT OptionValue FROM EbpSysOptions WHERE OptionName=@OptionName", OpenLineConn);
+                // Runs its parameterized query on the connection from Connect, rather than the
+                // oScalar path.
+                System.Data.SqlClient.SqlConnection OpenLineConn = Connect();
+                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT OptionValue FROM EbpSysOptions WHERE OptionName=@OptionName", OpenLineConn, Transaction);
                 OpenLineCmd.Parameters.AddWithValue("@OptionName", OptionName);
                 object Result = OpenLineCmd.ExecuteScalar();
-                OpenLineConn.Close();
+                Release(OpenLineConn);
                 if (Result == null)
                 {
                     return DefaultPrefixe;
@@ -672,13 +670,11 @@ namespace GalleDor
         {
             try
             {
-                System.Data.SqlClient.SqlConnection OpenLineConn = new System.Data.SqlClient.SqlConnection(EbpConnectionString);
-                OpenLineConn.Open();
-                OpenLineConn.ChangeDatabase(EbpName);
-                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@Field", OpenLineConn);
+                System.Data.SqlClient.SqlConnection OpenLineConn = Connect();
+                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@Field", OpenLineConn, Transaction);
                 OpenLineCmd.Parameters.AddWithValue("@Field", Field);
                 object Result = OpenLineCmd.ExecuteScalar();
-                OpenLineConn.Close();
+                Release(OpenLineConn);
                 if (Result == null)
                 {
                     return DefaultPadLength;
@@ -702,13 +698,11 @@ namespace GalleDor
         {
             try
             {
-                System.Data.SqlClient.SqlConnection OpenLineConn = new System.Data.SqlClient.SqlConnection(EbpConnectionString);
-                OpenLineConn.Open();
-                OpenLineConn.ChangeDatabase(EbpName);
-                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@Field", OpenLineConn);
+                System.Data.SqlClient.SqlConnection OpenLineConn = Connect();
+                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@Field", OpenLineConn, Transaction);
                 OpenLineCmd.Parameters.AddWithValue("@Field", Field);
                 object Result = OpenLineCmd.ExecuteScalar();
-                OpenLineConn.Close();
+                Release(OpenLineConn);
                 return Result.ToString();
             }
             catch
@@ -723,23 +717,21 @@ namespace GalleDor
         {
             try
             {
-                System.Data.SqlClient.SqlConnection OpenLineConn = new System.Data.SqlClient.SqlConnection(EbpConnectionString);
-                OpenLineConn.Open();
-                OpenLineConn.ChangeDatabase(EbpName);
-                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@Field", OpenLineConn);
+                System.Data.SqlClient.SqlConnection OpenLineConn = Connect();
+                System.Data.SqlClient.SqlCommand OpenLineCmd = new System.Data.SqlClient.SqlCommand("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@Field", OpenLineConn, Transaction);
                 OpenLineCmd.Parameters.AddWithValue("@Field", Field);
                 object Result = OpenLineCmd.ExecuteScalar();
-                OpenLineConn.Close();
+                Release(OpenLineConn);
                 // The stored counter must parse as an integer.
                 int iLenght = int.Parse(Result.ToString());
                 iLenght = iLenght + 1;
                 oNonQuery("UPDATE EbpSysAutoIncrement SET incValue='" + iLenght.ToString().PadLeft(Pad, '0') + "' WHERE incName='" + EscapeSqlValue(Field) + "'");
             }
-            catch
+            catch (NullReferenceException)
             {
-                // If no row exists, the read fails and the row is created at "2", padded (for
-                // example "0002"). This follows the "1" that AutoIncrement returns for a missing
-                // row.
+                // Only a missing row lands here: its null read fails and the row is created at
+                // "2", padded (for example "0002"). This follows the "1" that AutoIncrement
+                // returns for a missing row. Any other error goes to the caller.
                 string Lenght = "2";
                 oNonQuery("INSERT EbpSysAutoIncrement (incName, incValue) VALUES ('" + EscapeSqlValue(Field) + "', '" + Lenght.PadLeft(Pad, '0') + "')");
             }

@@ -105,76 +105,126 @@ namespace GalleDor
 
 
         
+        // The transaction of the document being written. While it is open, every query of this
+        // object runs on its connection, so that a failure midway leaves nothing behind.
+        private SqlConnection TransactionConnection;
+        private SqlTransaction Transaction;
+
+        public void BeginTransaction()
+        {
+            TransactionConnection = new SqlConnection(EbpConnectionString);
+            TransactionConnection.Open();
+            TransactionConnection.ChangeDatabase(EbpName);
+            Transaction = TransactionConnection.BeginTransaction();
+        }
+
+        // Commits the transaction, or rolls it back, and closes its connection.
+        public void EndTransaction(bool Commit)
+        {
+            if (Commit)
+                Transaction.Commit();
+            else
+                Transaction.Rollback();
+            TransactionConnection.Close();
+            Transaction = null;
+        }
+
+        // The open transaction's connection, or a new one opened on the database.
+        private SqlConnection Connect()
+        {
+            if (Transaction != null)
+                return TransactionConnection;
+            SqlConnection cn = new SqlConnection(EbpConnectionString);
+            cn.Open();
+            cn.ChangeDatabase(EbpName);
+            return cn;
+        }
+
+        // Closes a connection from Connect, but not the transaction's.
+        private void Release(SqlConnection cn)
+        {
+            if (cn != null && cn != TransactionConnection)
+                cn.Close();
+        }
+
         public object oScalar(string Sql)
         {
             object vReturn = null;
 
-            SqlConnection cn = new SqlConnection(EbpConnectionString);
+            SqlConnection cn = null;
             try
             {
-                cn.Open();
-                cn.ChangeDatabase(EbpName);
-                SqlCommand cm = new SqlCommand(Sql, cn);
+                cn = Connect();
+                SqlCommand cm = new SqlCommand(Sql, cn, Transaction);
                 vReturn = cm.ExecuteScalar();
-                cn.Close();
                 return vReturn;
             }
-            catch
+            catch (Exception ex)
             {
-                Log("oScalar\r\n" + Sql, null);
+                Log("oScalar\r\n" + Sql, ex);
                 return null;
+            }
+            finally
+            {
+                Release(cn);
             }
         }
 
         public DataSet oDataSet(string Sql)
         {
-            SqlConnection cn = new SqlConnection(EbpConnectionString);
+            SqlConnection cn = null;
             try
             {
-                cn.Open();
-                cn.ChangeDatabase(EbpName);
+                cn = Connect();
                 SqlDataAdapter da = new SqlDataAdapter(Sql, cn);
+                da.SelectCommand.Transaction = Transaction;
                 DataSet ds = new DataSet();
                 da.Fill(ds);
-                cn.Close();
                 return ds;
             }
-            catch
+            catch (Exception ex)
             {
+                Log("oDataSet\r\n" + Sql, ex);
                 return null;
+            }
+            finally
+            {
+                Release(cn);
             }
         }
 
         private DataSet oDataSet(string Sql, SqlParameter[] Parameters)
         {
-            SqlConnection cn = new SqlConnection(EbpConnectionString);
+            SqlConnection cn = null;
             try
             {
-                cn.Open();
-                cn.ChangeDatabase(EbpName);
+                cn = Connect();
                 SqlDataAdapter da = new SqlDataAdapter(Sql, cn);
+                da.SelectCommand.Transaction = Transaction;
                 da.SelectCommand.Parameters.AddRange(Parameters);
                 DataSet ds = new DataSet();
                 da.Fill(ds);
-                cn.Close();
                 return ds;
             }
-            catch
+            catch (Exception ex)
             {
+                Log("oDataSet\r\n" + Sql, ex);
                 return null;
+            }
+            finally
+            {
+                Release(cn);
             }
         }
 
         public bool oNonQuery(string Sql)
         {
-            SqlConnection cn = new SqlConnection(EbpConnectionString);
+            SqlConnection cn = null;
             try
             {
-                cn.Open();
-                cn.ChangeDatabase(EbpName);
-                SqlCommand cm = new SqlCommand(Sql, cn);
+                cn = Connect();
+                SqlCommand cm = new SqlCommand(Sql, cn, Transaction);
                 cm.ExecuteNonQuery();
-                cn.Close();
 
                 return true;
             }
@@ -183,20 +233,22 @@ namespace GalleDor
                 Log("oNonQuery\r\n" + Sql + "\r\n", ex);
                 return false;
             }
+            finally
+            {
+                Release(cn);
+            }
         }
 
         public bool oNonQueryMsg(string Sql)
         {
             string[] KeyAddress = { "InvoicingAddress_ZipCode", "InvoicingAddress_City", "InvoicingAddress_CountryIsoCode", "DeliveryAddress_ZipCode", "DeliveryAddress_City", "DeliveryAddress_CountryIsoCode" };
                                      
-            SqlConnection cn = new SqlConnection(EbpConnectionString);
+            SqlConnection cn = null;
             try
             {
-                cn.Open();
-                cn.ChangeDatabase(EbpName);
-                SqlCommand cm = new SqlCommand(Sql, cn);
+                cn = Connect();
+                SqlCommand cm = new SqlCommand(Sql, cn, Transaction);
                 cm.ExecuteNonQuery();
-                cn.Close();
 
                 return true;
             }
@@ -216,6 +268,10 @@ namespace GalleDor
                 }
 
                 return false;
+            }
+            finally
+            {
+                Release(cn);
             }
         }
 
@@ -251,9 +307,10 @@ namespace GalleDor
                                 Num = double.Parse(Val.Replace(',', '.'));
                                 break;
                         }
-                        
 
-                        Val = Num.ToString().Replace(',', '.');
+                        // A number keeps its text, so "0612" or a long code stays as written;
+                        // only a decimal comma becomes a dot.
+                        Val = Val.Replace(',', '.');
                     }
                     catch
                     {
@@ -309,8 +366,9 @@ namespace GalleDor
                                 break;
                         }
 
-
-                        Val = Num.ToString().Replace(',', '.');
+                        // A number keeps its text, so "0612" or a long code stays as written;
+                        // only a decimal comma becomes a dot.
+                        Val = Val.Replace(',', '.');
                     }
                     catch
                     {

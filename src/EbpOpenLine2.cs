@@ -344,7 +344,7 @@ namespace GalleDor
 
                         string DocumentLineId = "";
                         //Get Document Line Id
-                        object resultDocumentLineId = oScalar("SELECT Id FROM StockDocumentLine WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND DocumentId='" + SqlEscape(IdNewDoc) + "'");
+                        object resultDocumentLineId = oScalar("SELECT Id FROM StockDocumentLine WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND DocumentId='" + SqlEscape(IdNewDoc) + "' AND LineOrder=" + LineOrder);
                         DocumentLineId = resultDocumentLineId.ToString();
 
                         object resultRealStockB = oScalar("SELECT RealStock FROM Item WHERE Id='" + SqlEscape(itemRow["code"].ToString()) + "'");
@@ -525,7 +525,7 @@ namespace GalleDor
                         {
                             StockValue = double.Parse(resultValueStock.ToString()) + UnitValueInt * double.Parse(itemRow["qte"].ToString());
                         }
-                        DocumentMove.Add("Pump", UnitValueInt.ToString());
+                        DocumentMove.Add("Pump", CalculPump.ToString());
                         DocumentMove.Add("RealStock", RealStockC.ToString());
                         DocumentMove.Add("StockValue", StockValue.ToString()); //ok
                         DocumentMove.Add("MovementType", "0");
@@ -543,6 +543,10 @@ namespace GalleDor
                         // Insert Stock Movement
                         LineOrder = LineOrder + 100;
                     }
+                }
+                else
+                {
+                    return "PB";
                 }
                 return "OK";
             }

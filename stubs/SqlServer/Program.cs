@@ -1,7 +1,7 @@
 // SQL Server stand-in, not the real product: SQL Server does not run here and no registry serves it.
 // A small TDS 7.4 listener on 127.0.0.1 that speaks what Mono's System.Data.SqlClient sends
-// (PRELOGIN without encryption, LOGIN7, SQL batches, RPC sp_executesql, the reset flag of pooled
-// connections) and hands every statement to PostgreSQL through Npgsql. Each SQL Server database is
+// (PRELOGIN without encryption, LOGIN7, SQL batches, RPC sp_executesql, local transactions, the
+// reset flag of pooled connections) and hands every statement to PostgreSQL through Npgsql. Each SQL Server database is
 // the PostgreSQL database of the same name. It translates only what this project's SQL needs.
 // Usage: dotnet SqlServerStandIn.dll <port> "<Npgsql connection string, no Database>" [schema.sql ...]
 // The schema files only give back the case of column names, which PostgreSQL folds to lower case.
@@ -104,6 +104,7 @@ class Session
     string loginDb = "master";
     string db;
     NpgsqlConnection pg;
+    NpgsqlTransaction tx;
 
     public Session(TcpClient client)
     {
@@ -121,6 +122,7 @@ class Session
                 int type, status;
                 byte[] msg = Read(out type, out status);
                 if (msg == null) break;
+                if ((status & 0x18) != 0 && tx != null) { tx.Rollback(); tx = null; }
                 if ((status & 0x18) != 0 && db != loginDb) Open(loginDb);
                 switch (type)
                 {
@@ -132,6 +134,7 @@ class Session
                         break;
                     case 0x03: Rpc(msg); break;
                     case 0x06: Done(DoneToken, 0x20, 0); Flush(); break;
+                    case 0x0E: Transaction(msg); break;
                     default: Fail("TDS message type " + type + " is not supported", false); break;
                 }
             }
@@ -257,6 +260,7 @@ class Session
         next.Open();
         if (pg != null) pg.Dispose();
         pg = next;
+        tx = null;
         db = name;
     }
 
@@ -267,6 +271,28 @@ class Session
         B(type);
         BVarchar(value);
         BVarchar(old);
+    }
+
+    // Transaction manager request: begin (5), commit (7) or rollback (8) of a local transaction,
+    // answered with the ENVCHANGE (8, 9 or 10) that carries its 8-byte descriptor.
+    void Transaction(byte[] msg)
+    {
+        int request = BitConverter.ToUInt16(msg, AllHeaders(msg));
+        byte[] descriptor = BitConverter.GetBytes(1L), none = new byte[0];
+        if (request == 5) tx = pg.BeginTransaction();
+        else if (request == 7 && tx != null) tx.Commit();
+        else if (request == 8 && tx != null) tx.Rollback();
+        else { Fail("Transaction request " + request + " is not supported", false); return; }
+        if (request != 5) tx = null;
+        byte[] now = request == 5 ? descriptor : none, old = request == 5 ? none : descriptor;
+        B(0xE3);
+        U16(3 + now.Length + old.Length);
+        B(request == 5 ? (byte)8 : (byte)(request + 2), (byte)now.Length);
+        B(now);
+        B((byte)old.Length);
+        B(old);
+        Done(DoneToken, 0, 0);
+        Flush();
     }
 
     void Done(byte token, ushort status, long rows)
@@ -310,6 +336,8 @@ class Session
         }
         try
         {
+            // Inside a transaction a failing statement is undone alone, as in SQL Server.
+            if (tx != null) tx.Save("statement");
             using (NpgsqlCommand cmd = new NpgsqlCommand(Program.Translate(sql), pg))
             {
                 cmd.Parameters.AddRange(parameters.ToArray());
@@ -328,11 +356,13 @@ class Session
                     Done(rpc ? DoneProc : DoneToken, Count, affected);
                 }
             }
+            if (tx != null) tx.Release("statement");
             Flush();
         }
         catch (Exception e) when (e is NpgsqlException || e is InvalidOperationException || e is NotSupportedException)
         {
             Console.Error.WriteLine("failed: " + sql);
+            if (tx != null) tx.Rollback("statement");
             PostgresException pe = e as PostgresException;
             Fail(pe != null ? pe.MessageText : e.Message, rpc);
         }

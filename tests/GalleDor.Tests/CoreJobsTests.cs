@@ -67,6 +67,20 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public void FailingProbesAndStatementsReleaseTheirConnection()
+    {
+        string cs = Db.Cs + ";Max Pool Size=1;Connect Timeout=3";
+        EbpOpenLine older = new EbpOpenLine(cs, "SQL", "master");
+        string info = "";
+        int n = 0;
+        older.Query(ref info, ref n, "SELECT Nothing FROM sysdatabases");
+        Assert.Contains("nothing", info);
+        Assert.Contains("nosuchtable", older.NonQuery("DELETE FROM NoSuchTable"));
+        Assert.Contains("NoSuchBase", new EbpOpenLine(cs, "SQL", "master", cs, "SQL", "NoSuchBase").ConnectionTest("2"));
+        Assert.Equal("OK", older.ConnectionTest("1"));
+    }
+
+    [Fact]
     public void CheckReportNamesEachMissingDefaultReport()
     {
         Assert.Equal("Impossible de trouver le Modèle d'impression des Bons de livraison\r\nImpossible de trouver le Modèle d'impression des Bons de réception", Db.Line().CheckReport());

@@ -60,8 +60,14 @@ public class PurchaseJobsTests
         Assert.Equal("Veuillez vérifier les informations suivantes du Fournisseur FOU9 : \r\nLe code postal de livraison\r\n", Db.Line().InsBRFCF(order.ToString(), 0));
         Db.Exec("UPDATE Supplier SET MainDeliveryAddress_ZipCode=@p0", "33000");
         Assert.Equal("Le numéro de série 'S1' de l'article 'SER' est déjà en stock,\r\nvous ne pouvez pas dévider ce bon de réception.", Db.Line().InsBRFCF(order.ToString(), 0));
+        Db.Exec("DELETE FROM Velrenia_PurchaseDocumentCapture");
+        Db.Exec("UPDATE Item SET CostPrice=NULL WHERE Id=@p0", "SRV");
+        Seed.Captured("Velrenia_PurchaseDocumentCapture", "Id", order, "ART1", 4, null, null, "SRV", 1, null, null);
+        Assert.Equal("PB", Db.Line().InsBRFCF(order.ToString(), 0));
+        Assert.Equal(5, Db.Number("SELECT RealStock FROM Item WHERE Id=@p0", "ART1"));
+        Assert.Equal("00000003", Db.Scalar("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@p0", "PurchaseDeliveryOrder¤NextId¤0"));
         Assert.Equal(1, Db.Count("PurchaseDocument"));
         Assert.Equal(0, Db.Count("StockMovement"));
-        Assert.Equal(1, Db.Count("Velrenia_PurchaseDocumentCapture"));
+        Assert.Equal(2, Db.Count("Velrenia_PurchaseDocumentCapture"));
     }
 }

@@ -24,15 +24,17 @@ public class SaleJobsTests
     [Fact]
     public void InsCMWritesTheCustomerOrderWithItsTotalsAndReservesTheStock()
     {
+        Db.Exec("UPDATE Contact SET ContactFields_Phone=@p0", "0612345678");
         Order("CLI1", "ART1", 2, 18.5, null, "ART2", 1, null, "3760055");
         Assert.Equal("OK", Db.Line().InsCM(Capture.ToString(), 0));
-        DataRow doc = Db.Rows("SELECT DocumentNumber, DocumentType, CustomerId, AmountVatExcluded, VatAmount, AmountVatIncluded, Notes, NotesClear, DeliveryDate, DeliveryAddress_Address1 FROM SaleDocument").Rows[0];
+        DataRow doc = Db.Rows("SELECT DocumentNumber, DocumentType, CustomerId, AmountVatExcluded, VatAmount, AmountVatIncluded, Notes, NotesClear, DeliveryDate, DeliveryAddress_Address1, InvoicingContact_Phone FROM SaleDocument").Rows[0];
         Assert.Equal(new object[] { "CM00000005", 8, "CLI1", 45.0, 9.0, 54.0 }, new[] { doc[0], doc[1], doc[2], doc[3], doc[4], doc[5] });
         Assert.StartsWith("{\\rtf1", (string)doc["Notes"]);
         Assert.Contains("Livrer le matin", (string)doc["Notes"]);
         Assert.Equal("Livrer le matin", doc["NotesClear"]);
         Assert.Equal(new DateTime(2026, 12, 20), doc["DeliveryDate"]);
         Assert.Equal("2 quai des Docks", doc["DeliveryAddress_Address1"]);
+        Assert.Equal("0612345678", doc["InvoicingContact_Phone"]);
         DataRow line = Db.Rows("SELECT NetPriceVatExcluded, NetAmountVatExcluded, VatAmount, RemainingQuantityToDeliver FROM SaleDocumentLine WHERE ItemId=@p0", "ART1").Rows[0];
         Assert.Equal(new object[] { 18.5, 37.0, 7.4, 2.0 }, line.ItemArray);
         Assert.Equal(8, Db.Number("SELECT NetPriceVatExcluded FROM SaleDocumentLine WHERE ItemId=@p0", "ART2"));
@@ -46,9 +48,11 @@ public class SaleJobsTests
     [Fact]
     public void InsCMWithAutoFusionMergesTheLinesOfAnItem()
     {
-        Order("CLI1", "ART1", 2, null, null, "ART1", 1, null, null);
+        Order("CLI1", "ART1", 2, null, null, "ART1", 1, null, null, "ART1", 1, 25, null);
         Assert.Equal("OK", Db.Line().InsCM(Capture.ToString(), 1));
-        Assert.Equal(3, Db.Number("SELECT Quantity FROM SaleDocumentLine"));
+        Assert.Equal(3, Db.Number("SELECT Quantity FROM SaleDocumentLine WHERE NetPriceVatExcluded=20"));
+        Assert.Equal(1, Db.Number("SELECT Quantity FROM SaleDocumentLine WHERE NetPriceVatExcluded=25"));
+        Assert.Equal(85, Db.Number("SELECT AmountVatExcluded FROM SaleDocument"));
         Assert.Equal(0, Db.Count("Velrenia_SaleOrderCaptureLine"));
     }
 
@@ -65,6 +69,10 @@ public class SaleJobsTests
         Db.Exec("UPDATE Customer SET MainInvoicingAddress_City=NULL WHERE Id=@p0", "CLI2");
         Db.Exec("UPDATE Velrenia_SaleOrderCapture SET CustomerId=@p0", "CLI2");
         Assert.Equal("Veuillez vérifier les informations suivantes du Client CLI2 : \r\nLe code postal de livraison\r\nLa ville de facturation\r\n", Db.Line().InsCM(Capture.ToString(), 0));
+        Db.Exec("UPDATE Velrenia_SaleOrderCapture SET CustomerId=@p0", "CLI1");
+        Db.Exec("UPDATE Item SET CostPrice=NULL WHERE Id=@p0", "ART1");
+        Assert.Equal("PB", Db.Line().InsCM(Capture.ToString(), 0));
+        Assert.Equal("00000005", Db.Scalar("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@p0", "SaleOrder¤NextId¤0"));
         Assert.Equal(0, Db.Count("SaleDocument") + Db.Count("SaleDocumentLine"));
         Assert.Equal(1, Db.Count("Velrenia_SaleOrderCaptureLine"));
     }
@@ -101,15 +109,15 @@ public class SaleJobsTests
     [Fact]
     public void InsBLCMDeliversTheWholeOrderAtTwoVatRatesThenRefusesAnotherNote()
     {
-        Db.Insert("Vat", "Id", "TVA55", "Rate", 5.5, "TerritorialityId", "FR", "TerritorialityDefaultRate", false);
-        Db.Exec("UPDATE Item SET VatId=@p0, VatAmount=@p1 WHERE Id=@p2", "TVA55", 0.44, "ART2");
+        Db.Insert("Vat", "Id", "055", "Rate", 5.5, "TerritorialityId", "FR", "TerritorialityDefaultRate", false);
+        Db.Exec("UPDATE Item SET VatId=@p0, VatAmount=@p1 WHERE Id=@p2", "055", 0.44, "ART2");
         Db.Exec("UPDATE TrackingStockItem SET LimitDate=NULL");
         Guid order = CustomerOrder();
         Seed.Captured("Velrenia_SaleDocumentCapture", "Id", order, "ART1", 3, null, null, "ART2", 2, "L1", null);
         Assert.Equal("OK", Db.Line().InsBLCM(order.ToString(), 0));
         Assert.Equal(2, Db.Scalar("SELECT DeliveryState FROM SaleDocument WHERE Id=@p0", order));
         DataRow note = Db.Rows("SELECT IsEcotaxAmountIncludedToDueAmount, DetailVatAmount0_DetailVatId, DetailVatAmount0_DetailVatAmount, DetailVatAmount1_DetailVatId, DetailVatAmount1_DetailVatRate, DetailVatAmount1_DetailVatAmount FROM SaleDocument WHERE DocumentType=6").Rows[0];
-        Assert.Equal(new object[] { false, "TVA20", 12.0, "TVA55", 5.5, 0.88 }, note.ItemArray);
+        Assert.Equal(new object[] { false, "TVA20", 12.0, "055", 5.5, 0.88 }, note.ItemArray);
         Assert.Equal(2.0, Db.Number("SELECT Quantity FROM SaleDocumentLine WHERE TrackingNumber=@p0", "L1"));
         Assert.Equal(0, Db.Count("Velrenia_SaleDocumentCapture"));
         Seed.Captured("Velrenia_SaleDocumentCapture", "Id", order, "ART1", 1, null, null);

@@ -22,15 +22,18 @@ public class StockJobsTests
     [Fact]
     public void InsBEWritesTheStockEntryAndRaisesTheStock()
     {
-        Capture("In", "ART1", 2.5, null, "3760001", "ART2", 2, "L1", null);
+        Db.Exec("UPDATE Item SET Pump=8 WHERE Id=@p0", "ART1");
+        Capture("In", "ART1", 2.5, null, "3760001", "ART2", 2, "L1", null, "ART1", 1, null, null);
         Assert.Equal("OK", Db.Line().InsBE(Piece.ToString(), 0));
         DataTable doc = Db.Rows("SELECT Id, DocumentNumber, DocumentType FROM StockDocument");
         Assert.Equal("BE00000011", doc.Rows[0]["DocumentNumber"]);
         Assert.Equal(2, doc.Rows[0]["DocumentType"]);
-        Assert.Equal(2, Db.Count("StockDocumentLine"));
-        Assert.Equal(new[] { 2.5, 2.0 }, new[] { Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART1"), Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART2") });
-        Assert.Equal(new object[] { 7.5, 7.5 }, Db.Rows("SELECT RealStock, VirtualStock FROM Item WHERE Id=@p0", "ART1").Rows[0].ItemArray);
-        Assert.Equal(7.5, Db.Number("SELECT RealStock FROM StockItem WHERE ItemId=@p0", "ART1"));
+        Assert.Equal(3, Db.Count("StockDocumentLine"));
+        Assert.Equal(3, Db.Number("SELECT COUNT(*) FROM StockMovement m JOIN StockDocumentLine l ON l.Id=m.DocumentLineId WHERE l.Quantity=m.Quantity"));
+        Assert.Equal(new[] { 3.5, 2.0 }, new[] { Db.Number("SELECT SUM(Quantity) FROM StockMovement WHERE ItemId=@p0", "ART1"), Db.Number("SELECT Quantity FROM StockMovement WHERE ItemId=@p0", "ART2") });
+        Assert.Equal(65 / 7.5, Db.Number("SELECT Pump FROM StockMovement WHERE ItemId=@p0 AND Quantity=2.5", "ART1"), 6);
+        Assert.Equal(new object[] { 8.5, 8.5 }, Db.Rows("SELECT RealStock, VirtualStock FROM Item WHERE Id=@p0", "ART1").Rows[0].ItemArray);
+        Assert.Equal(8.5, Db.Number("SELECT RealStock FROM StockItem WHERE ItemId=@p0", "ART1"));
         Assert.Equal(4, Db.Number("SELECT RealStock FROM TrackingStockItem WHERE ItemId=@p0 AND TrackingNumber=@p1", "ART2", "L1"));
         Assert.Equal("3760001", Db.Scalar("SELECT BarCode FROM Item WHERE Id=@p0", "ART1"));
         Assert.Equal("00000012", Db.Scalar("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@p0", "PutAwayStockDocument¤NextId¤0"));
@@ -59,7 +62,13 @@ public class StockJobsTests
         Assert.Equal("Le numéro de série 'S1' de l'article 'SER' est déjà en stock.\r\nVous ne pouvez pas dévider cette entrée en stock.", Db.Line().InsBE(Piece.ToString(), 0));
         Seed.Captured("Velrenia_StockInCaptureLine", "CaptureId", Piece, "NOPE", 1, null, null);
         Assert.Equal("Articles Inconnus :\r\nNOPE\r\n", Db.Line().InsBE(Piece.ToString(), 0));
-        Assert.Equal(0, Db.Count("StockDocument") + Db.Count("StockMovement"));
+        Db.Exec("DELETE FROM Velrenia_StockInCaptureLine");
+        Db.Exec("DELETE FROM StockItem WHERE ItemId=@p0", "ART2");
+        Seed.Captured("Velrenia_StockInCaptureLine", "CaptureId", Piece, "ART1", 1, null, null, "ART2", 1, null, null);
+        Assert.Equal("PB", Db.Line().InsBE(Piece.ToString(), 0));
+        Assert.Equal(5, Db.Number("SELECT RealStock FROM Item WHERE Id=@p0", "ART1"));
+        Assert.Equal("00000011", Db.Scalar("SELECT incValue FROM EbpSysAutoIncrement WHERE incName=@p0", "PutAwayStockDocument¤NextId¤0"));
+        Assert.Equal(0, Db.Count("StockDocument") + Db.Count("StockDocumentLine") + Db.Count("StockMovement"));
         Assert.Equal(2, Db.Count("Velrenia_StockInCaptureLine"));
     }
 
