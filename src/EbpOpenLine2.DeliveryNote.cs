@@ -30,7 +30,7 @@ namespace GalleDor
             bool oPopup = false;
 
             // On vérifie que la commande d'origine n'est pas encore devidée
-            object oDeliveryState = oScalar("SELECT DeliveryState FROM SaleDocument WHERE DocumentNumber='" + SqlText(OriginDocumentNumber) + "' AND DocumentType='8'");
+            object oDeliveryState = oScalar("SELECT DeliveryState FROM SaleDocument WHERE DocumentNumber='" + SqlEscape(OriginDocumentNumber) + "' AND DocumentType='8'");
             // A null result means no order of type 8 has this number. The method returns before
             // anything is written.
             if (oDeliveryState == null)
@@ -65,7 +65,7 @@ namespace GalleDor
             IncludeEcotax = IncEcoTax != null && IncEcoTax.ToString() == "True";
 
             // On récupère l'Id de la commande d'origine
-            object oOriginIdV2 = oScalar("SELECT Id FROM SaleDocument WHERE DocumentNumber='" + SqlText(OriginDocumentNumber) + "' AND DocumentType='8'");
+            object oOriginIdV2 = oScalar("SELECT Id FROM SaleDocument WHERE DocumentNumber='" + SqlEscape(OriginDocumentNumber) + "' AND DocumentType='8'");
             // The number was found by the query above, so a row is expected. A null here would
             // throw on ToString.
             string oOriginId = oOriginIdV2.ToString();
@@ -99,7 +99,7 @@ namespace GalleDor
 
                 // All picked rows for this item are summed, whatever their lot. Two picked rows of
                 // 2 and 3 give oReliquatPda = 5.
-                DataRow[] oLignesReliquatPdaBySameArt = oDs.Tables[0].Select("code='" + SqlText(oLigneOrigine["ItemId"].ToString()) + "'");
+                DataRow[] oLignesReliquatPdaBySameArt = oDs.Tables[0].Select("code='" + SqlEscape(oLigneOrigine["ItemId"].ToString()) + "'");
                 foreach (DataRow oLigneReliquatPda in oLignesReliquatPdaBySameArt)
                 {
                     oReliquatPda += double.Parse(oLigneReliquatPda["qte"].ToString());
@@ -217,7 +217,7 @@ namespace GalleDor
             {
                 if (oLigneRel["lot"].ToString().Trim() != "")
                 {
-                    object oTrackingNum = oScalar("SELECT TrackingMode FROM Item WHERE Id='" + SqlText(oLigneRel["code"].ToString().Trim()) + "'");
+                    object oTrackingNum = oScalar("SELECT TrackingMode FROM Item WHERE Id='" + SqlEscape(oLigneRel["code"].ToString().Trim()) + "'");
                     // Mode "1" is checked as a serial number and mode "2" as a lot. Any other mode
                     // skips the check. If the item does not exist, the scalar is null and ToString
                     // throws.
@@ -226,7 +226,7 @@ namespace GalleDor
                     if (oTracingMode == "1")
                     {
                         // On vérifie que le numéro de série existe bien en stock
-                        object oQteEnStock = oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlText(oLigneRel["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlText(oLigneRel["lot"].ToString().Trim()) + "'");
+                        object oQteEnStock = oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oLigneRel["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlEscape(oLigneRel["lot"].ToString().Trim()) + "'");
                         if (oQteEnStock != null)
                         {
                             double oQteStock = double.Parse(oQteEnStock.ToString());
@@ -254,7 +254,7 @@ namespace GalleDor
                     else if (oTracingMode == "2")
                     {
                         // On vérifie que le numéro de lot existe bien en stock
-                        object oQteEnStock = oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlText(oLigneRel["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlText(oLigneRel["lot"].ToString().Trim()) + "'");
+                        object oQteEnStock = oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oLigneRel["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlEscape(oLigneRel["lot"].ToString().Trim()) + "'");
                         if (oQteEnStock != null)
                         {
                             double oQteStock = double.Parse(oQteEnStock.ToString());
@@ -381,16 +381,16 @@ namespace GalleDor
             string oDeliveryContactId = "";
             string oShippingId = "";
 
-            object oGetTerritorialityId = oScalar("SELECT TerritorialityId FROM Customer WHERE Id='" + SqlText(CustomerId) + "'");
+            object oGetTerritorialityId = oScalar("SELECT TerritorialityId FROM Customer WHERE Id='" + SqlEscape(CustomerId) + "'");
             oTerritorialityId = oGetTerritorialityId.ToString();
 
-            object oGetShippingId = oScalar("SELECT ShippingId FROM Customer WHERE Id='" + SqlText(CustomerId) + "'");
+            object oGetShippingId = oScalar("SELECT ShippingId FROM Customer WHERE Id='" + SqlEscape(CustomerId) + "'");
             oShippingId = oGetShippingId.ToString();
 
             object oGetVatId = oScalar("SELECT Id FROM Vat WHERE TerritorialityId='" + oTerritorialityId + "' AND TerritorialityDefaultRate='True'");
             oVatId = oGetVatId.ToString();
 
-            object oGetInvoicingAddressId = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SqlText(CustomerId) + "' AND IsMainInvoicing='True'");
+            object oGetInvoicingAddressId = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SqlEscape(CustomerId) + "' AND IsMainInvoicing='True'");
             // Each id stays empty when the customer has no main address or contact of that kind.
             // The matching fields are then not added, and no address or contact data is copied.
             if (oGetInvoicingAddressId != null)
@@ -401,7 +401,7 @@ namespace GalleDor
                 }
             }
 
-            object oGetInvoicingContactId = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SqlText(CustomerId) + "' AND IsMainInvoicing='True'");
+            object oGetInvoicingContactId = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SqlEscape(CustomerId) + "' AND IsMainInvoicing='True'");
             if (oGetInvoicingContactId != null)
             {
                 if (oGetInvoicingContactId.ToString() != "")
@@ -410,7 +410,7 @@ namespace GalleDor
                 }
             }
 
-            object oGetDeliveryAddressId = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SqlText(CustomerId) + "' AND IsMainDelivery='True'");
+            object oGetDeliveryAddressId = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SqlEscape(CustomerId) + "' AND IsMainDelivery='True'");
             if (oGetDeliveryAddressId != null)
             {
                 if (oGetDeliveryAddressId.ToString() != "")
@@ -419,7 +419,7 @@ namespace GalleDor
                 }
             }
 
-            object oGetDeliveryContactId = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SqlText(CustomerId) + "' AND IsMainDelivery='True'");
+            object oGetDeliveryContactId = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SqlEscape(CustomerId) + "' AND IsMainDelivery='True'");
             if (oGetDeliveryContactId != null)
             {
                 if (oGetDeliveryContactId.ToString() != "")
@@ -849,13 +849,13 @@ namespace GalleDor
                 string[] oSaleDocumentLineFields2 = { "Description", "DescriptionClear" };
                 // The description and then the prices on the order line for this item override the
                 // item's defaults. The note therefore keeps the ordered price.
-                GetCustomDesc("SaleDocumentLine", "ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oOriginId + "'", oSaleDocumentLineFields1, oSaleDocumentLineFields2, ref oBddInsLigne);
+                GetCustomDesc("SaleDocumentLine", "ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oOriginId + "'", oSaleDocumentLineFields1, oSaleDocumentLineFields2, ref oBddInsLigne);
 
                 string[] oMntFields = { 
                                         "NetPriceVatExcluded", "NetPriceVatIncluded", "NetPriceVatExcludedWithDiscount", "NetPriceVatIncludedWithDiscount", "NetAmountVatExcluded", "NetAmountVatExcludedWithDiscount", "NetAmountVatIncluded", "NetAmountVatIncludedWithDiscount",
                                         "VatAmount", "InterestRate", "InterestAmount", "NetInterestRate", "NetInterestAmount", "BrandRate", "TotalInterestAmount"
                                         };
-                GetCustomDesc("SaleDocumentLine", "ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oOriginId + "'", oMntFields, oMntFields, ref oBddInsLigne);
+                GetCustomDesc("SaleDocumentLine", "ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oOriginId + "'", oMntFields, oMntFields, ref oBddInsLigne);
 
                 // The movement id is always read. The counter is advanced only for stock-managed
                 // items, and only those lines store StockMovementId.
@@ -965,7 +965,7 @@ namespace GalleDor
                     TrackingMode oTrackingMode = GetTrackingMode(oLigneReliquat["code"].ToString());
                     if (oTrackingMode == TrackingMode.Lot)
                     {
-                        object oGetLimitDate = oScalar("SELECT TOP 1 LimitDate FROM TrackingStockItem WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "'");
+                        object oGetLimitDate = oScalar("SELECT TOP 1 LimitDate FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "'");
                         if (oGetLimitDate != null)
                         {
                             oLimitDate = oGetLimitDate.ToString();
@@ -989,7 +989,7 @@ namespace GalleDor
                 string oOrderedQuantity = "0";
                 // SUM covers every line of the item on the order, delivered or not. A null or
                 // empty result gives 0.
-                object oGetOrderedQuantity = oScalar("SELECT SUM(Quantity) FROM SaleDocumentLine WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oOriginId + "'");
+                object oGetOrderedQuantity = oScalar("SELECT SUM(Quantity) FROM SaleDocumentLine WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oOriginId + "'");
                 if (oGetOrderedQuantity != null && oGetOrderedQuantity.ToString().Trim() != "")
                 {
                     oOrderedQuantity = oGetOrderedQuantity.ToString();
@@ -1000,7 +1000,7 @@ namespace GalleDor
 
                 // Reliquat restant à livrer
                 string oRemainingQuantity = "0";
-                DataRow[] oLigneReliquatBdd = oBddArtReliquat.Tables[0].Select("code='" + SqlText(oLigneReliquat["code"].ToString().Trim()) + "'");
+                DataRow[] oLigneReliquatBdd = oBddArtReliquat.Tables[0].Select("code='" + SqlEscape(oLigneReliquat["code"].ToString().Trim()) + "'");
                 // The remaining quantity from the summary applies only when exactly one summary
                 // row matches. Otherwise 0 is written.
                 if (oLigneReliquatBdd.Length == 1)
@@ -1107,10 +1107,10 @@ namespace GalleDor
                         // order. The stock value is then recomputed from the new stock. The
                         // StockItem row is limited to this storehouse, but its value update is
                         // not.
-                        oNonQuery("UPDATE Item SET RealStock=RealStock - " + SqlNumber(oReliquatPdaQte) + ", OrderedQuantity=OrderedQuantity - " + SqlNumber(oReliquatPdaQte) + " WHERE Id='" + SqlText(oLigneReliquat["code"].ToString()) + "'");
-                        oNonQuery("UPDATE Item SET StockValue=RealStock*Pump WHERE Id='" + SqlText(oLigneReliquat["code"].ToString()) + "'");
-                        oNonQuery("UPDATE StockItem SET RealStock=RealStock - " + SqlNumber(oReliquatPdaQte) + ", OrderedQuantity=OrderedQuantity - " + SqlNumber(oReliquatPdaQte) + " WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND StorehouseId='" + oStock + "'");
-                        oNonQuery("UPDATE StockItem SET StockValue=RealStock*Pump WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "'");
+                        oNonQuery("UPDATE Item SET RealStock=RealStock - " + SqlNumber(oReliquatPdaQte) + ", OrderedQuantity=OrderedQuantity - " + SqlNumber(oReliquatPdaQte) + " WHERE Id='" + SqlEscape(oLigneReliquat["code"].ToString()) + "'");
+                        oNonQuery("UPDATE Item SET StockValue=RealStock*Pump WHERE Id='" + SqlEscape(oLigneReliquat["code"].ToString()) + "'");
+                        oNonQuery("UPDATE StockItem SET RealStock=RealStock - " + SqlNumber(oReliquatPdaQte) + ", OrderedQuantity=OrderedQuantity - " + SqlNumber(oReliquatPdaQte) + " WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND StorehouseId='" + oStock + "'");
+                        oNonQuery("UPDATE StockItem SET StockValue=RealStock*Pump WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "'");
                     }
                 }
 
@@ -1121,11 +1121,11 @@ namespace GalleDor
                     // The new line's Id is found by item, and by lot when there is one, within
                     // this note and at its own line order. It becomes the movement's
                     // DocumentLineId and the association's TransferedLineId.
-                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "' AND DocumentId='" + oIdBL + "' AND LineOrder=" + oOrder);
+                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "' AND DocumentId='" + oIdBL + "' AND LineOrder=" + oOrder);
                 }
                 else
                 {
-                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oIdBL + "' AND LineOrder=" + oOrder);
+                    oId = oScalar("SELECT Id FROM SaleDocumentLine WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND DocumentId='" + oIdBL + "' AND LineOrder=" + oOrder);
                 }
              
                 if (oTestBdd == false)
@@ -1154,7 +1154,7 @@ namespace GalleDor
                     // The quantity is stored negative because a delivery is an outgoing movement.
                     oBddInsStk.Add("Quantity", "-" + oReliquatPdaQte);
 
-                    object oOld1 = oScalar("SELECT RealStock FROM Item WHERE Id='" + SqlText(oLigneReliquat["code"].ToString()) + "'");
+                    object oOld1 = oScalar("SELECT RealStock FROM Item WHERE Id='" + SqlEscape(oLigneReliquat["code"].ToString()) + "'");
                     // Item.RealStock has already been reduced by this line at this point.
                     double oRealStock = double.Parse(oOld1.ToString());
 
@@ -1164,7 +1164,7 @@ namespace GalleDor
                     {
                         // For a tracked line, the unit cost is taken from a movement of the same
                         // item and lot. Without one, it stays 0.
-                        object oOld2a = oScalar("SELECT UnitCost FROM StockMovement WHERE ItemId='" + oLigneReliquat["code"].ToString().Replace("'", "''") + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "'");
+                        object oOld2a = oScalar("SELECT UnitCost FROM StockMovement WHERE ItemId='" + oLigneReliquat["code"].ToString().Replace("'", "''") + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "'");
                         if (oOld2a != null)
                         {
                             oOld2 = double.Parse(oOld2a.ToString());
@@ -1175,13 +1175,13 @@ namespace GalleDor
                         double oSumEntrer = 0.0;
                         double oSumSortir = 0.0;
 
-                        object oSumIn = oScalar("SELECT SUM(Cost) FROM StockMovement WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND Quantity > 0");
+                        object oSumIn = oScalar("SELECT SUM(Cost) FROM StockMovement WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND Quantity > 0");
                         if (oSumIn != null && oSumIn.ToString() != "")
                         {
                             oSumEntrer = double.Parse(oSumIn.ToString());
                         }
 
-                        object oSumOut = oScalar("SELECT SUM(Cost) FROM StockMovement WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND Quantity < 0");
+                        object oSumOut = oScalar("SELECT SUM(Cost) FROM StockMovement WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND Quantity < 0");
                         if (oSumOut != null && oSumOut.ToString() != "")
                         {
                             oSumSortir = double.Parse(oSumOut.ToString());
@@ -1204,7 +1204,7 @@ namespace GalleDor
                     double oTotalNotSure = double.Parse(oReliquatPdaQte) * oOld2;
                     double oTotalStockV2 = 0.0;
                     
-                    object oGetStockValue = oScalar("SELECT TOP 1 StockValue FROM StockMovement WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' ORDER BY Id DESC");
+                    object oGetStockValue = oScalar("SELECT TOP 1 StockValue FROM StockMovement WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' ORDER BY Id DESC");
 
                     if (oGetStockValue == null)
                     {
@@ -1229,14 +1229,14 @@ namespace GalleDor
                         {
                             // Lot stock is limited to this storehouse, and uses the raw picked
                             // quantity through SqlNumber.
-                            oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock - " + SqlNumber(oLigneReliquat["qte"].ToString()) + " WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
-                            oNonQuery("UPDATE TrackingStockItem SET StockValue = RealStock*UnitValue WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
+                            oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock - " + SqlNumber(oLigneReliquat["qte"].ToString()) + " WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
+                            oNonQuery("UPDATE TrackingStockItem SET StockValue = RealStock*UnitValue WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
                         }
 
                         double oOld3 = 0.0;
                         // The lot stock is read after the decrement and recorded on the movement.
                         // A missing row gives 0.
-                        object oRealStockTrack = oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlText(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
+                        object oRealStockTrack = oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
                         
                         if (oRealStockTrack != null)
                         {
@@ -1297,11 +1297,11 @@ namespace GalleDor
                 // are updated and linked.
                 if (oReliquatPdaLot != "")
                 {
-                    oResultatLigneOrigine = oArtToOrigine.Tables[0].Select("ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "' AND (TrackingNumber='" + SqlText(oReliquatPdaLot) + "' OR ISNULL(TrackingNumber, '')='')");
+                    oResultatLigneOrigine = oArtToOrigine.Tables[0].Select("ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND (TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "' OR ISNULL(TrackingNumber, '')='')");
                 }
                 else
                 {
-                    oResultatLigneOrigine = oArtToOrigine.Tables[0].Select("ItemId='" + SqlText(oLigneReliquat["code"].ToString()) + "'");
+                    oResultatLigneOrigine = oArtToOrigine.Tables[0].Select("ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "'");
                 }
 
                 foreach (DataRow oLigElemnetOriginebis in oResultatLigneOrigine)
@@ -1564,7 +1564,7 @@ namespace GalleDor
                             oNonQuery(oNBPrint);
                             // The customer's current amount is lowered by each payment. SqlNumber
                             // writes the amount with an invariant dot.
-                            oNonQuery("UPDATE Customer SET CurrentAmount=CurrentAmount - " + SqlNumber(ReglementMontant[p1]) + " WHERE Id='" + SqlText(CustomerId) + "'");
+                            oNonQuery("UPDATE Customer SET CurrentAmount=CurrentAmount - " + SqlNumber(ReglementMontant[p1]) + " WHERE Id='" + SqlEscape(CustomerId) + "'");
                         }
                         else
                         {
@@ -1661,15 +1661,6 @@ namespace GalleDor
             }
 
             return "OK";
-        }
-
-        /// <summary>
-        /// Quotes are doubled for SQL string literals, and null becomes an empty string. "l'x"
-        /// becomes "l''x".
-        /// </summary>
-        private static string SqlText(string value)
-        {
-            return value == null ? "" : value.Replace("'", "''");
         }
 
         /// <summary>

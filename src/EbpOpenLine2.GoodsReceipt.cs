@@ -49,7 +49,7 @@ namespace GalleDor{
 				}
 				
 				// Controle si le bon de commande existe déjà et s'il est pras reçu en totalité
-				object oObjectDocumentState=oScalar("SELECT DeliveryState FROM PurchaseDocument WHERE DocumentNumber='"+EscapeSqlLiteral(OriginDocumentNumber)+"' AND DocumentType='8'");
+				object oObjectDocumentState=oScalar("SELECT DeliveryState FROM PurchaseDocument WHERE DocumentNumber='"+SqlEscape(OriginDocumentNumber)+"' AND DocumentType='8'");
 				// A null scalar means no order of type 8 carries this number. Without Fake, the
 				// method stops here, before anything is written.
 				if (oObjectDocumentState==null)
@@ -113,7 +113,7 @@ namespace GalleDor{
 					oEcoTaxWidthForUser=false;
 				}
 				// Récuération de l'Id Bon de commande
-				string OriginDocumentId= oScalar("SELECT Id FROM PurchaseDocument WHERE DocumentNumber='"+EscapeSqlLiteral(OriginDocumentNumber)+"' AND DocumentType='8'").ToString();
+				string OriginDocumentId= oScalar("SELECT Id FROM PurchaseDocument WHERE DocumentNumber='"+SqlEscape(OriginDocumentNumber)+"' AND DocumentType='8'").ToString();
 				// Récupération des articles du  Bon de commande
 				DataSet OriginPurchaseDocuments=oDataSet("SELECT ItemId, Quantity, DeliveredQuantity, RemainingQuantityToDeliver FROM PurchaseDocumentLine WHERE DocumentId='"+OriginDocumentId+"'");
 				string oNewDeliveryState="";
@@ -141,7 +141,7 @@ namespace GalleDor{
 					double ControlCMQuantity=0;
 					OriginLineNumber=OriginLineNumber+1;
 					// Controle de la quantité articles du fichier
-					DataRow[] ControlCMRows=oDs.Tables[0].Select("code='"+EscapeSqlLiteral(oRow["ItemId"].ToString())+"'");
+					DataRow[] ControlCMRows=oDs.Tables[0].Select("code='"+SqlEscape(oRow["ItemId"].ToString())+"'");
 					foreach (DataRow oControlRow in ControlCMRows)
 					{
 						ControlCMQuantity=ControlCMQuantity+double.Parse(oControlRow["qte"].ToString());				
@@ -175,14 +175,14 @@ namespace GalleDor{
 				{
 					if (oRow["lot"].ToString().Trim()!="")
 					{
-						object oManageLotItem=oScalar("SELECT TrackingMode FROM Item WHERE Id='"+EscapeSqlLiteral(oRow["code"].ToString().Trim())+"'");
+						object oManageLotItem=oScalar("SELECT TrackingMode FROM Item WHERE Id='"+SqlEscape(oRow["code"].ToString().Trim())+"'");
 						string oLotHandling=oManageLotItem.ToString();
 						// TrackingMode "1" means serial numbers. A serial that already has a
 						// RealStock of 1 or more cannot be received again. Lot-tracked items
 						// (other modes) may receive the same lot more than once.
 						if (oLotHandling=="1")
 						{
-							object oRealStockNUMEROSERIE=oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString().Trim())+"' AND TrackingNumber='"+EscapeSqlLiteral(oRow["lot"].ToString().Trim())+"'");
+							object oRealStockNUMEROSERIE=oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='"+SqlEscape(oRow["code"].ToString().Trim())+"' AND TrackingNumber='"+SqlEscape(oRow["lot"].ToString().Trim())+"'");
 							if(oRealStockNUMEROSERIE!=null)
 							{
 								if(double.Parse(oRealStockNUMEROSERIE.ToString())>=1)
@@ -292,7 +292,7 @@ namespace GalleDor{
 				string VatId="";
 				string SupplierInvoicingAddressId="";
 				string SupplierDeliverydAddressId="";
-				object oTerritorialityIdFourn=oScalar("SELECT TerritorialityId FROM Supplier WHERE Id='"+EscapeSqlLiteral(SupplierId)+"'");
+				object oTerritorialityIdFourn=oScalar("SELECT TerritorialityId FROM Supplier WHERE Id='"+SqlEscape(SupplierId)+"'");
 				TerritorialityId=oTerritorialityIdFourn.ToString();
 				
 				// Detemination du code TVA selon la territorialité
@@ -300,7 +300,7 @@ namespace GalleDor{
 				VatId=oVatId.ToString();
 
 				// Detemination de l'id du contact principal de facturation
-				object oSupplierInvoicingAddressId=oScalar("SELECT Id FROM Address WHERE AssociatedSupplierId='"+EscapeSqlLiteral(SupplierId)+"' AND IsMainInvoicing='True'");
+				object oSupplierInvoicingAddressId=oScalar("SELECT Id FROM Address WHERE AssociatedSupplierId='"+SqlEscape(SupplierId)+"' AND IsMainInvoicing='True'");
 				// The address Ids stay empty when the supplier has no main invoicing or delivery
 				// address. The matching header fields are then left out rather than written as
 				// empty values.
@@ -310,7 +310,7 @@ namespace GalleDor{
 				}
 
 				// Detemination de l'id du contact principal de livraison
-				object oSupplierDeliveryAddressId=oScalar("SELECT Id FROM Address WHERE AssociatedSupplierId='"+EscapeSqlLiteral(SupplierId)+"' AND IsMainDelivery='True'");
+				object oSupplierDeliveryAddressId=oScalar("SELECT Id FROM Address WHERE AssociatedSupplierId='"+SqlEscape(SupplierId)+"' AND IsMainDelivery='True'");
 				if (oSupplierDeliveryAddressId!=null && oSupplierDeliveryAddressId.ToString()!="")
 				{
 					SupplierDeliverydAddressId=oSupplierDeliveryAddressId.ToString();
@@ -604,7 +604,7 @@ namespace GalleDor{
 					// Controle si on gères les lots/Numeros de série pour l'article
 					if (CommandeLoT!="")
 					{
-						object oManageLotItem=oScalar("SELECT TrackingMode FROM Item WHERE Id='"+EscapeSqlLiteral(oRow["code"].ToString().Trim())+"'");
+						object oManageLotItem=oScalar("SELECT TrackingMode FROM Item WHERE Id='"+SqlEscape(oRow["code"].ToString().Trim())+"'");
 						LotHandling=oManageLotItem.ToString();
 
 						if (Fake==true) 
@@ -650,8 +650,8 @@ namespace GalleDor{
 					// Prices, and then descriptions, are taken from the order line for the same
 					// item. They override the Item card values, so the receipt carries the ordered
 					// prices.
-					GetCustomDesc("PurchaseDocumentLine","ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'",ItemFields3,ItemFields3,ref DocLineHeader);
-					GetCustomDesc("PurchaseDocumentLine","ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'",new string[]{"Description","DescriptionClear"},new string[]{"Description","DescriptionClear"},ref DocLineHeader);
+					GetCustomDesc("PurchaseDocumentLine","ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'",ItemFields3,ItemFields3,ref DocLineHeader);
+					GetCustomDesc("PurchaseDocumentLine","ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'",new string[]{"Description","DescriptionClear"},new string[]{"Description","DescriptionClear"},ref DocLineHeader);
 					
 					// Charge un n° de mouvement de stock pour le futur mouvement lié au document si besoin
 					string CurrentStockMovementId=AutoIncrement("StockMovement¤Id");
@@ -828,14 +828,14 @@ namespace GalleDor{
 							// RealStock rises and SuppliersOrderedQuantity falls by the received
 							// quantity. Commas are swapped for dots because the quantity is placed
 							// straight into SQL text.
-							oNonQuery("UPDATE Item SET RealStock=RealStock + "+CommandeQuantity.Replace(',','.')+", SuppliersOrderedQuantity=SuppliersOrderedQuantity - "+CommandeQuantity.Replace(',','.')+" WHERE Id='"+EscapeSqlLiteral(DocLineHeader["ItemId"])+"'");
+							oNonQuery("UPDATE Item SET RealStock=RealStock + "+CommandeQuantity.Replace(',','.')+", SuppliersOrderedQuantity=SuppliersOrderedQuantity - "+CommandeQuantity.Replace(',','.')+" WHERE Id='"+SqlEscape(DocLineHeader["ItemId"])+"'");
 							// StockValue is recomputed right after the quantity changes, so it
 							// reflects the new RealStock at the current Pump.
-							oNonQuery("UPDATE Item SET StockValue=RealStock*Pump WHERE Id='"+EscapeSqlLiteral(DocLineHeader["ItemId"])+"'");
-							oNonQuery("UPDATE StockItem SET RealStock=RealStock + "+CommandeQuantity.Replace(',','.')+", SuppliersOrderedQuantity=SuppliersOrderedQuantity - "+CommandeQuantity.Replace(',','.')+" WHERE ItemId='"+EscapeSqlLiteral(DocLineHeader["ItemId"])+"' AND StorehouseId='"+StorehouseId+"'");
+							oNonQuery("UPDATE Item SET StockValue=RealStock*Pump WHERE Id='"+SqlEscape(DocLineHeader["ItemId"])+"'");
+							oNonQuery("UPDATE StockItem SET RealStock=RealStock + "+CommandeQuantity.Replace(',','.')+", SuppliersOrderedQuantity=SuppliersOrderedQuantity - "+CommandeQuantity.Replace(',','.')+" WHERE ItemId='"+SqlEscape(DocLineHeader["ItemId"])+"' AND StorehouseId='"+StorehouseId+"'");
 							// This revaluation has no StorehouseId filter, so it recomputes the
 							// stock value for the item in every storehouse.
-							oNonQuery("UPDATE StockItem SET StockValue=RealStock*Pump WHERE ItemId='"+EscapeSqlLiteral(DocLineHeader["ItemId"])+"'");
+							oNonQuery("UPDATE StockItem SET StockValue=RealStock*Pump WHERE ItemId='"+SqlEscape(DocLineHeader["ItemId"])+"'");
 						 
 						}
 					}
@@ -852,12 +852,12 @@ namespace GalleDor{
 					// so two file rows with the same item each resolve to their own line.
 					if (CommandeLoT!="")
 					{
-						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"' AND LineOrder="+DocLineHeader["LineOrder"]);
+						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND TrackingNumber='"+SqlEscape(CommandeLoT)+"' AND LineOrder="+DocLineHeader["LineOrder"]);
 						OriginCommandLineId=oCommandLineId.ToString();
 					}
 					else
 					{
-						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND LineOrder="+DocLineHeader["LineOrder"]);
+						object oCommandLineId=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE DocumentId='"+PurchaseDeliveryId+"' AND ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND LineOrder="+DocLineHeader["LineOrder"]);
 						OriginCommandLineId=oCommandLineId.ToString();
 					}
 					// Charge un n° de document pour le mouvement de stock associer au document
@@ -883,13 +883,13 @@ namespace GalleDor{
 						SrvDocumentStockMovement.Add("Quantity",CommandeQuantity);
 					
 						// Recup du pump
-						object oItemPump=oScalar("SELECT Pump FROM Item WHERE Id='"+EscapeSqlLiteral(oRow["code"].ToString())+"'");
+						object oItemPump=oScalar("SELECT Pump FROM Item WHERE Id='"+SqlEscape(oRow["code"].ToString())+"'");
 						string PumpValue=oItemPump.ToString();
 
 						// Calcul du Stock Réel actuelle
 						double ItemStockValue=0;
 						// A missing StockItem row counts as holding exactly the received quantity.
-						object oItemStockValue=oScalar("SELECT RealStock FROM StockItem WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND StorehouseId='"+StorehouseId+"'");
+						object oItemStockValue=oScalar("SELECT RealStock FROM StockItem WHERE ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND StorehouseId='"+StorehouseId+"'");
 						if (oItemStockValue==null)
 						{
 							ItemStockValue=double.Parse(CommandeQuantity);
@@ -903,7 +903,7 @@ namespace GalleDor{
 						string[] CostFields1={"CostPrice","NetPriceVatExcludedWithDiscount"};
 						string[] CostFields2={"UnitCost","Pump"};
 						// Mise à jour du document sans arrondis
-						GetCustomDesc("PurchaseDocumentLine","ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'",CostFields1,CostFields2,ref SrvDocumentStockMovement);
+						GetCustomDesc("PurchaseDocumentLine","ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'",CostFields1,CostFields2,ref SrvDocumentStockMovement);
 						// The movement cost is the unit cost multiplied by the quantity. For
 						// example, 4.50 × 3 gives 13.50.
 						double TotalValue=double.Parse(SrvDocumentStockMovement["UnitCost"])*double.Parse(CommandeQuantity);
@@ -916,7 +916,7 @@ namespace GalleDor{
 						// The new stock value adds this cost to the StockValue of the last
 						// movement for the item and storehouse, as ordered by Id. With no earlier
 						// movement, it equals the cost.
-						object oTotalStockValue=oScalar("SELECT TOP 1 StockValue FROM StockMovement WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND StorehouseId='"+StorehouseId+"' ORDER BY Id DESC");
+						object oTotalStockValue=oScalar("SELECT TOP 1 StockValue FROM StockMovement WHERE ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND StorehouseId='"+StorehouseId+"' ORDER BY Id DESC");
 						if (oTotalStockValue==null)
 						{
 							TotalStockValue=TotalValue;
@@ -958,7 +958,7 @@ namespace GalleDor{
 					// Si des informations de lot sont saisies
 					if (CommandeLoT!="")
 					{
-						object oItemCostPrice=oScalar("SELECT CostPrice FROM Item WHERE Id='"+EscapeSqlLiteral(oRow["code"].ToString())+"'");
+						object oItemCostPrice=oScalar("SELECT CostPrice FROM Item WHERE Id='"+SqlEscape(oRow["code"].ToString())+"'");
 						string CostPriceValue=oItemCostPrice.ToString();
 
 						// Si on gère les N° de série
@@ -987,13 +987,13 @@ namespace GalleDor{
 						else
 						{
 							// Controle si le N° de lot existe dans la base
-							object oIsNewLot=oScalar("SELECT ItemId FROM TrackingStockItem WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
+							object oIsNewLot=oScalar("SELECT ItemId FROM TrackingStockItem WHERE ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND TrackingNumber='"+SqlEscape(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
 							// Si oui on met juste à qur la qté du lot
 							if (oIsNewLot!=null)
 							{
 								if (Fake==false) 
 								{
-									oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + "+CommandeQuantity.Replace(',','.')+" WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
+									oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock + "+CommandeQuantity.Replace(',','.')+" WHERE ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND TrackingNumber='"+SqlEscape(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
 								}
 							}
 							// Sinon on crée le numéro de lot
@@ -1022,7 +1022,7 @@ namespace GalleDor{
 						// The value of the lot or serial is recomputed as quantity × the CostPrice
 						// of the item card, for both the new-row and updated-row cases. This
 						// update runs even when Fake is true.
-						oNonQuery("UPDATE TrackingStockItem SET StockValue = RealStock*UnitValue WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND TrackingNumber='"+EscapeSqlLiteral(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
+						oNonQuery("UPDATE TrackingStockItem SET StockValue = RealStock*UnitValue WHERE ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND TrackingNumber='"+SqlEscape(CommandeLoT)+"' AND StorehouseId='"+StorehouseId+"'");
 					}
 					// Constitution du montant total hT et Ht de chaque ligne d'article
 					LineTotalVatExcluded=LineTotalVatExcluded+TotalAmountVatExcluded;
@@ -1046,7 +1046,7 @@ namespace GalleDor{
 					string Current_CM_DocumentLine_ID="";
 					// The order line is matched by item alone. When the order holds the same item
 					// on several lines, only the first one returned is updated.
-					object oCurrent_CM_DocumentLine_ID=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE ItemId='"+EscapeSqlLiteral(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'");
+					object oCurrent_CM_DocumentLine_ID=oScalar("SELECT Id FROM PurchaseDocumentLine WHERE ItemId='"+SqlEscape(oRow["code"].ToString())+"' AND DocumentId='"+OriginDocumentId+"'");
 					if (oCurrent_CM_DocumentLine_ID!=null)
 					{
 						Current_CM_DocumentLine_ID=oCurrent_CM_DocumentLine_ID.ToString();
@@ -1387,15 +1387,6 @@ namespace GalleDor{
 				Log("InsCM",ex);
 				return "PB";
 			}
-		}
-
-		/// <summary>
-		/// Doubles every single quote so a value can sit inside a '...' SQL literal. A null value
-		/// gives an empty literal rather than throwing. For example, O'Brien becomes O''Brien.
-		/// </summary>
-		private static string EscapeSqlLiteral(string value)
-		{
-			return value==null ? "" : value.Replace("'","''");
 		}
 	}
 }

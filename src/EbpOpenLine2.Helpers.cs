@@ -290,9 +290,9 @@ namespace GalleDor
         /// </summary>
         public string GetItemTvaRate(string ItemId)
         {
-            object Result = oScalar("SELECT VatId FROM Item WHERE Id='" + EscapeSqlValue(ItemId) + "'");
+            object Result = oScalar("SELECT VatId FROM Item WHERE Id='" + SqlEscape(ItemId) + "'");
             string VatId = Result.ToString();
-            Result = oScalar("SELECT Rate FROM Vat WHERE Id='" + EscapeSqlValue(VatId) + "'");
+            Result = oScalar("SELECT Rate FROM Vat WHERE Id='" + SqlEscape(VatId) + "'");
             string Rate = Result.ToString();
             return Rate;
         }
@@ -319,11 +319,11 @@ namespace GalleDor
             foreach (DataRow dr in oDs.Tables[0].Rows)
             {
                 // Each line assumes the item exists. A missing item makes Rows[0] throw.
-                DataSet ItemDs = oDataSet("SELECT VatId, VatAmount, CostPrice, EcotaxId FROM Item WHERE Id='" + EscapeSqlValue(dr["code"].ToString().Trim()) + "'");
+                DataSet ItemDs = oDataSet("SELECT VatId, VatAmount, CostPrice, EcotaxId FROM Item WHERE Id='" + SqlEscape(dr["code"].ToString().Trim()) + "'");
                 // The slot is chosen before TvaTab is filled below, so lines with the same VatId
                 // accumulate into the same slot.
                 int itab = GetTabIndex(TvaTab, ItemDs.Tables[0].Rows[0]["VatId"].ToString());
-                object Result_Rate = oScalar("SELECT Rate FROM Vat WHERE Id='" + EscapeSqlValue(ItemDs.Tables[0].Rows[0]["VatId"].ToString()) + "'");
+                object Result_Rate = oScalar("SELECT Rate FROM Vat WHERE Id='" + SqlEscape(ItemDs.Tables[0].Rows[0]["VatId"].ToString()) + "'");
                 string Rate = Result_Rate.ToString();
                 // On purchases, the VAT per unit is recalculated from CostPrice and overrides the
                 // VatAmount stored on the item. For example, rate 20 and cost 50 give 10.
@@ -333,7 +333,7 @@ namespace GalleDor
                 ItemDs.Tables[0].Rows[0]["VatAmount"] = VatAmount.ToString();
                 if (ItemDs.Tables[0].Rows[0]["EcotaxId"].ToString() != "")
                 {
-                    object Result_EcotaxAmoutVatIncluded = oScalar("SELECT AmountVatInclued FROM Ecotax WHERE Id='" + EscapeSqlValue(ItemDs.Tables[0].Rows[0]["EcotaxId"].ToString()) + "'");
+                    object Result_EcotaxAmoutVatIncluded = oScalar("SELECT AmountVatInclued FROM Ecotax WHERE Id='" + SqlEscape(ItemDs.Tables[0].Rows[0]["EcotaxId"].ToString()) + "'");
                     double EcotaxAmoutVatIncluded = double.Parse(Result_EcotaxAmoutVatIncluded.ToString());
                     // Splits a VAT-inclusive eco-tax amount into its VAT share. For example, rate
                     // 20 and 1.20 inclusive give 20 × 1.20 / 120 = 0.20.
@@ -437,13 +437,13 @@ namespace GalleDor
 
             foreach (DataRow dr in oDs.Tables[0].Rows)
             {
-                DataSet ItemDs = oDataSet("SELECT VatId, VatAmount, SalePriceVatExcluded, EcotaxId FROM Item WHERE Id='" + EscapeSqlValue(dr["code"].ToString().Trim()) + "'");
+                DataSet ItemDs = oDataSet("SELECT VatId, VatAmount, SalePriceVatExcluded, EcotaxId FROM Item WHERE Id='" + SqlEscape(dr["code"].ToString().Trim()) + "'");
                 int itab = GetTabIndex(TvaTab, ItemDs.Tables[0].Rows[0]["VatId"].ToString());
-                object Result_Rate = oScalar("SELECT Rate FROM Vat WHERE Id='" + EscapeSqlValue(ItemDs.Tables[0].Rows[0]["VatId"].ToString()) + "'");
+                object Result_Rate = oScalar("SELECT Rate FROM Vat WHERE Id='" + SqlEscape(ItemDs.Tables[0].Rows[0]["VatId"].ToString()) + "'");
                 string Rate = Result_Rate.ToString();
                 if (ItemDs.Tables[0].Rows[0]["EcotaxId"].ToString() != "")
                 {
-                    object Result_EcotaxAmoutVatExcluded = oScalar("SELECT AmountVatExcluded FROM Ecotax WHERE Id='" + EscapeSqlValue(ItemDs.Tables[0].Rows[0]["EcotaxId"].ToString()) + "'");
+                    object Result_EcotaxAmoutVatExcluded = oScalar("SELECT AmountVatExcluded FROM Ecotax WHERE Id='" + SqlEscape(ItemDs.Tables[0].Rows[0]["EcotaxId"].ToString()) + "'");
                     double EcotaxAmoutVatExcluded = double.Parse(Result_EcotaxAmoutVatExcluded.ToString());
                     // Eco-tax VAT is derived from the VAT-exclusive eco-tax amount and rounded per
                     // unit before multiplying by quantity. For example, 0.83 at rate 20 gives
@@ -562,7 +562,7 @@ namespace GalleDor
 
             // If the third party is missing, only the "no longer exists" message is returned and
             // the address checks are skipped.
-            object Result = oScalar("SELECT Id FROM " + TierType + " WHERE Id='" + EscapeSqlValue(TierId) + "'");
+            object Result = oScalar("SELECT Id FROM " + TierType + " WHERE Id='" + SqlEscape(TierId) + "'");
             if (Result == null)
             {
                 strResult = "Inconnu";
@@ -602,7 +602,7 @@ namespace GalleDor
             // reported as missing.
             foreach (string iName in ErrorState.AllKeys)
             {
-                Result = oScalar("SELECT Id FROM " + TierType + " WHERE Id='" + EscapeSqlValue(TierId) + "' AND " + iName + "<>''");
+                Result = oScalar("SELECT Id FROM " + TierType + " WHERE Id='" + SqlEscape(TierId) + "' AND " + iName + "<>''");
                 if (Result == null)
                 {
                     ErrorState[iName] = "PB";
@@ -725,7 +725,7 @@ namespace GalleDor
                 // The stored counter must parse as an integer.
                 int iLenght = int.Parse(Result.ToString());
                 iLenght = iLenght + 1;
-                oNonQuery("UPDATE EbpSysAutoIncrement SET incValue='" + iLenght.ToString().PadLeft(Pad, '0') + "' WHERE incName='" + EscapeSqlValue(Field) + "'");
+                oNonQuery("UPDATE EbpSysAutoIncrement SET incValue='" + iLenght.ToString().PadLeft(Pad, '0') + "' WHERE incName='" + SqlEscape(Field) + "'");
             }
             catch (NullReferenceException)
             {
@@ -733,17 +733,8 @@ namespace GalleDor
                 // "2", padded (for example "0002"). This follows the "1" that AutoIncrement
                 // returns for a missing row. Any other error goes to the caller.
                 string Lenght = "2";
-                oNonQuery("INSERT EbpSysAutoIncrement (incName, incValue) VALUES ('" + EscapeSqlValue(Field) + "', '" + Lenght.PadLeft(Pad, '0') + "')");
+                oNonQuery("INSERT EbpSysAutoIncrement (incName, incValue) VALUES ('" + SqlEscape(Field) + "', '" + Lenght.PadLeft(Pad, '0') + "')");
             }
-        }
-
-        /// <summary>
-        /// Doubles single quotes so the value can sit inside a '...' SQL literal. Null passes
-        /// through as null.
-        /// </summary>
-        private static string EscapeSqlValue(string Value)
-        {
-            return Value == null ? null : Value.Replace("'", "''");
         }
 
         /// <summary>
@@ -827,7 +818,7 @@ namespace GalleDor
             // Removes the trailing ", " left by the loop.
             SQL = SQL.Substring(0, SQL.Length - 2);
             SQL = SQL + " FROM " + Table + " ";
-            SQL = SQL + "WHERE Id='" + EscapeSqlValue(Id) + "'";
+            SQL = SQL + "WHERE Id='" + SqlEscape(Id) + "'";
             DataSet ds = oDataSet(SQL);
             for (int ic = 0; ic < ds.Tables[0].Columns.Count; ic++)
             {
