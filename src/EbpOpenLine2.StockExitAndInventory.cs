@@ -58,18 +58,18 @@ namespace GalleDor
 					string statement= "";
 
 					string depWhere = "";
-					string wmnt = "";
+					string filterLevel = "";
 
-					// A location is taken into account only when a warehouse is also given; wmnt
+					// A location is taken into account only when a warehouse is also given; filterLevel
 					// is "Loc" only when both are filled.
 					if (oRow["dep"].ToString().Trim() != "")
 					{
-						wmnt = "Dep";
+						filterLevel = "Dep";
 						depWhere = " AND StorehouseId='" + SqlEscape(oRow["dep"].ToString().Trim()) + "'";
 
 						if (oRow["loc"].ToString().Trim() != "")
 						{
-							wmnt = "Loc";
+							filterLevel = "Loc";
 							depWhere = depWhere + " AND LocationId='" + SqlEscape(oRow["loc"].ToString().Trim()) + "'";
 						}
 					}
@@ -88,11 +88,11 @@ namespace GalleDor
 						{
 							statement = "SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oRow["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlEscape(oRow["lot"].ToString().Trim()) + "'";
 
-							object truc = oScalar(statement);
-							if (truc != null)
+							object oRealStock = oScalar(statement);
+							if (oRealStock != null)
 							{
 								// Parsed with the current culture, unlike SqlNumber.
-								double dblsto = double.Parse(truc.ToString());
+								double dblsto = double.Parse(oRealStock.ToString());
 								if (dblsto == 0)
 								{
 									errorString = errorString + "Le numéro de série '" + oRow["lot"].ToString().Trim() + "' de l'article '" + oRow["code"].ToString().Trim() + "' n'est pas en stock.\r\n";
@@ -101,11 +101,11 @@ namespace GalleDor
 								{
 									// With a warehouse but no location, the warehouse is not
 									// checked here.
-									if (wmnt == "Loc")
+									if (filterLevel == "Loc")
 									{
 										statement = "SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oRow["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlEscape(oRow["lot"].ToString().Trim()) + "'" + depWhere;
-										truc = oScalar(statement);
-										if (truc == null)
+										oRealStock = oScalar(statement);
+										if (oRealStock == null)
 										{
 											errorString = errorString + "Le numéro de série '" + oRow["lot"].ToString().Trim() + "' de l'article '" + oRow["code"].ToString().Trim() + "' n'est pas en stock dans l'emplacement '" + oRow["loc"].ToString().Trim() + "'.\r\n";
 										}
@@ -121,16 +121,16 @@ namespace GalleDor
 						else if (iTrackOb == "2")
 						{
 							statement = "SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oRow["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlEscape(oRow["lot"].ToString().Trim()) + "'";
-							object truc = oScalar(statement);
-							if (truc != null)
+							object oRealStock = oScalar(statement);
+							if (oRealStock != null)
 							{
-								if (wmnt == "Loc")
+								if (filterLevel == "Loc")
 								{
 									statement = "SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oRow["code"].ToString().Trim()) + "' AND TrackingNumber='" + SqlEscape(oRow["lot"].ToString().Trim()) + "'" + depWhere;
-									truc = oScalar(statement);
-									if (truc != null)
+									oRealStock = oScalar(statement);
+									if (oRealStock != null)
 									{
-										double dblsto = double.Parse(truc.ToString());
+										double dblsto = double.Parse(oRealStock.ToString());
 										if (dblsto < double.Parse(oRow["qte"].ToString()))
 										{
 											errorString = errorString + "Le numéro de lot '" + oRow["lot"].ToString().Trim() + "' de l'article '" + oRow["code"].ToString().Trim() + "' n'est pas en stock en quantité suffisante dans l'emplacement '" + oRow["loc"].ToString().Trim() + "'.\r\n";
@@ -144,7 +144,7 @@ namespace GalleDor
 								}
 								else
 								{
-									double dblsto = double.Parse(truc.ToString());
+									double dblsto = double.Parse(oRealStock.ToString());
 									if (dblsto < double.Parse(oRow["qte"].ToString()))
 									{
 										errorString = errorString + "Le numéro de lot '" + oRow["lot"].ToString().Trim() + "' de l'article '" + oRow["code"].ToString().Trim() + "' n'est pas en stock en quantité suffisante.\r\n";
@@ -174,13 +174,13 @@ namespace GalleDor
 
 				string Id = "";
 				string DocumentNumber = "'BS00000010'";
-				string seg1 = "BS";
-				string seg2 = "'10'";
+				string NumberPrefix = "BS";
+				string NumberSuffix = "'10'";
 				string DocumentOrder = "'118'";
-				string Version = "1";
+				string DocumentType = "1";
 				string strSQL = "";
 
-				seg1 = GetPrefixe("NumberingOptions.PickNumberingPrefix", "BS");
+				NumberPrefix = GetPrefixe("NumberingOptions.PickNumberingPrefix", "BS");
 				// The stored counter's length pads the number, and both counters are advanced with
 				// it.
 				int suffixePadLength = 0; // Contient la longueur de la partie entière
@@ -200,29 +200,29 @@ namespace GalleDor
 
 				if (VersionSevenB)
 				{
-					seg2 = AutoIncrement("PickStockDocument¤NextId¤0");
+					NumberSuffix = AutoIncrement("PickStockDocument¤NextId¤0");
 					NextAutoIncrement("PickStockDocument¤NextId¤0", suffixePadLength);
 				}
 				else
 				{
-					seg2 = AutoIncrement("PickStockDocument¤NextId");
+					NumberSuffix = AutoIncrement("PickStockDocument¤NextId");
 					NextAutoIncrement("PickStockDocument¤NextId", suffixePadLength);
 				}
 				// The prefix is followed by the counter value padded to the stored width. Example:
 				// "BS" and "10" stored as "00000010" give "BS00000010".
-				DocumentNumber = seg1 + seg2.PadLeft(suffixePadLength, '0');
+				DocumentNumber = NumberPrefix + NumberSuffix.PadLeft(suffixePadLength, '0');
 
 				NameValueCollection DocFields = new NameValueCollection(CommonFields);
 				// NEWID() and CURRENT_TIMESTAMP are passed as text; they only work as SQL
 				// functions if SqlIns writes them unquoted.
 				DocFields.Add("Id", "NEWID()");
 				DocFields.Add("DocumentNumber", DocumentNumber);
-				DocFields.Add("NumberPrefix", seg1);
-				DocFields.Add("NumberSuffix", seg2);
+				DocFields.Add("NumberPrefix", NumberPrefix);
+				DocFields.Add("NumberSuffix", NumberSuffix);
 				DocFields.Add("DocumentDate", "CURRENT_TIMESTAMP");
 				DocFields.Add("GlobalDocumentOrder", DocumentOrder);
 				DocFields.Add("StorehouseId", StorehouseId);
-				DocFields.Add("DocumentType", Version);
+				DocFields.Add("DocumentType", DocumentType);
 				DocFields.Add("sysEditCounter", "1");
 				if (VersionSevenB)
 				{
@@ -244,8 +244,8 @@ namespace GalleDor
 					{
 						// The new document is found again by number and type 1, which assumes that
 						// number is unique for pick documents.
-						object truc = oScalar("SELECT Id FROM StockDocument WHERE DocumentNumber='" + SqlEscape(DocumentNumber) + "' AND DocumentType='1'");
-						Id = truc.ToString();
+						object oDocumentId = oScalar("SELECT Id FROM StockDocument WHERE DocumentNumber='" + SqlEscape(DocumentNumber) + "' AND DocumentType='1'");
+						Id = oDocumentId.ToString();
 					}
 					else
 					{
@@ -280,8 +280,8 @@ namespace GalleDor
 						{
 							lot = xi["lot"].ToString().Trim();
 
-							object truc1 = oScalar("SELECT TrackingMode FROM Item WHERE Id='" + SqlEscape(xi["code"].ToString().Trim()) + "'");
-							TrackOb = truc1.ToString();
+							object oTrackingMode = oScalar("SELECT TrackingMode FROM Item WHERE Id='" + SqlEscape(xi["code"].ToString().Trim()) + "'");
+							TrackOb = oTrackingMode.ToString();
 
 							if (bSystem)
 							{
@@ -336,10 +336,10 @@ namespace GalleDor
 						}
 
 						// Fixed at "0", so TotalValue is always 0.
-						string monavpm = "0";
+						string UnitValue = "0";
 
-						double tv1 = double.Parse(xi["qte"].ToString()) * double.Parse(monavpm);
-						DocLineFields.Add("TotalValue", tv1.ToString());
+						double TotalValue = double.Parse(xi["qte"].ToString()) * double.Parse(UnitValue);
+						DocLineFields.Add("TotalValue", TotalValue.ToString());
 
 						DocLineFields.Add("JustificationQuantity1", "0");
 						DocLineFields.Add("JustificationQuantity2", "0");
@@ -347,8 +347,8 @@ namespace GalleDor
 						DocLineFields.Add("JustificationQuantity4", "0");
 						DocLineFields.Add("JustificationQuantity5", "0");
 
-						string curpm = StringToNumber(info.Tables[0].Rows[0]["Pump"].ToString());
-						double m_cost = double.Parse(xi["qte"].ToString()) * double.Parse(curpm);
+						string CurrentPump = StringToNumber(info.Tables[0].Rows[0]["Pump"].ToString());
+						double Cost = double.Parse(xi["qte"].ToString()) * double.Parse(CurrentPump);
 
 						strSQL = SqlIns("StockDocumentLine", DocLineFields);
 						if (!bSystem)
@@ -360,8 +360,8 @@ namespace GalleDor
 						{
 							// Looks the line up by item, document and its own line order, so the
 							// same item on two rows gives each row its own line.
-							object dbug = oScalar("SELECT Id FROM StockDocumentLine WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND DocumentId='" + Id + "' AND LineOrder=" + index);
-							StockDocumentLineId = dbug.ToString();
+							object oStockDocumentLineId = oScalar("SELECT Id FROM StockDocumentLine WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND DocumentId='" + Id + "' AND LineOrder=" + index);
+							StockDocumentLineId = oStockDocumentLineId.ToString();
 						}
 						else
 						{
@@ -386,11 +386,11 @@ namespace GalleDor
 
 
 						oNonQuery("UPDATE Item SET VirtualStock=VirtualStock - " + SqlNumber(xi["qte"]) + " WHERE Id='" + SqlEscape(xi["code"].ToString()) + "'");
-						object stk = oScalar("SELECT RealStock FROM StockItem WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(dep) + "'");
-						double RealStock = double.Parse(stk.ToString());
+						object oRealStock = oScalar("SELECT RealStock FROM StockItem WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(dep) + "'");
+						double RealStock = double.Parse(oRealStock.ToString());
 						// Built from the per-warehouse RealStock above, the figure the movement
 						// records.
-						double StockValue = RealStock * double.Parse(curpm);
+						double StockValue = RealStock * double.Parse(CurrentPump);
 						// Every movement takes a new global document order, separate from the one
 						// taken for the header.
 						DocumentOrder = AutoIncrement("DocumentCounter");
@@ -423,57 +423,57 @@ namespace GalleDor
 								oNonQuery("UPDATE TrackingStockItem SET RealStock=RealStock - " + SqlNumber(xi["qte"]) + " WHERE ItemId='" + SqlEscape(xi["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(dep) + "' AND LocationId='" + SqlEscape(loc) + "'");
 							}
 						}
-						NameValueCollection DocLine2Fields = new NameValueCollection(CommonFields);
-						DocLine2Fields.Add("Id", StockMovementId);
-						DocLine2Fields.Add("ItemId", xi["code"].ToString());
-						DocLine2Fields.Add("DocumentId", Id);
-						DocLine2Fields.Add("DocumentLineId", StockDocumentLineId);
-						DocLine2Fields.Add("StorehouseId", dep);
+						NameValueCollection MovementFields = new NameValueCollection(CommonFields);
+						MovementFields.Add("Id", StockMovementId);
+						MovementFields.Add("ItemId", xi["code"].ToString());
+						MovementFields.Add("DocumentId", Id);
+						MovementFields.Add("DocumentLineId", StockDocumentLineId);
+						MovementFields.Add("StorehouseId", dep);
 						if (VersionSix)
 						{
 							if (loc != "")
 							{
-								DocLine2Fields.Add("LocationId", loc);
+								MovementFields.Add("LocationId", loc);
 							}
 							else
 							{
-								DocLine2Fields.Add("LocationId", "");
+								MovementFields.Add("LocationId", "");
 							}
 						}
 						// Date only, formatted day/month/year, which relies on the database
 						// reading that order.
-						DocLine2Fields.Add("DocumentDate", DateTime.Now.ToString("dd/MM/yyyy 00:00:00"));
-						DocLine2Fields.Add("DocumentOrder", DocumentOrder);
-						DocLine2Fields.Add("DocumentNumber", DocumentNumber);
-						DocLine2Fields.Add("DocumentType", "0");
-						DocLine2Fields.Add("DocumentSubType", "1");
+						MovementFields.Add("DocumentDate", DateTime.Now.ToString("dd/MM/yyyy 00:00:00"));
+						MovementFields.Add("DocumentOrder", DocumentOrder);
+						MovementFields.Add("DocumentNumber", DocumentNumber);
+						MovementFields.Add("DocumentType", "0");
+						MovementFields.Add("DocumentSubType", "1");
 						// Exits are stored as negative movement quantities. Example: qte 3 becomes
 						// -3.
-						DocLine2Fields.Add("Quantity", "-" + xi["qte"].ToString());
-						DocLine2Fields.Add("UnitCost", info.Tables[0].Rows[0]["Pump"].ToString());
-						DocLine2Fields.Add("Cost", m_cost.ToString());
-						DocLine2Fields.Add("Pump", info.Tables[0].Rows[0]["Pump"].ToString());
-						DocLine2Fields.Add("RealStock", RealStock.ToString());
-						DocLine2Fields.Add("StockValue", StockValue.ToString());
-						DocLine2Fields.Add("MovementType", "0");
+						MovementFields.Add("Quantity", "-" + xi["qte"].ToString());
+						MovementFields.Add("UnitCost", info.Tables[0].Rows[0]["Pump"].ToString());
+						MovementFields.Add("Cost", Cost.ToString());
+						MovementFields.Add("Pump", info.Tables[0].Rows[0]["Pump"].ToString());
+						MovementFields.Add("RealStock", RealStock.ToString());
+						MovementFields.Add("StockValue", StockValue.ToString());
+						MovementFields.Add("MovementType", "0");
 						if (lot != "")
 						{
-							double tstval = double.Parse(TrackingRealStock) * double.Parse(info.Tables[0].Rows[0]["Pump"].ToString());
-							DocLine2Fields.Add("TrackingNumber", lot);
-							DocLine2Fields.Add("TrackingRealStock", TrackingRealStock);
-							DocLine2Fields.Add("TrackingPump", info.Tables[0].Rows[0]["Pump"].ToString());
+							double TrackingStockValue = double.Parse(TrackingRealStock) * double.Parse(info.Tables[0].Rows[0]["Pump"].ToString());
+							MovementFields.Add("TrackingNumber", lot);
+							MovementFields.Add("TrackingRealStock", TrackingRealStock);
+							MovementFields.Add("TrackingPump", info.Tables[0].Rows[0]["Pump"].ToString());
 							// Serial-tracked lines get a tracking stock value of 0; lots get
 							// remaining tracked stock times Pump. Example: 4 left at 2.5 gives 10.
 							if (TrackOb == "1")
 							{
-								DocLine2Fields.Add("TrackingStockValue", "0");
+								MovementFields.Add("TrackingStockValue", "0");
 							}
 							else
 							{
-								DocLine2Fields.Add("TrackingStockValue", tstval.ToString());
+								MovementFields.Add("TrackingStockValue", TrackingStockValue.ToString());
 							}
 						}
-						strSQL = SqlIns("StockMovement", DocLine2Fields);
+						strSQL = SqlIns("StockMovement", MovementFields);
 						if (!bSystem)
 						{
 							oNonQuery(strSQL);
@@ -514,9 +514,9 @@ namespace GalleDor
 				Id = "";
 				strSQL = "";
 
-				object bug = oScalar("SELECT Id FROM StockDocument WHERE DocumentNumber='" + SqlEscape(DocumentNumber) + "' AND DocumentType='3'");
+				object oDocumentId = oScalar("SELECT Id FROM StockDocument WHERE DocumentNumber='" + SqlEscape(DocumentNumber) + "' AND DocumentType='3'");
 				// Id comes from the database and is put into later statements without escaping.
-				Id = bug.ToString();
+				Id = oDocumentId.ToString();
 
 				foreach (DataRow xi in oDs.Tables[0].Rows)
 				{
@@ -528,10 +528,10 @@ namespace GalleDor
 						if (check != null)
 						{
 							// Nothing is updated when the item has no master line.
-							object mDataObject = oScalar("SELECT Id FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
-							if (mDataObject != null)
+							object oMasterLineId = oScalar("SELECT Id FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
+							if (oMasterLineId != null)
 							{
-								string mCurLine = mDataObject.ToString();
+								string MasterLineId = oMasterLineId.ToString();
 								strSQL = "UPDATE StockDocumentLine SET ";
 								strSQL = strSQL + "Quantity='" + SqlNumber(xi["qte"]) + "', ";
 								strSQL = strSQL + "RealQuantity='" + SqlNumber(xi["qte"]) + "', ";
@@ -547,71 +547,71 @@ namespace GalleDor
 									// succeeded, so the totals follow the children. SUM returns
 									// DBNull when no child line is found, which makes the updates
 									// below fail.
-									object cDataObject = oScalar("SELECT SUM(Quantity) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
+									object oSumQuantity = oScalar("SELECT SUM(Quantity) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
 									// The sum is written back as-is, with ',' changed to '.' so
 									// the SQL reads it as a number.
-									oNonQuery("UPDATE StockDocumentLine SET Quantity=" + cDataObject.ToString().Replace(",", ".") + ", RealQuantity=" + cDataObject.ToString().Replace(",", ".") + " WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
+									oNonQuery("UPDATE StockDocumentLine SET Quantity=" + oSumQuantity.ToString().Replace(",", ".") + ", RealQuantity=" + oSumQuantity.ToString().Replace(",", ".") + " WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
 									oNonQuery("UPDATE StockDocumentLine SET Gap=Quantity-CurrentStock WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
-									object eDataObject = oScalar("SELECT SUM(NewTotalValue) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
-									oNonQuery("UPDATE StockDocumentLine SET NewTotalValue=" + eDataObject.ToString().Replace(",", ".") + ", AccountingNewTotalValue=" + eDataObject.ToString().Replace(",", ".") + "  WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
+									object oSumNewTotalValue = oScalar("SELECT SUM(NewTotalValue) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
+									oNonQuery("UPDATE StockDocumentLine SET NewTotalValue=" + oSumNewTotalValue.ToString().Replace(",", ".") + ", AccountingNewTotalValue=" + oSumNewTotalValue.ToString().Replace(",", ".") + "  WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
 								}
 							}
 						}
 						else
 						{
-							object hDataObject = oScalar("SELECT Id FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
-							if (hDataObject != null)
+							object oMasterLineId = oScalar("SELECT Id FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
+							if (oMasterLineId != null)
 							{
-								string iCurLine = hDataObject.ToString();
-								object jDataObject = oScalar("SELECT StorehouseId FROM StockDocument WHERE Id='" + Id + "'");
-								string iWarehouse = jDataObject.ToString();
+								string MasterLineId = oMasterLineId.ToString();
+								object oStorehouseId = oScalar("SELECT StorehouseId FROM StockDocument WHERE Id='" + Id + "'");
+								string StorehouseId = oStorehouseId.ToString();
 								// Takes the highest line order for the item across all documents,
 								// not just this one, then adds 100. Throws when the item has no
 								// lines at all.
-								object kDataObject = oScalar("SELECT MAX(LineOrder) FROM StockDocumentLine WHERE ItemId='" + xi["code"].ToString().Replace("'", "''") + "'");
-								int intorder = int.Parse(kDataObject.ToString());
-								intorder += 100;
-								NameValueCollection oVal = new NameValueCollection(CommonFields);
-								oVal.Add("Id", "NEWID()");
-								oVal.Add("ParentLineId", iCurLine);
-								oVal.Add("DocumentId", Id);
-								oVal.Add("LineType", "2");
-								oVal.Add("LineOrder", intorder.ToString());
-								oVal.Add("TrackingNumber", xi["lot"].ToString().Replace("'", "''"));
-								oVal.Add("PricesDecimalNumber", "2");
-								oVal.Add("StorehouseId", iWarehouse);
-								oVal.Add("IsReferencedItem", "True");
-								oVal.Add("Quantity", xi["qte"].ToString());
-								oVal.Add("RealQuantity", xi["qte"].ToString());
-								DataSet oi = ArticleStock(xi["code"].ToString());
-								for (int ind = 0; ind < oi.Tables[0].Columns.Count; ind++)
+								object oMaxLineOrder = oScalar("SELECT MAX(LineOrder) FROM StockDocumentLine WHERE ItemId='" + xi["code"].ToString().Replace("'", "''") + "'");
+								int LineOrder = int.Parse(oMaxLineOrder.ToString());
+								LineOrder += 100;
+								NameValueCollection LineFields = new NameValueCollection(CommonFields);
+								LineFields.Add("Id", "NEWID()");
+								LineFields.Add("ParentLineId", MasterLineId);
+								LineFields.Add("DocumentId", Id);
+								LineFields.Add("LineType", "2");
+								LineFields.Add("LineOrder", LineOrder.ToString());
+								LineFields.Add("TrackingNumber", xi["lot"].ToString().Replace("'", "''"));
+								LineFields.Add("PricesDecimalNumber", "2");
+								LineFields.Add("StorehouseId", StorehouseId);
+								LineFields.Add("IsReferencedItem", "True");
+								LineFields.Add("Quantity", xi["qte"].ToString());
+								LineFields.Add("RealQuantity", xi["qte"].ToString());
+								DataSet ArticleStockDs = ArticleStock(xi["code"].ToString());
+								for (int ind = 0; ind < ArticleStockDs.Tables[0].Columns.Count; ind++)
 								{
-									if (oi.Tables[0].Columns[ind].ColumnName != "Pump" && oi.Tables[0].Columns[ind].ColumnName != "ItemValue")
+									if (ArticleStockDs.Tables[0].Columns[ind].ColumnName != "Pump" && ArticleStockDs.Tables[0].Columns[ind].ColumnName != "ItemValue")
 									{
-										oVal.Add(oi.Tables[0].Columns[ind].ColumnName, oi.Tables[0].Rows[0][ind].ToString());
+										LineFields.Add(ArticleStockDs.Tables[0].Columns[ind].ColumnName, ArticleStockDs.Tables[0].Rows[0][ind].ToString());
 									}
 								}
 								// Gap is the counted quantity itself, as a new lot starts from
 								// zero current stock.
-								oVal.Add("Gap", xi["qte"].ToString());
-								oVal.Add("JustificationQuantity1", "0");
-								oVal.Add("JustificationQuantity2", "0");
-								oVal.Add("JustificationQuantity3", "0");
-								oVal.Add("JustificationQuantity4", "0");
-								oVal.Add("JustificationQuantity5", "0");
+								LineFields.Add("Gap", xi["qte"].ToString());
+								LineFields.Add("JustificationQuantity1", "0");
+								LineFields.Add("JustificationQuantity2", "0");
+								LineFields.Add("JustificationQuantity3", "0");
+								LineFields.Add("JustificationQuantity4", "0");
+								LineFields.Add("JustificationQuantity5", "0");
 								// NewPump is 0 on the new line and is taken from the children's
 								// weighted average below.
-								oVal.Add("NewPump", "0");
-								strSQL = SqlIns("StockDocumentLine", oVal);
+								LineFields.Add("NewPump", "0");
+								strSQL = SqlIns("StockDocumentLine", LineFields);
 								if (oNonQuery(strSQL))
 								{
-									object nDataObject = oScalar("SELECT SUM(Quantity) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
-									oNonQuery("UPDATE StockDocumentLine SET Quantity=" + nDataObject.ToString().Replace(",", ".") + ", RealQuantity=" + nDataObject.ToString().Replace(",", ".") + " WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
+									object oSumQuantity = oScalar("SELECT SUM(Quantity) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
+									oNonQuery("UPDATE StockDocumentLine SET Quantity=" + oSumQuantity.ToString().Replace(",", ".") + ", RealQuantity=" + oSumQuantity.ToString().Replace(",", ".") + " WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
 									oNonQuery("UPDATE StockDocumentLine SET Gap=Quantity-CurrentStock WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
 									// Weighted average of the children's NewPump by quantity;
 									// returns NULL or fails when the quantities sum to 0.
-									object oDataObject = oScalar("SELECT SUM(NewPump*Quantity)/SUM(Quantity) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
-									oNonQuery("UPDATE StockDocumentLine SET NewPump=" + oDataObject.ToString().Replace(",", ".") + " WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
+									object oAveragePump = oScalar("SELECT SUM(NewPump*Quantity)/SUM(Quantity) FROM StockDocumentLine WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='0'");
+									oNonQuery("UPDATE StockDocumentLine SET NewPump=" + oAveragePump.ToString().Replace(",", ".") + " WHERE DocumentId='" + Id + "' AND ItemId='" + xi["code"].ToString().Replace("'", "''") + "' AND TrackingMasterLine='1'");
 								}
 							}
 						}

@@ -213,13 +213,13 @@ namespace GalleDor
 
 
                 string IdNewDoc = "";
-                string maxPiece = "'BE00000010'";
-                string Code = "BE";
-                string NuPi = "'10'";
-                string GloPi = "'118'";
-                string TyPi = "2";
+                string DocumentNumber = "'BE00000010'";
+                string NumberPrefix = "BE";
+                string NumberSuffix = "'10'";
+                string GlobalDocumentOrder = "'118'";
+                string DocumentType = "2";
                 string resultInsertSql = "";
-                Code = GetPrefixe("NumberingOptions.PutawayNumberingPrefix", "BE");
+                NumberPrefix = GetPrefixe("NumberingOptions.PutawayNumberingPrefix", "BE");
                 int PadLeftInt = 0;
                 if (VersionSevenB == true)
                 {
@@ -229,27 +229,27 @@ namespace GalleDor
                 {
                     PadLeftInt = GetSuffixePadLength("PutAwayStockDocument¤NextId", 8);
                 }
-                GloPi = AutoIncrement("DocumentCounter");
+                GlobalDocumentOrder = AutoIncrement("DocumentCounter");
                 NextAutoIncrement("DocumentCounter", PadLeftInt);
                 if (VersionSevenB == true)
                 {
-                    NuPi = AutoIncrement("PutAwayStockDocument¤NextId¤0");
+                    NumberSuffix = AutoIncrement("PutAwayStockDocument¤NextId¤0");
                     NextAutoIncrement("PutAwayStockDocument¤NextId¤0", PadLeftInt);
                 }
                 else
                 {
-                    NuPi = AutoIncrement("PutAwayStockDocument¤NextId");
+                    NumberSuffix = AutoIncrement("PutAwayStockDocument¤NextId");
                     NextAutoIncrement("PutAwayStockDocument¤NextId", PadLeftInt);
                 }
-                maxPiece = Code + NuPi.PadLeft(PadLeftInt, '0');
+                DocumentNumber = NumberPrefix + NumberSuffix.PadLeft(PadLeftInt, '0');
 
                 NameValueCollection DocumentValues = new NameValueCollection(CommonFields);
                 DocumentValues.Add("Id", "NEWID()");
-                DocumentValues.Add("DocumentNumber", maxPiece);
-                DocumentValues.Add("NumberPrefix", Code);
-                DocumentValues.Add("NumberSuffix", NuPi);
+                DocumentValues.Add("DocumentNumber", DocumentNumber);
+                DocumentValues.Add("NumberPrefix", NumberPrefix);
+                DocumentValues.Add("NumberSuffix", NumberSuffix);
                 DocumentValues.Add("DocumentDate", "CURRENT_TIMESTAMP");
-                DocumentValues.Add("GlobalDocumentOrder", GloPi);
+                DocumentValues.Add("GlobalDocumentOrder", GlobalDocumentOrder);
                 DocumentValues.Add("StorehouseId", StorehouseId);
                 DocumentValues.Add("DispatchedByStorehouse", "false");
                 DocumentValues.Add("MustGetQuantities", "false");
@@ -260,7 +260,7 @@ namespace GalleDor
                 {
                     DocumentValues.Add("SerialId", "");
                 }
-                DocumentValues.Add("DocumentType", TyPi);
+                DocumentValues.Add("DocumentType", DocumentType);
                 DocumentValues.Add("sysEditCounter", "1");
                 resultInsertSql = SqlIns("StockDocument", DocumentValues);
                 bool success = false;
@@ -268,7 +268,7 @@ namespace GalleDor
                 int LineOrder = 100;
                 if (success == true)
                 {
-                    object resultGetDocId = oScalar("SELECT Id FROM StockDocument WHERE DocumentNumber='" + SqlEscape(maxPiece) + "' AND DocumentType='2'");
+                    object resultGetDocId = oScalar("SELECT Id FROM StockDocument WHERE DocumentNumber='" + SqlEscape(DocumentNumber) + "' AND DocumentType='2'");
                     IdNewDoc = resultGetDocId.ToString();
                     //Détail de BL
                     foreach (DataRow itemRow in oDs.Tables[0].Rows)
@@ -348,19 +348,19 @@ namespace GalleDor
                         DocumentLineId = resultDocumentLineId.ToString();
 
                         object resultRealStockB = oScalar("SELECT RealStock FROM Item WHERE Id='" + SqlEscape(itemRow["code"].ToString()) + "'");
-                        double RealStockInt = double.Parse(resultRealStockB.ToString());
-                        double UnitValueInt = double.Parse(ItemValue);
-                        double PumpInt = double.Parse(ds.Tables[0].Rows[0]["Pump"].ToString());
-                        double CalcPump = RealStockInt + double.Parse(itemRow["qte"].ToString());
+                        double ItemRealStock = double.Parse(resultRealStockB.ToString());
+                        double UnitValue = double.Parse(ItemValue);
+                        double ItemPump = double.Parse(ds.Tables[0].Rows[0]["Pump"].ToString());
+                        double NewRealStock = ItemRealStock + double.Parse(itemRow["qte"].ToString());
                         double CalculPump;
-                        if (CalcPump == 0)
+                        if (NewRealStock == 0)
                             CalculPump = 0;
                         else
                         {
-                            CalculPump = (UnitValueInt * double.Parse(itemRow["qte"].ToString()) + PumpInt * RealStockInt) / CalcPump;
+                            CalculPump = (UnitValue * double.Parse(itemRow["qte"].ToString()) + ItemPump * ItemRealStock) / NewRealStock;
                         }
-                        RealStockInt = RealStockInt + double.Parse(itemRow["qte"].ToString());
-                        oNonQuery("UPDATE Item SET RealStock='" + RealStockInt.ToString().Replace(',', '.') + "' WHERE Id='" + SqlEscape(itemRow["code"].ToString()) + "'");
+                        ItemRealStock = ItemRealStock + double.Parse(itemRow["qte"].ToString());
+                        oNonQuery("UPDATE Item SET RealStock='" + ItemRealStock.ToString().Replace(',', '.') + "' WHERE Id='" + SqlEscape(itemRow["code"].ToString()) + "'");
                         if (Location != "")
                         {
                             oNonQuery("UPDATE StockItem SET RealStock=RealStock + " + SqlNumber(itemRow["qte"]) + ", VirtualStock=VirtualStock + " + SqlNumber(itemRow["qte"]) + ", HasLocationDispatch='true' WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "'");
@@ -373,8 +373,8 @@ namespace GalleDor
 
                         object resultRealStockC = oScalar("SELECT RealStock FROM StockItem WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "'");
                         double RealStockC = double.Parse(resultRealStockC.ToString());
-                        double StockValue = RealStockInt * CalculPump;
-                        GloPi = AutoIncrement("DocumentCounter");
+                        double StockValue = ItemRealStock * CalculPump;
+                        GlobalDocumentOrder = AutoIncrement("DocumentCounter");
                         NextAutoIncrement("DocumentCounter", 0);
                         if (CurrentLot != "")
                         {
@@ -509,21 +509,21 @@ namespace GalleDor
                             }
                         }
                         DocumentMove.Add("DocumentDate", DateTime.Now.ToString("dd/MM/yyyy 00:00:00"));
-                        DocumentMove.Add("DocumentOrder", GloPi);
-                        DocumentMove.Add("DocumentNumber", maxPiece);
+                        DocumentMove.Add("DocumentOrder", GlobalDocumentOrder);
+                        DocumentMove.Add("DocumentNumber", DocumentNumber);
                         DocumentMove.Add("DocumentType", "0");
                         DocumentMove.Add("DocumentSubType", "2");
                         DocumentMove.Add("Quantity", itemRow["qte"].ToString());
-                        DocumentMove.Add("UnitCost", UnitValueInt.ToString());
+                        DocumentMove.Add("UnitCost", UnitValue.ToString());
                         DocumentMove.Add("Cost", TotalValue.ToString());
                         object resultValueStock = oScalar("SELECT TOP 1 StockValue FROM StockMovement WHERE ItemId='" + SqlEscape(itemRow["code"].ToString()) + "' AND StorehouseId='" + SqlEscape(Depot) + "' ORDER BY Id DESC");
                         if (resultValueStock == null)
                         {
-                            StockValue = UnitValueInt * double.Parse(itemRow["qte"].ToString());
+                            StockValue = UnitValue * double.Parse(itemRow["qte"].ToString());
                         }
                         else
                         {
-                            StockValue = double.Parse(resultValueStock.ToString()) + UnitValueInt * double.Parse(itemRow["qte"].ToString());
+                            StockValue = double.Parse(resultValueStock.ToString()) + UnitValue * double.Parse(itemRow["qte"].ToString());
                         }
                         DocumentMove.Add("Pump", CalculPump.ToString());
                         DocumentMove.Add("RealStock", RealStockC.ToString());
