@@ -33,7 +33,7 @@ namespace GalleDor
 
             Boolean TestOnly = false;
 
-            string re = "PB";
+            string Result = "PB";
             try
             {
 
@@ -43,9 +43,9 @@ namespace GalleDor
 
                 string SafeCustomerId = (CustomerId ?? "").Replace("'", "''");
 
-                string Line = "";
+                string strSQL = "";
 
-                string rId = "'CM00000005'";
+                string DocumentNumber = "'CM00000005'";
                 string NumberPrefix = "CM";
                 string NumberSuffix = "'5'";
                 string GlobalDocumentOrder = "'118'";
@@ -53,9 +53,9 @@ namespace GalleDor
 
                 // storeid magasin principal
                 string Storename = "";
-                DataSet oSDss;
-                oSDss = oDataSet("SELECT Caption as lib FROM Storehouse WHERE Main='1'");
-                Storename = oSDss.Tables[0].Rows[0]["lib"].ToString();
+                DataSet oStorehouseDs;
+                oStorehouseDs = oDataSet("SELECT Caption as lib FROM Storehouse WHERE Main='1'");
+                Storename = oStorehouseDs.Tables[0].Rows[0]["lib"].ToString();
                 object StoreId = oScalar("SELECT Id FROM Storehouse WHERE Caption='" + Storename.Replace("'", "''") + "'");
 
                 StorehouseId = StoreId.ToString();
@@ -88,12 +88,12 @@ namespace GalleDor
                         NextAutoIncrement("SaleOrder" + "¤NextId", PadLength);
                 }
 
-                rId = NumberPrefix + NumberSuffix.PadLeft(PadLength, '0');
+                DocumentNumber = NumberPrefix + NumberSuffix.PadLeft(PadLength, '0');
 
                 NameValueCollection myNVC = new NameValueCollection(CommonFields);
 
                 myNVC.Add("Id", "NEWID()");
-                myNVC.Add("DocumentNumber", rId);
+                myNVC.Add("DocumentNumber", DocumentNumber);
                 myNVC.Add("NumberPrefix", NumberPrefix);
                 myNVC.Add("NumberSuffix", NumberSuffix);
                 myNVC.Add("DocumentDate", DateTime.Now.ToString("dd/MM/yyyy 00:00:00"));
@@ -119,40 +119,40 @@ namespace GalleDor
                 string DeliveryContactId = "";
                 string ShippingId = "";
 
-                object outTest = oScalar("SELECT TerritorialityId FROM Customer WHERE Id='" + SafeCustomerId + "'");
-                TerritorialityId = outTest.ToString();
-                object outTestShip = oScalar("SELECT ShippingId FROM Customer WHERE Id='" + SafeCustomerId + "'");
-                ShippingId = outTestShip.ToString();
+                object oTerritorialityId = oScalar("SELECT TerritorialityId FROM Customer WHERE Id='" + SafeCustomerId + "'");
+                TerritorialityId = oTerritorialityId.ToString();
+                object oShippingId = oScalar("SELECT ShippingId FROM Customer WHERE Id='" + SafeCustomerId + "'");
+                ShippingId = oShippingId.ToString();
                 
-                object outTest2 = oScalar("SELECT Id FROM Vat WHERE TerritorialityId='" + TerritorialityId + "' AND TerritorialityDefaultRate='True'");
-                VatId = outTest2.ToString();
-                object outTest3 = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainInvoicing='True'");
-                if ((outTest3 != null) && (outTest3.ToString() != ""))
-                    InvoicingAddressId = outTest3.ToString();
-                object outTest4 = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainInvoicing='True'");
-                if ((outTest4 != null) && (outTest4.ToString() != ""))
-                    InvoicingContactId = outTest4.ToString();
+                object oVatId = oScalar("SELECT Id FROM Vat WHERE TerritorialityId='" + TerritorialityId + "' AND TerritorialityDefaultRate='True'");
+                VatId = oVatId.ToString();
+                object oInvoicingAddressId = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainInvoicing='True'");
+                if ((oInvoicingAddressId != null) && (oInvoicingAddressId.ToString() != ""))
+                    InvoicingAddressId = oInvoicingAddressId.ToString();
+                object oInvoicingContactId = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainInvoicing='True'");
+                if ((oInvoicingContactId != null) && (oInvoicingContactId.ToString() != ""))
+                    InvoicingContactId = oInvoicingContactId.ToString();
 
-                object outTest5 = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainDelivery='True'");
-                if ((outTest5 != null) && (outTest5.ToString() != ""))
-                    DeliveryAddressId = outTest5.ToString();
-                object outTest6 = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainDelivery='True'");
-                if ((outTest6 != null) && (outTest6.ToString() != ""))
-                    DeliveryContactId = outTest6.ToString();
+                object oDeliveryAddressId = oScalar("SELECT Id FROM Address WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainDelivery='True'");
+                if ((oDeliveryAddressId != null) && (oDeliveryAddressId.ToString() != ""))
+                    DeliveryAddressId = oDeliveryAddressId.ToString();
+                object oDeliveryContactId = oScalar("SELECT Id FROM Contact WHERE AssociatedCustomerId='" + SafeCustomerId + "' AND IsMainDelivery='True'");
+                if ((oDeliveryContactId != null) && (oDeliveryContactId.ToString() != ""))
+                    DeliveryContactId = oDeliveryContactId.ToString();
 
                 myNVC.Add("TerritorialityId", TerritorialityId);
                 myNVC.Add("VatId", VatId);
 
-                if ((outTest3 != null) && (outTest3.ToString() != ""))
+                if ((oInvoicingAddressId != null) && (oInvoicingAddressId.ToString() != ""))
                     myNVC.Add("InvoicingAddressId", InvoicingAddressId);
 
-                if ((outTest4 != null) && (outTest4.ToString() != ""))
+                if ((oInvoicingContactId != null) && (oInvoicingContactId.ToString() != ""))
                     myNVC.Add("InvoicingContactId", InvoicingContactId);
 
-                if ((outTest5 != null) && (outTest5.ToString() != ""))
+                if ((oDeliveryAddressId != null) && (oDeliveryAddressId.ToString() != ""))
                     myNVC.Add("DeliveryAddressId", DeliveryAddressId);
 
-                if ((outTest6 != null) && (outTest6.ToString() != ""))
+                if ((oDeliveryContactId != null) && (oDeliveryContactId.ToString() != ""))
                     myNVC.Add("DeliveryContactId", DeliveryContactId);
 
                 // address
@@ -188,7 +188,7 @@ namespace GalleDor
                                     "InvoicingAddress_Longitude",
                                     "InvoicingAddress_Latitude",
                                   };
-                if ((outTest3 != null) && (outTest3.ToString() != ""))
+                if ((oInvoicingAddressId != null) && (oInvoicingAddressId.ToString() != ""))
                     DsToFields("Address", InvoicingAddressId, ToAddr, FromAddr, ref myNVC);
 
                 // contact
@@ -220,7 +220,7 @@ namespace GalleDor
                                         "InvoicingContact_ExternalId_GoogleId",
                                         "InvoicingContact_ExternalId_OutlookId"
                                   };
-                    if ((outTest4 != null) && (outTest4.ToString() != ""))
+                    if ((oInvoicingContactId != null) && (oInvoicingContactId.ToString() != ""))
                         DsToFields("Contact", InvoicingContactId, ToAddrC, FromAddrC, ref myNVC);
                 }
                 else
@@ -253,7 +253,7 @@ namespace GalleDor
                                         "InvoicingContact_ExternalId_GoogleId",
                                         "InvoicingContact_ExternalId_OutlookId"
                                   };
-                    if ((outTest4 != null) && (outTest4.ToString() != ""))
+                    if ((oInvoicingContactId != null) && (oInvoicingContactId.ToString() != ""))
                         DsToFields("Contact", InvoicingContactId, ToAddrC, FromAddrC, ref myNVC);
                 }
 
@@ -291,7 +291,7 @@ namespace GalleDor
                                     "DeliveryAddress_Longitude",
                                     "DeliveryAddress_Latitude",
                                   };
-                if ((outTest5 != null) && (outTest5.ToString() != ""))
+                if ((oDeliveryAddressId != null) && (oDeliveryAddressId.ToString() != ""))
                     DsToFields("Address", DeliveryAddressId, ToAddr2, FromAddr2, ref myNVC);
 
                 if (EBPVersion)
@@ -320,7 +320,7 @@ namespace GalleDor
                                   "DeliveryContact_ExternalId_GoogleId",
                                   "DeliveryContact_ExternalId_OutlookId"
                                 };
-                    if ((outTest6 != null) && (outTest6.ToString() != ""))
+                    if ((oDeliveryContactId != null) && (oDeliveryContactId.ToString() != ""))
                         DsToFields("Contact", DeliveryContactId, ToAddrC, FromAddrC, ref myNVC);
                 }
                 else
@@ -353,7 +353,7 @@ namespace GalleDor
                                   "DeliveryContact_ExternalId_GoogleId",
                                   "DeliveryContact_ExternalId_OutlookId"
                                 };
-                    if ((outTest6 != null) && (outTest6.ToString() != ""))
+                    if ((oDeliveryContactId != null) && (oDeliveryContactId.ToString() != ""))
                         DsToFields("Contact", DeliveryContactId, ToAddrC, FromAddrC, ref myNVC);
                 }
 
@@ -404,10 +404,10 @@ namespace GalleDor
                 double SumDep = 0;
                 if (ReglementMontant != null)
                 {
-                    for (int tst = 0; tst < 3; tst++)
+                    for (int i = 0; i < 3; i++)
                     {
-                        if (ReglementMontant[tst]!="")
-                            SumDep = SumDep + double.Parse(ReglementMontant[tst].Replace('.', ','));
+                        if (ReglementMontant[i]!="")
+                            SumDep = SumDep + double.Parse(ReglementMontant[i].Replace('.', ','));
                     }
                 }
                 
@@ -516,17 +516,17 @@ namespace GalleDor
 
                 myNVC.Remove("SecondDiscountRate");
                 
-                Line = SqlIns("SaleDocument", myNVC);
+                strSQL = SqlIns("SaleDocument", myNVC);
 
                 if (!TestOnly)
-                    oNonQueryMsg(Line);
+                    oNonQueryMsg(strSQL);
 
                 #region packs
 
-                string SDid = "";
-                object Testok3 = oScalar("SELECT Id FROM SaleDocument WHERE DocumentNumber='" + rId + "' AND DocumentType='8'");
+                string SaleDocumentId = "";
+                object oDocumentId = oScalar("SELECT Id FROM SaleDocument WHERE DocumentNumber='" + DocumentNumber + "' AND DocumentType='8'");
                 if (!TestOnly)
-                    SDid = Testok3.ToString();
+                    SaleDocumentId = oDocumentId.ToString();
                 #endregion
 
                 double DocumentSumAmountVatExcluded = 0;
@@ -561,7 +561,7 @@ namespace GalleDor
                     NameValueCollection oNvc = new NameValueCollection(CommonFields);
 
                     oNvc.Add("Id", "NEWID()");
-                    oNvc.Add("DocumentId", SDid);
+                    oNvc.Add("DocumentId", SaleDocumentId);
                     oNvc.Add("LineType", "2");
                     oNvc.Add("LineOrder", LineOrder.ToString());
 
@@ -784,9 +784,9 @@ namespace GalleDor
                         oNonQuery("UPDATE StockItem SET VirtualStock=VirtualStock - " + SqlQte + ", OrderedQuantity=OrderedQuantity + " + SqlQte + " WHERE ItemId='" + oNvc["ItemId"] + "'");                        
                     }
 
-                    Line = SqlIns("SaleDocumentLine", oNvc);
+                    strSQL = SqlIns("SaleDocumentLine", oNvc);
                     if (!TestOnly)
-                        oNonQuery(Line);
+                        oNonQuery(strSQL);
 
 
                     DocumentSumAmountVatExcluded = DocumentSumAmountVatExcluded + NetAmountVatExcluded;
@@ -835,20 +835,20 @@ namespace GalleDor
                 if (ReglementId != null && ReglementMontant != null)
                 {
                     // ajout reglement
-                    for (int iii = 0; iii < 3; iii++)
+                    for (int i = 0; i < 3; i++)
                     {
-                        if (ReglementId[iii] != "" && ReglementMontant[iii] != "0" && ReglementMontant[iii] != "")
+                        if (ReglementId[i] != "" && ReglementMontant[i] != "0" && ReglementMontant[i] != "")
                         {
-                            double Montant = double.Parse(ReglementMontant[iii].Replace('.', ','));
+                            double Montant = double.Parse(ReglementMontant[i].Replace('.', ','));
                             TotalDueAmount -= Montant;
 
                             NameValueCollection settlement = new NameValueCollection(CommonFields);
                             settlement.Add("Id", "NEWID()");
                             settlement.Add("ThirdId", CustomerId);
                             settlement.Add("SettlementDate", "CURRENT_TIMESTAMP");
-                            settlement.Add("PaymentTypeId", ReglementId[iii]);
-                            settlement.Add("Amount", ReglementMontant[iii].Replace('.', ','));
-                            settlement.Add("RemainingAmount", ReglementMontant[iii].Replace('.', ','));
+                            settlement.Add("PaymentTypeId", ReglementId[i]);
+                            settlement.Add("Amount", ReglementMontant[i].Replace('.', ','));
+                            settlement.Add("RemainingAmount", ReglementMontant[i].Replace('.', ','));
                             settlement.Add("CurrencyRemainingAmount", "0");
                             settlement.Add("ValidationState", "0");
                             settlement.Add("IsLiquidated", "False");
@@ -856,18 +856,18 @@ namespace GalleDor
                             settlement.Add("TransferedLiquidationAmount", "0");
                             settlement.Add("LiquidationAccountingTransferState", "0");
                             settlement.Add("AccountingTransferMode", "1");
-                            settlement.Add("AssociatedOrderId", SDid);
+                            settlement.Add("AssociatedOrderId", SaleDocumentId);
                             settlement.Add("CurrencyConversionRate", "0");
                             settlement.Add("CurrencyAmount", "0");
                             settlement.Add("CurrencyExchangeDifference", "False");
                             settlement.Add("PreviousLiquidationType", "0");
                             settlement.Add("IsDeposit", "True");
 
-                            Line = SqlIns("SaleSettlement", settlement);
+                            strSQL = SqlIns("SaleSettlement", settlement);
 
                             if (!TestOnly)
                             {
-                                oNonQuery(Line);
+                                oNonQuery(strSQL);
                                 oNonQuery("UPDATE Customer SET CurrentAmount=CurrentAmount - " + Montant.ToString(CultureInfo.InvariantCulture) + " WHERE Id='" + SafeCustomerId + "'");
                             }
                             else
@@ -966,10 +966,10 @@ namespace GalleDor
 
 
                 
-                Line = SqlUpd("SaleDocument", myUpd, SDid);
+                strSQL = SqlUpd("SaleDocument", myUpd, SaleDocumentId);
 
                 if (!TestOnly)
-                    oNonQuery(Line);
+                    oNonQuery(strSQL);
                 else
                     ShowNVC(myUpd);
                 #endregion
@@ -980,22 +980,22 @@ namespace GalleDor
                 NameValueCollection myDiscount = new NameValueCollection(CommonFields);
 
                 myDiscount.Add("Id", "NEWID()");
-                myDiscount.Add("DocumentId", SDid);
+                myDiscount.Add("DocumentId", SaleDocumentId);
                 myDiscount.Add("LineOrder", LineOrderInc.ToString());
                 myDiscount.Add("Rate", myNVC["DiscountRate"]);
                 myDiscount.Add("Amount", DetailVatAmount0_DiscountAmount.ToString());
                 myDiscount.Add("DiscountType", "1");
 
-                Line = SqlIns("SaleDocumentComplementaryDiscount", myDiscount);
+                strSQL = SqlIns("SaleDocumentComplementaryDiscount", myDiscount);
                 if (!TestOnly)
-                    oNonQuery(Line);
+                    oNonQuery(strSQL);
                 #endregion
 
                 if (VersionSixB)
                 {
                     #region SaleDocumentEx
                     NameValueCollection myNvcex = new NameValueCollection();
-                    myNvcex.Add("Id", SDid);
+                    myNvcex.Add("Id", SaleDocumentId);
 
                     myNvcex.Add("EcotaxFurnitureAmountVatExcluded", "0");
                     myNvcex.Add("EcotaxFurnitureVatAmount", "0");
@@ -1082,22 +1082,22 @@ namespace GalleDor
                     myNvcex.Add("DetailVatAmount5_CurTaxFurnitAmountVatIncludIncludedToDueAmount", "0");
                     myNvcex.Add("DetailVatAmount5_CurEcotaxFurnitureVatAmountIncludedToDueAmount", "0");
                                         
-                    Line = SqlIns("SaleDocumentEx", myNvcex);
+                    strSQL = SqlIns("SaleDocumentEx", myNvcex);
 
                     if (!TestOnly)
-                        oNonQuery(Line);
+                        oNonQuery(strSQL);
                     #endregion
                 }                
                 #endregion
-                re = "OK";
+                Result = "OK";
             }
             catch (Exception e)
             {
                 Log("InsCM", e);
-                re = "PB";
+                Result = "PB";
             }
 
-            return re;
+            return Result;
         }
         #endregion
     }
