@@ -106,40 +106,40 @@ namespace GalleDor
                 }
 
                 string oBFull = "PB";
-                double oRe = 0.0;
+                double oReliquat = 0.0;
 
                 DataRow[] oLignesBdd = oBddArtReliquat.Tables[0].Select("code='" + oLigneOrigine["ItemId"].ToString() + "'");
                 if (oLignesBdd.Length == 0)
                 {
                     // Nouvelle ligne
-                    oRe = oCmdOrignine - oReliquatPda;
-                    // If the remaining quantity is 5 and 7 were picked, oRe is clamped to 0 and
-                    // the item is marked "OK". If 3 were picked, oRe is 2 and the item stays "PB".
-                    if (oRe <= 0.0)
+                    oReliquat = oCmdOrignine - oReliquatPda;
+                    // If the remaining quantity is 5 and 7 were picked, oReliquat is clamped to 0 and
+                    // the item is marked "OK". If 3 were picked, oReliquat is 2 and the item stays "PB".
+                    if (oReliquat <= 0.0)
                     {
-                        oRe = 0.0;
+                        oReliquat = 0.0;
                         oBFull = "OK";
                     }
 
                     // Every value is stored as a string, which is why each later read goes through
                     // double.Parse.
-                    oBddArtReliquat.Tables["Lignes"].Rows.Add(new object[] { oLigneOrigine["ItemId"].ToString(), oCmdOrignine.ToString(), oReliquatPda.ToString(), oRe.ToString(), oBFull });
+                    oBddArtReliquat.Tables["Lignes"].Rows.Add(new object[] { oLigneOrigine["ItemId"].ToString(), oCmdOrignine.ToString(), oReliquatPda.ToString(), oReliquat.ToString(), oBFull });
                 }
                 else
                 {
                     // On cumule sur la ligne existante
                     oCmdOrignine = double.Parse(oLignesBdd[0]["qtecm"].ToString()) + double.Parse(oLigneOrigine["RemainingQuantityToDeliver"].ToString());
 
-                    oRe = oCmdOrignine - oReliquatPda;
-                    if (oRe <= 0.0)
+                    oReliquat = oCmdOrignine - oReliquatPda;
+                    if (oReliquat <= 0.0)
                     {
-                        oRe = 0.0;
+                        oReliquat = 0.0;
                         oBFull = "OK";
                     }
 
                     oLignesBdd[0]["qtecm"] = oCmdOrignine.ToString();
                     oLignesBdd[0]["qtepda"] = oReliquatPda.ToString();
-                    oLignesBdd[0]["qtereliquat"] = oRe.ToString();
+                    oLignesBdd[0]["qtereliquat"] = oReliquat.ToString();
                     oLignesBdd[0]["full"] = oBFull;
                 }
             }
@@ -614,8 +614,8 @@ namespace GalleDor
 
             // The first default report of the delivery note category is taken. The scalar must not
             // be null, or ToString throws.
-            object oTypeId = oScalar("SELECT TOP 1 ReportId FROM EbpSysDefaultReport WHERE ReportCategoryId='" + BLReportCategoryId + "'");
-            string oReportidvfinal = oTypeId.ToString();
+            object oReportId = oScalar("SELECT TOP 1 ReportId FROM EbpSysDefaultReport WHERE ReportCategoryId='" + BLReportCategoryId + "'");
+            string oReportidvfinal = oReportId.ToString();
 
             oBddIns.Add("ReportId", oReportidvfinal);
             oBddIns.Add("NumberOfCopies", "1");
@@ -780,16 +780,16 @@ namespace GalleDor
                 // Cette ligne est déjà parcourue
                 oLstIdentifiantParcouru[oLigneBLIns["Id"].ToString()] = "Done";
 
-                for (int z1 = 0; z1 < oBLIns.Tables[0].Columns.Count; z1++)
+                for (int i = 0; i < oBLIns.Tables[0].Columns.Count; i++)
                 {
                     // Si le champ est éditable
-                    if ((oLstChampEquivalence[oBLIns.Tables[0].Columns[z1].ColumnName] == null) || (oLstChampEquivalence[oBLIns.Tables[0].Columns[z1].ColumnName] == ""))
+                    if ((oLstChampEquivalence[oBLIns.Tables[0].Columns[i].ColumnName] == null) || (oLstChampEquivalence[oBLIns.Tables[0].Columns[i].ColumnName] == ""))
                     {
                         // Empty values are left out, so the column gets whatever the insert
                         // builder or database supplies.
-                        if (oLigneBLIns[z1].ToString().Trim() != "")
+                        if (oLigneBLIns[i].ToString().Trim() != "")
                         {
-                            oLigneSpecialDocOrigine.Add(oBLIns.Tables[0].Columns[z1].ColumnName, oLigneBLIns[z1].ToString().Trim());
+                            oLigneSpecialDocOrigine.Add(oBLIns.Tables[0].Columns[i].ColumnName, oLigneBLIns[i].ToString().Trim());
                         }
                     }
                 }
@@ -1154,20 +1154,20 @@ namespace GalleDor
                     // The quantity is stored negative because a delivery is an outgoing movement.
                     oBddInsStk.Add("Quantity", "-" + oReliquatPdaQte);
 
-                    object oOld1 = oScalar("SELECT RealStock FROM Item WHERE Id='" + SqlEscape(oLigneReliquat["code"].ToString()) + "'");
+                    object oItemRealStock = oScalar("SELECT RealStock FROM Item WHERE Id='" + SqlEscape(oLigneReliquat["code"].ToString()) + "'");
                     // Item.RealStock has already been reduced by this line at this point.
-                    double oRealStock = double.Parse(oOld1.ToString());
+                    double oRealStock = double.Parse(oItemRealStock.ToString());
 
-                    double oOld2 = 0.0;
+                    double oUnitCost = 0.0;
 
                     if (oReliquatPdaLot != "")
                     {
                         // For a tracked line, the unit cost is taken from a movement of the same
                         // item and lot. Without one, it stays 0.
-                        object oOld2a = oScalar("SELECT UnitCost FROM StockMovement WHERE ItemId='" + oLigneReliquat["code"].ToString().Replace("'", "''") + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "'");
-                        if (oOld2a != null)
+                        object oLotUnitCost = oScalar("SELECT UnitCost FROM StockMovement WHERE ItemId='" + oLigneReliquat["code"].ToString().Replace("'", "''") + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "'");
+                        if (oLotUnitCost != null)
                         {
-                            oOld2 = double.Parse(oOld2a.ToString());
+                            oUnitCost = double.Parse(oLotUnitCost.ToString());
                         }
                     }
                     else
@@ -1195,13 +1195,13 @@ namespace GalleDor
                             // stock was already decremented. With 1000 in, 400 out, 8 left and 2
                             // picked, the cost is 600 / 10 = 60. When stock is 0 or less, the cost
                             // stays 0.
-                            oOld2 = (oSumEntrer - oSumSortir) / (oRealStock +  double.Parse(oReliquatPdaQte));
+                            oUnitCost = (oSumEntrer - oSumSortir) / (oRealStock +  double.Parse(oReliquatPdaQte));
                         }
                     }
 
                     // Cost = quantity × unit cost. The new stock value is the latest movement's
                     // value minus that cost. With no earlier movement, it is 0.
-                    double oTotalNotSure = double.Parse(oReliquatPdaQte) * oOld2;
+                    double oCost = double.Parse(oReliquatPdaQte) * oUnitCost;
                     double oTotalStockV2 = 0.0;
                     
                     object oGetStockValue = oScalar("SELECT TOP 1 StockValue FROM StockMovement WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' ORDER BY Id DESC");
@@ -1212,12 +1212,12 @@ namespace GalleDor
                     }
                     else
                     {
-                        oTotalStockV2 = double.Parse(oGetStockValue.ToString()) - oTotalNotSure;
+                        oTotalStockV2 = double.Parse(oGetStockValue.ToString()) - oCost;
                     }
 
-                    oBddInsStk.Add("UnitCost", oOld2.ToString());
-                    oBddInsStk.Add("Cost", oTotalNotSure.ToString());
-                    oBddInsStk.Add("Pump", oOld2.ToString());
+                    oBddInsStk.Add("UnitCost", oUnitCost.ToString());
+                    oBddInsStk.Add("Cost", oCost.ToString());
+                    oBddInsStk.Add("Pump", oUnitCost.ToString());
                     oBddInsStk.Add("RealStock", oRealStock.ToString());
                     oBddInsStk.Add("StockValue", oTotalStockV2.ToString());
 
@@ -1233,18 +1233,18 @@ namespace GalleDor
                             oNonQuery("UPDATE TrackingStockItem SET StockValue = RealStock*UnitValue WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
                         }
 
-                        double oOld3 = 0.0;
+                        double oTrackingRealStock = 0.0;
                         // The lot stock is read after the decrement and recorded on the movement.
                         // A missing row gives 0.
                         object oRealStockTrack = oScalar("SELECT RealStock FROM TrackingStockItem WHERE ItemId='" + SqlEscape(oLigneReliquat["code"].ToString()) + "' AND TrackingNumber='" + SqlEscape(oReliquatPdaLot) + "' AND StorehouseId='" + oStock + "'");
                         
                         if (oRealStockTrack != null)
                         {
-                            oOld3 = double.Parse(oRealStockTrack.ToString());
+                            oTrackingRealStock = double.Parse(oRealStockTrack.ToString());
                         }
                         else
                         { 
-                            oOld3 = 0.0;
+                            oTrackingRealStock = 0.0;
                         }
 
                         if (oLimitDate != "")
@@ -1253,14 +1253,14 @@ namespace GalleDor
                         }
 
                         oBddInsStk.Add("TrackingNumber", oReliquatPdaLot);
-                        oBddInsStk.Add("TrackingRealStock", oOld3.ToString());
+                        oBddInsStk.Add("TrackingRealStock", oTrackingRealStock.ToString());
                         oBddInsStk.Add("TrackingPump", "0");
                         oBddInsStk.Add("TrackingStockValue", "0");
                     }
                     else
                     {
                         oBddInsStk.Add("TrackingRealStock", oRealStock.ToString());
-                        oBddInsStk.Add("TrackingPump", oOld2.ToString());
+                        oBddInsStk.Add("TrackingPump", oUnitCost.ToString());
                         oBddInsStk.Add("TrackingStockValue", oTotalStockV2.ToString());
                     } 
 
@@ -1472,14 +1472,14 @@ namespace GalleDor
                         oLigneSpecialDocOrigine.Add("VatMode", "NULL");
                         oLstIdentifiantParcouru[oLigneBLInsfinal["Id"].ToString()] = "Done";
 
-                        for (int z1 = 0; z1 < oBLIns.Tables[0].Columns.Count; z1++)
+                        for (int i = 0; i < oBLIns.Tables[0].Columns.Count; i++)
                         {
                             // Si le champ est éditable
-                            if ((oLstChampEquivalence[oBLIns.Tables[0].Columns[z1].ColumnName] == null) || (oLstChampEquivalence[oBLIns.Tables[0].Columns[z1].ColumnName] == ""))
+                            if ((oLstChampEquivalence[oBLIns.Tables[0].Columns[i].ColumnName] == null) || (oLstChampEquivalence[oBLIns.Tables[0].Columns[i].ColumnName] == ""))
                             {
-                                if (oLigneBLInsfinal[z1].ToString().Trim() != "")
+                                if (oLigneBLInsfinal[i].ToString().Trim() != "")
                                 {
-                                    oLigneSpecialDocOrigine.Add(oBLIns.Tables[0].Columns[z1].ColumnName, oLigneBLInsfinal[z1].ToString().Trim());
+                                    oLigneSpecialDocOrigine.Add(oBLIns.Tables[0].Columns[i].ColumnName, oLigneBLInsfinal[i].ToString().Trim());
                                 }
                             }
                         }
@@ -1526,13 +1526,13 @@ namespace GalleDor
             {
                 // Exactly three payment slots are read. A slot is skipped when its id is empty or
                 // its amount is the exact text "0", so "0.00" is still recorded.
-                for (int p1 = 0; p1 < 3; p1++)
+                for (int i = 0; i < 3; i++)
                 {
-                    if (ReglementId[p1] != "" && ReglementMontant[p1] != "0")
+                    if (ReglementId[i] != "" && ReglementMontant[i] != "0")
                     {
                         // The amount is parsed under the current culture after dot becomes comma.
                         // Each recorded payment lowers the amount due on the note.
-                        oDocTotalDueAmount -= double.Parse(ReglementMontant[p1].Replace('.', ','));
+                        oDocTotalDueAmount -= double.Parse(ReglementMontant[i].Replace('.', ','));
 
                         NameValueCollection oBddInsReg = new NameValueCollection(CommonFields);
 
@@ -1541,9 +1541,9 @@ namespace GalleDor
                         // CURRENT_TIMESTAMP is passed as a value, so the date is taken on the
                         // database side.
                         oBddInsReg.Add("SettlementDate", "CURRENT_TIMESTAMP");
-                        oBddInsReg.Add("PaymentTypeId", ReglementId[p1]);
-                        oBddInsReg.Add("Amount", ReglementMontant[p1].Replace('.', ','));
-                        oBddInsReg.Add("RemainingAmount", ReglementMontant[p1].Replace('.', ','));
+                        oBddInsReg.Add("PaymentTypeId", ReglementId[i]);
+                        oBddInsReg.Add("Amount", ReglementMontant[i].Replace('.', ','));
+                        oBddInsReg.Add("RemainingAmount", ReglementMontant[i].Replace('.', ','));
                         oBddInsReg.Add("CurrencyRemainingAmount", "0");
                         oBddInsReg.Add("ValidationState", "0");
                         oBddInsReg.Add("IsLiquidated", "False");
@@ -1564,7 +1564,7 @@ namespace GalleDor
                             oNonQuery(oNBPrint);
                             // The customer's current amount is lowered by each payment. SqlNumber
                             // writes the amount with an invariant dot.
-                            oNonQuery("UPDATE Customer SET CurrentAmount=CurrentAmount - " + SqlNumber(ReglementMontant[p1]) + " WHERE Id='" + SqlEscape(CustomerId) + "'");
+                            oNonQuery("UPDATE Customer SET CurrentAmount=CurrentAmount - " + SqlNumber(ReglementMontant[i]) + " WHERE Id='" + SqlEscape(CustomerId) + "'");
                         }
                         else
                         {
