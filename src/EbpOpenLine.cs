@@ -109,9 +109,9 @@ namespace GalleDor
                 oConnectionInt.Open();
                 oConnectionInt.ChangeDatabase(Base1);
                 SqlCommand cmd = new SqlCommand("SELECT TOP 1 DeliveryOrderPreparationState FROM SaleDocument",oConnectionInt);
-                Object res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 cmd = new SqlCommand("SELECT TOP 1 DeliveryOrderPreparationState FROM PurchaseDocument", oConnectionInt);
-                res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 oConnectionInt.Close();
                 return true;
             }
@@ -130,13 +130,13 @@ namespace GalleDor
                 oConnectionInt.Open();
                 oConnectionInt.ChangeDatabase(Base1);
                 SqlCommand cmd = new SqlCommand("SELECT TOP 1 ReturnState FROM SaleDocument", oConnectionInt);
-                Object res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 cmd = new SqlCommand("SELECT TOP 1 ReturnState FROM PurchaseDocument", oConnectionInt);
-                res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 oConnectionInt.Close();
                 return true;
             }
-            catch (Exception e)
+            catch
             {
                 return false;
             }
@@ -151,11 +151,11 @@ namespace GalleDor
                 oConnectionInt.Open();
                 oConnectionInt.ChangeDatabase(Base1);
                 SqlCommand cmd = new SqlCommand("SELECT TOP 1 EcotaxFurnitureAmountVatExcluded FROM SaleDocumentEx", oConnectionInt);
-                Object res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 oConnectionInt.Close();
                 return true;
             }
-            catch (Exception e)
+            catch
             {
                 return false;
             }
@@ -170,11 +170,11 @@ namespace GalleDor
                 oConnectionInt.Open();
                 oConnectionInt.ChangeDatabase(Base1);
                 SqlCommand cmd = new SqlCommand("SELECT TOP 1 InvoicingChargesVatId FROM Customer", oConnectionInt);
-                Object res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 oConnectionInt.Close();
                 return true;
             }
-            catch (Exception e)
+            catch
             {
                 return false;
             }
@@ -194,9 +194,9 @@ namespace GalleDor
                 oConnectionInt.Open();
                 oConnectionInt.ChangeDatabase(Base1);
                 SqlCommand cmd = new SqlCommand("SELECT TOP 1 DeliveryOrderPreparationState FROM SaleDocument", oConnectionInt);
-                Object res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 cmd = new SqlCommand("SELECT TOP 1 DeliveryOrderPreparationState FROM PurchaseDocument", oConnectionInt);
-                res = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 oConnectionInt.Close();
                 return "Version 5";
             }
@@ -210,15 +210,13 @@ namespace GalleDor
         public string CheckReport()
         {
             EbpOpenLine2 engine = new EbpOpenLine2(ConnectionString1,Base1);
-            string Result = engine.CheckReport();
-            return Result;
+            return engine.CheckReport();
         }
 
         public string CheckModelesImport()
         {
             EbpOpenLine2 engine = new EbpOpenLine2(ConnectionString1, Base1);
-            string Result = engine.CheckModelesImport();
-            return Result;
+            return engine.CheckModelesImport();
         }
         
         public string InsBRFCF(string PieceId, int AutoFusion)
@@ -481,7 +479,7 @@ namespace GalleDor
             {
                 EbpOpenLine2.TrackingMode iTrackMode = engine.GetTrackingMode(srcRow["code"].ToString());
                 DataRow[] dstRows = NewBdd.Tables[0].Select("code='" + SqlText(srcRow["code"].ToString()) + "' AND lot='" + SqlText(srcRow["lot"].ToString()) + "' AND dep='" + SqlText(srcRow["dep"].ToString()) + "' AND loc='" + SqlText(srcRow["loc"].ToString()) + "'");
-                if (iTrackMode == 0 || iTrackMode == EbpOpenLine2.TrackingMode.Lot)
+                if (iTrackMode == EbpOpenLine2.TrackingMode.Standard || iTrackMode == EbpOpenLine2.TrackingMode.Lot)
                 {
                     if (dstRows.Length == 1)
                     {
@@ -511,8 +509,7 @@ namespace GalleDor
                 }
             }
             NewBdd.AcceptChanges();
-            CurrentBdd = NewBdd;
-            return CurrentBdd;
+            return NewBdd;
         }
         
         private DataSet AutoFusion(DataSet CurrentBdd)
@@ -530,7 +527,7 @@ namespace GalleDor
             {
                 EbpOpenLine2.TrackingMode iTrackMode = engine.GetTrackingMode(srcRow["code"].ToString());
                 DataRow[] dstRows = NewBdd.Tables[0].Select("code='" + SqlText(srcRow["code"].ToString()) + "' AND lot='" + SqlText(srcRow["lot"].ToString()) + "'");
-                if (iTrackMode == 0 || iTrackMode == EbpOpenLine2.TrackingMode.Lot)
+                if (iTrackMode == EbpOpenLine2.TrackingMode.Standard || iTrackMode == EbpOpenLine2.TrackingMode.Lot)
                 {
                     if (dstRows.Length == 1)
                     {
@@ -556,8 +553,7 @@ namespace GalleDor
                 }
             }
             NewBdd.AcceptChanges();
-            CurrentBdd = NewBdd;
-            return CurrentBdd;
+            return NewBdd;
         }
 
         private DataSet AutoFusionSTD(DataSet CurrentBdd)
@@ -587,8 +583,7 @@ namespace GalleDor
                 }
             }
             NewBdd.AcceptChanges();
-            CurrentBdd = NewBdd;
-            return CurrentBdd;
+            return NewBdd;
         }
 
         private DataSet AutoFusionPrix(DataSet CurrentBdd)
@@ -620,8 +615,7 @@ namespace GalleDor
                 }
             }
             NewBdd.AcceptChanges();
-            CurrentBdd = NewBdd;
-            return CurrentBdd;
+            return NewBdd;
         }
 
         private void CabUpdate(string Table, string Clause)
@@ -795,7 +789,7 @@ namespace GalleDor
             try
             {
                 string ConnectionID = "1";
-                string ConnectionString = ""; string Base = ""; string Mode = ""; DataSet Bdd = new DataSet();
+                string ConnectionString = ""; string Base = ""; string Mode = "";
                 if (ConnectionID == "1")
                 {
                     ConnectionString = this.ConnectionString1;

@@ -50,8 +50,7 @@ namespace GalleDor
 
             Sql += " FROM " + Table + " ";
             Sql += "WHERE Id=@Id";
-            DataSet ds = oDataSet(Sql, new SqlParameter[] { new SqlParameter("@Id", (object)Id ?? DBNull.Value) });
-            return ds;
+            return oDataSet(Sql, new SqlParameter[] { new SqlParameter("@Id", (object)Id ?? DBNull.Value) });
         }
 
         DataSet Article(string ItemId)
@@ -66,8 +65,7 @@ namespace GalleDor
             Sql += "Pump as Pump ";
             Sql += "FROM Item ";
             Sql += "WHERE Id=@Id";
-            DataSet ds = oDataSet(Sql, new SqlParameter[] { new SqlParameter("@Id", (object)ItemId ?? DBNull.Value) });
-            return ds;
+            return oDataSet(Sql, new SqlParameter[] { new SqlParameter("@Id", (object)ItemId ?? DBNull.Value) });
         }
 
         DataSet ArticleStock(string ItemId)
@@ -82,8 +80,7 @@ namespace GalleDor
             Sql += "Pump as Pump ";
             Sql += "FROM Item ";
             Sql += "WHERE Id=@Id";
-            DataSet ds = oDataSet(Sql, new SqlParameter[] { new SqlParameter("@Id", (object)ItemId ?? DBNull.Value) });
-            return ds;
+            return oDataSet(Sql, new SqlParameter[] { new SqlParameter("@Id", (object)ItemId ?? DBNull.Value) });
         }
 
         string StringToNumber(string NumStr)
@@ -149,15 +146,12 @@ namespace GalleDor
 
         public object oScalar(string Sql)
         {
-            object vReturn = null;
-
             SqlConnection cn = null;
             try
             {
                 cn = Connect();
                 SqlCommand cm = new SqlCommand(Sql, cn, Transaction);
-                vReturn = cm.ExecuteScalar();
-                return vReturn;
+                return cm.ExecuteScalar();
             }
             catch (Exception ex)
             {
@@ -389,8 +383,6 @@ namespace GalleDor
             Sql += " VALUES ";
             Sql += FieldValue;
 
-            Sql = Sql ?? "";
-            
             return Sql;
         }
         #endregion

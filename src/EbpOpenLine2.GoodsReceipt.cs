@@ -24,7 +24,6 @@ namespace GalleDor{
 		/// </summary>
 		public string InsBRFCF_STR(DataSet oDs,string SupplierId,string OriginDocumentNumber,bool EBPVersion,bool VersionSix,bool VersionSixB,bool VersionSeven,bool VersionSevenB)
 		{
-			bool Debug=false;
 			// When Fake is true, nothing is written. Inserts and updates are shown or printed,
 			// failed checks are logged instead of returned, and the receipt Id is replaced by
 			// "123" so the rest of the flow can run.

@@ -234,10 +234,9 @@ namespace GalleDor
         {
             string strNow = System.DateTime.Now.Year.ToString() + "-" + System.DateTime.Now.Month.ToString().PadLeft(2, '0') + "-" + System.DateTime.Now.Day.ToString().PadLeft(2, '0') + "T" + System.DateTime.Now.ToString("HH:mm:ss");
             List<MappingLineEntity> mlentity = new List<MappingLineEntity>();
-            MappingLineEntity mlentityOne = new MappingLineEntity();
             foreach (string iField in ImportFields)
             {
-                mlentity.Add((mlentityOne = new MappingLineEntity()
+                mlentity.Add(new MappingLineEntity()
                 {
                     DestinationProperty = iField,
                     SourceColumn = ImportFields[iField],
@@ -246,7 +245,7 @@ namespace GalleDor
                     CreatedUser = "",
                     ModifiedDate = strNow,
                     ModifiedUser = "",
-                }));
+                });
             }
             return mlentity;
         }
@@ -523,7 +522,7 @@ namespace GalleDor
             TrackingMode iMode;
             try
             {
-                // Quotes are doubled inline here, which has the same effect as EscapeSqlValue.
+                // Quotes are doubled inline here, which has the same effect as SqlEscape.
                 object Result = oScalar("SELECT TrackingMode FROM Item WHERE Id='" + Code.Replace("'", "''") + "'");
                 if (Result != null)
                 {
