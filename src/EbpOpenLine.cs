@@ -274,11 +274,11 @@ namespace GalleDor
         {
             string Result = ""; string CustomerId = ""; 
             EbpOpenLine2 engine = new EbpOpenLine2(ConnectionString1, Base1);
-            object o = engine.oScalar("SELECT CustomerId FROM Velrenia_SaleOrderCapture WHERE Id='" + SqlText(CmdId) + "'");
-            if (o == null) { Result = "Impossible de trouver la commande."; }
+            object oCustomerId = engine.oScalar("SELECT CustomerId FROM Velrenia_SaleOrderCapture WHERE Id='" + SqlText(CmdId) + "'");
+            if (oCustomerId == null) { Result = "Impossible de trouver la commande."; }
             else
             {
-                CustomerId = o.ToString(); 
+                CustomerId = oCustomerId.ToString(); 
                 string Txt = "";
                 object oComment = engine.oScalar("SELECT Comment FROM Velrenia_SaleOrderCapture WHERE Id='" + SqlText(CmdId) + "'");
                 if (oComment != null) { Txt = oComment.ToString(); }

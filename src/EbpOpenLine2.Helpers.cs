@@ -336,14 +336,14 @@ namespace GalleDor
                     double EcotaxAmoutVatIncluded = double.Parse(Result_EcotaxAmoutVatIncluded.ToString());
                     // Splits a VAT-inclusive eco-tax amount into its VAT share. For example, rate
                     // 20 and 1.20 inclusive give 20 × 1.20 / 120 = 0.20.
-                    double TheEcotaxAmout = (double.Parse(Rate) * EcotaxAmoutVatIncluded) / (100 + double.Parse(Rate));
+                    double UnitEcotaxVatAmount = (double.Parse(Rate) * EcotaxAmoutVatIncluded) / (100 + double.Parse(Rate));
                     // The remainder is the VAT-exclusive part: 1.20 − 0.20 = 1.00.
-                    double TheVatEcotaxAmount = EcotaxAmoutVatIncluded - TheEcotaxAmout;
+                    double UnitEcotaxAmountVatExcluded = EcotaxAmoutVatIncluded - UnitEcotaxVatAmount;
                     // For that example, this slot receives 1.00 × qte, and the EcotaxVatAmount
                     // slot receives 0.20 × qte.
-                    EcotaxAmountVatExcludedTab[itab] = EcotaxAmountVatExcludedTab[itab] + (TheVatEcotaxAmount * double.Parse(dr["qte"].ToString().Trim()));
+                    EcotaxAmountVatExcludedTab[itab] = EcotaxAmountVatExcludedTab[itab] + (UnitEcotaxAmountVatExcluded * double.Parse(dr["qte"].ToString().Trim()));
                     EcotaxAmountVatIncludedTab[itab] = EcotaxAmountVatIncludedTab[itab] + (EcotaxAmoutVatIncluded * double.Parse(dr["qte"].ToString().Trim()));
-                    EcotaxVatAmountTab[itab] = EcotaxVatAmountTab[itab] + (TheEcotaxAmout * double.Parse(dr["qte"].ToString().Trim()));
+                    EcotaxVatAmountTab[itab] = EcotaxVatAmountTab[itab] + (UnitEcotaxVatAmount * double.Parse(dr["qte"].ToString().Trim()));
                 }
                 else
                 {
@@ -722,17 +722,17 @@ namespace GalleDor
                 object Result = OpenLineCmd.ExecuteScalar();
                 Release(OpenLineConn);
                 // The stored counter must parse as an integer.
-                int iLenght = int.Parse(Result.ToString());
-                iLenght = iLenght + 1;
-                oNonQuery("UPDATE EbpSysAutoIncrement SET incValue='" + iLenght.ToString().PadLeft(Pad, '0') + "' WHERE incName='" + SqlEscape(Field) + "'");
+                int iNextValue = int.Parse(Result.ToString());
+                iNextValue = iNextValue + 1;
+                oNonQuery("UPDATE EbpSysAutoIncrement SET incValue='" + iNextValue.ToString().PadLeft(Pad, '0') + "' WHERE incName='" + SqlEscape(Field) + "'");
             }
             catch (NullReferenceException)
             {
                 // Only a missing row lands here: its null read fails and the row is created at
                 // "2", padded (for example "0002"). This follows the "1" that AutoIncrement
                 // returns for a missing row. Any other error goes to the caller.
-                string Lenght = "2";
-                oNonQuery("INSERT EbpSysAutoIncrement (incName, incValue) VALUES ('" + SqlEscape(Field) + "', '" + Lenght.PadLeft(Pad, '0') + "')");
+                string NextValue = "2";
+                oNonQuery("INSERT EbpSysAutoIncrement (incName, incValue) VALUES ('" + SqlEscape(Field) + "', '" + NextValue.PadLeft(Pad, '0') + "')");
             }
         }
 
